@@ -1,0 +1,96 @@
+using System;
+using System.Collections.Generic;
+
+namespace Utility
+{
+	public class CommandArgs
+	{
+		public Dictionary<string, string> ArgPairs { get { return mArgPairs; } }
+		public List<string> Params { get { return mParams; } }
+		Dictionary<string, string> mArgPairs = new Dictionary<string, string>();
+		List<string> mParams = new List<string>();
+	}
+
+	public class CommandLine
+	{
+		public static CommandArgs Parse(string[] args)
+		{
+			const char defaultSplitOn = '=';
+			char[] splitChars = new char[] { defaultSplitOn };
+			char[] argsTrimChars = new char[] { '-', '\\' };
+
+			CommandArgs returnVal = new CommandArgs();
+			int startIndex = -1;
+			// Starting at -1 lets NextToken pre-increment onto index 0.
+			string arg = NextToken(args, ref startIndex);
+			while (arg != null)
+			{
+				if (IsArg(arg))
+				{
+					string parameter = arg.TrimStart(argsTrimChars).TrimEnd(splitChars);
+					string val = null;
+					if (parameter.Contains("="))
+					{
+						// Splitting at most in two keeps any further '=' inside the value.
+						string[] splitParams = parameter.Split(splitChars, 2);
+						if (splitParams.Length == 2 && splitParams[1] != string.Empty)
+						{
+							parameter = splitParams[0];
+							val = splitParams[1];
+						}
+					}
+
+					// Handles "-k value", "-k = value" and "-k =value"; a bare "=" token is
+					// skipped.
+					while (val == null)
+					{
+						string temp = NextToken(args, ref startIndex);
+						if (temp == null) break;
+
+						if (IsArg(temp))
+						{
+							// Steps back so the next switch is read again by the outer loop, and
+							// the current one becomes a flag.
+							--startIndex;
+							val = "true";
+						}
+						else if (temp != "=")
+						{
+							val = temp.TrimStart(splitChars);
+						}
+					}
+
+					// When the arguments run out first, the value stays null.
+					returnVal.ArgPairs.Add(parameter, val);
+				}
+				else
+				{
+					if (arg != string.Empty)
+						returnVal.Params.Add(arg);
+				}
+				arg = NextToken(args, ref startIndex);
+			}
+			return returnVal;
+		}
+
+		/// <summary>
+		/// A backslash also starts a switch, so a path value beginning with one must be joined with
+		/// '='.
+		/// </summary>
+		static bool IsArg(string arg) { return (arg.StartsWith("-") || arg.StartsWith(@"\")); }
+
+		static string NextToken(string[] args, ref int ii)
+		{
+			++ii;
+			while (ii < args.Length)
+			{
+				// Return the first non-empty token after removing whitespace (spaces, tabs, etc).
+				string token = args[ii].Trim();
+				if (token != string.Empty)
+					return token;
+				++ii;
+			}
+			return null;
+		}
+	}
+}
