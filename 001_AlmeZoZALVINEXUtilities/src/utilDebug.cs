@@ -31,6 +31,11 @@ public class utilDebug
 	static public void LogFuncCallIn(String sLog, String sLoc)    {Write( FUNC_CALL_IN, sLog, sLoc );}
 	static public void LogFuncCallOut(String sLog, String sLoc)   {Write( FUNC_CALL_OUT, sLog, sLoc );}
 	static public void LogOpFail(String sLog, String sLoc)      {Write( OP_FAIL, sLog, sLoc );}
+	static public void LogMsg(String sLog)                        {Write( MSG, sLog, "" );}
+	static public void LogFuncCallIn(String sLog)                 {Write( FUNC_CALL_IN, sLog, "" );}
+	static public void LogFuncCallOut(String sLog)                {Write( FUNC_CALL_OUT, sLog, "" );}
+	static public void LogOpFail(String sLog)                     {Write( OP_FAIL, sLog, "" );}
+	static public void LogException(Exception ex)                 {LogException( ex, "" );}
 
 	static public void LogException(Exception ex, String sLoc)
 	{
