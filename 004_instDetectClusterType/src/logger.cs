@@ -27,8 +27,9 @@ namespace instDetectClusterType {
 
         private void InitLog() {
             // Uses the Temp folder beside the system directory, e.g. C:\Windows\System32 gives
-            // C:\Windows\Temp\<name>. Opening in append mode keeps earlier runs.
-            string logFilename = Directory.GetParent(Environment.SystemDirectory) + "\\Temp\\" + m_strLogFileName;
+            // C:\Windows\Temp\<name>; with no system directory (Mono), the temp folder. Opening in
+            // append mode keeps earlier runs.
+            string logFilename = string.IsNullOrEmpty(Environment.SystemDirectory) ? Path.Combine(Path.GetTempPath(), m_strLogFileName) : Directory.GetParent(Environment.SystemDirectory) + "\\Temp\\" + m_strLogFileName;
             logw = File.AppendText(logFilename);
             initialized = true;
         }

@@ -174,7 +174,7 @@ namespace instDetectClusterType
             // The log goes to the Temp folder next to the system directory, for example
             // C:\Windows\System32 gives C:\Windows\Temp\<name>; it is appended to, so earlier runs
             // stay in the file.
-            string fullname = System.IO.Directory.GetParent(Environment.SystemDirectory).ToString() + "\\Temp\\" + m_strLogFileName;
+            string fullname = string.IsNullOrEmpty(Environment.SystemDirectory) ? System.IO.Path.Combine(System.IO.Path.GetTempPath(), m_strLogFileName) : System.IO.Directory.GetParent(Environment.SystemDirectory).ToString() + "\\Temp\\" + m_strLogFileName;
             logw = System.IO.File.AppendText(fullname);
             initialized = true;
         }
