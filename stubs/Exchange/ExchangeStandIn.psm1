@@ -26,34 +26,116 @@ function Get-Kind($org, [string]$kind) {
 }
 
 # The identity forms a kind accepts: any of these properties, compared without case.
-$script:IdentityProperties = @('Identity', 'Name', 'Fqdn', 'DistinguishedName', 'Guid', 'LegacyExchangeDN', 'Alias', 'PrimarySmtpAddress', 'DisplayName')
+$script:IdentityProperties = @('Identity', 'Name', 'Fqdn', 'DistinguishedName', 'Guid', 'LegacyExchangeDN', 'Alias', 'PrimarySmtpAddress', 'DisplayName', 'SamAccountName', 'UserPrincipalName')
 
-function Test-Identity($item, $identity) {
+# A kind may add identity forms of its own (server\storage group\database, ...) as a script
+# block that gives them for $_.
+function Test-Identity($item, $identity, [scriptblock]$forms) {
     $text = [string]$identity
-    foreach ($name in $script:IdentityProperties) {
-        $p = $item.PSObject.Properties[$name]
-        if ($null -ne $p -and $null -ne $p.Value -and [string]::Equals([string]$p.Value, $text, [StringComparison]::OrdinalIgnoreCase)) { return $true }
+    $values = @(foreach ($name in $script:IdentityProperties) { $p = $item.PSObject.Properties[$name]; if ($null -ne $p) { $p.Value } })
+    if ($forms) { $values += @($item | ForEach-Object $forms) }
+    foreach ($v in $values) {
+        if ($null -ne $v -and [string]::Equals([string]$v, $text, [StringComparison]::OrdinalIgnoreCase)) { return $true }
     }
     return $false
 }
 
 # Objects of a kind; with an identity, those it names, or a non-terminating "couldn't be found"
 # error when it names none, as Exchange does.
-function Find-Object($org, [string]$kind, $identity, [string]$what) {
+function Find-Object {
+    [CmdletBinding()]
+    param($org, [string]$kind, $identity, [scriptblock]$forms)
     $items = Get-Kind $org $kind
     if ($null -eq $identity -or [string]$identity -eq '') { return $items }
-    $found = @($items | Where-Object { Test-Identity $_ $identity })
+    $found = @($items | Where-Object { Test-Identity $_ $identity $forms })
     if ($found.Count -eq 0) {
         Write-Error -Message "The operation couldn't be performed because object '$identity' couldn't be found on '$env:COMPUTERNAME'." -Category ObjectNotFound -TargetObject $identity
     }
     return $found
 }
 
+# Exchange's own error for an identity that names nothing, non-terminating.
+function Write-NotFound($identity) {
+    Write-Error -Message "The operation couldn't be performed because object '$identity' couldn't be found on '$env:COMPUTERNAME'." -Category ObjectNotFound -TargetObject $identity
+}
+
+# Stops the cmdlet with a terminating error, as Exchange does for a bad request.
+function Stop-Request([string]$message) {
+    throw $message
+}
+
+# A reference to another object (a server, a database ...): its Name, and its name as its text.
+function New-IdObject([string]$name, [hashtable]$more) {
+    $o = [ordered]@{ Name = $name }
+    if ($more) { foreach ($k in $more.Keys) { $o[$k] = $more[$k] } }
+    $r = [pscustomobject]$o
+    $r | Add-Member -MemberType ScriptMethod -Name ToString -Value { $this.Name } -Force
+    return $r
+}
+
+# Adds an object to a kind, or replaces the properties given, and saves the organization.
+function Add-OrgObject($org, [string]$kind, $item) {
+    $list = @(Get-Kind $org $kind) + @([pscustomobject]$item)
+    $org | Add-Member -NotePropertyName $kind -NotePropertyValue $list -Force
+    Write-Org $org
+}
+
+function Remove-OrgObject($org, [string]$kind, $items) {
+    $list = @(Get-Kind $org $kind | Where-Object { $items -notcontains $_ })
+    $org | Add-Member -NotePropertyName $kind -NotePropertyValue $list -Force
+    Write-Org $org
+}
+
+function Set-OrgProperty($item, [string]$name, $value) {
+    $item | Add-Member -NotePropertyName $name -NotePropertyValue $value -Force
+}
+
+# Exchange's filter syntax (OPATH), as a script block or a string: property names become
+# properties of the object tested, the rest stays PowerShell's own comparison syntax.
+function ConvertTo-FilterScript($filter) {
+    $errors = $null
+    $tokens = [System.Management.Automation.PSParser]::Tokenize([string]$filter, [ref]$errors)
+    $text = ''
+    $expectValue = $false
+    foreach ($t in $tokens) {
+        switch ($t.Type) {
+            { $_ -in 'Command', 'CommandArgument', 'Member' } {
+                if ($expectValue) {
+                    $text += " '" + ($t.Content -replace "'", "''") + "'"
+                    $expectValue = $false
+                } else {
+                    $text += " `$_.'" + ($t.Content -replace "'", "''") + "'"
+                }
+            }
+            { $_ -in 'CommandParameter', 'Operator' } {
+                $text += ' ' + $t.Content
+                $expectValue = $t.Content -notin '-and', '-or', '-not', '!'
+            }
+            'String' { $text += " '" + ($t.Content -replace "'", "''") + "'"; $expectValue = $false }
+            'Number' { $text += ' ' + $t.Content; $expectValue = $false }
+            'Variable' { $text += ' $' + $t.Content; $expectValue = $false }
+            'GroupStart' { $text += ' ('; }
+            'GroupEnd' { $text += ' )'; }
+        }
+    }
+    return [scriptblock]::Create($text)
+}
+
+function Select-Filtered($items, $filter, $resultSize) {
+    if ($null -ne $filter -and [string]$filter -ne '') {
+        $script = ConvertTo-FilterScript $filter
+        $items = @($items | Where-Object $script)
+    }
+    if ($null -ne $resultSize -and [string]$resultSize -ne 'unlimited') { $items = @($items | Select-Object -First ([int][string]$resultSize)) }
+    return $items
+}
+
+# ---- servers ----
 function Get-ExchangeServer {
     [CmdletBinding()]
     param([Parameter(Position = 0)] $Identity, [string] $Domain, [switch] $Status)
     $org = Read-Org
-    Find-Object $org 'Servers' $Identity 'server' | ForEach-Object {
+    Find-Object $org 'Servers' $Identity | ForEach-Object {
         $roles = @([string]$_.ServerRole -split ',\s*' | Where-Object { $_ })
         $_ | Add-Member -NotePropertyMembers @{
             IsMailboxServer          = $roles -contains 'Mailbox'
@@ -70,9 +152,9 @@ function Get-MailboxServer {
     [CmdletBinding()]
     param([Parameter(Position = 0)] $Identity, [switch] $Status)
     $org = Read-Org
-    Find-Object $org 'Servers' $Identity 'server' | Where-Object { [string]$_.ServerRole -match 'Mailbox' } | ForEach-Object {
+    Find-Object $org 'Servers' $Identity | Where-Object { [string]$_.ServerRole -match 'Mailbox' } | ForEach-Object {
         $storage = if ($_.ClusteredStorageType) { $_.ClusteredStorageType } else { 'Disabled' }
-        [pscustomobject]@{ Name = $_.Name; Identity = $_.Name; Fqdn = $_.Fqdn; ClusteredStorageType = $storage; DatabaseAvailabilityGroup = $_.DatabaseAvailabilityGroup }
+        [pscustomobject]@{ Name = $_.Name; Identity = $_.Name; Fqdn = $_.Fqdn; ClusteredStorageType = $storage }
     }
 }
 
@@ -82,9 +164,7 @@ function Get-ClusteredMailboxServerStatus {
     $org = Read-Org
     $clustered = @(Get-Kind $org 'Servers' | Where-Object { $_.ClusteredStorageType -in 'Shared', 'NonShared' })
     $found = @($clustered | Where-Object { $null -eq $Identity -or (Test-Identity $_ $Identity) })
-    if ($null -ne $Identity -and $found.Count -eq 0) {
-        Write-Error -Message "The operation couldn't be performed because object '$Identity' couldn't be found on '$env:COMPUTERNAME'." -Category ObjectNotFound
-    }
+    if ($null -ne $Identity -and $found.Count -eq 0) { Write-NotFound $Identity }
     foreach ($s in $found) {
         $machines = [string[]]@(foreach ($n in @($s.ClusterNodes)) {
             $tags = @("Heartbeat=$($n.Heartbeat)", "PreferenceOrder=$($n.PreferenceOrder)")
@@ -95,4 +175,402 @@ function Get-ClusteredMailboxServerStatus {
     }
 }
 
-Export-ModuleMember -Function *-* -Cmdlet * | Out-Null
+function Get-ClientAccessServer {
+    [CmdletBinding()]
+    param([Parameter(Position = 0)] $Identity)
+    $org = Read-Org
+    Find-Object $org 'Servers' $Identity | Where-Object { [string]$_.ServerRole -match 'ClientAccess' } | ForEach-Object {
+        [pscustomobject]@{ Name = $_.Name; Identity = $_.Name; Fqdn = $_.Fqdn }
+    }
+}
+
+function Get-TransportServerOutput($Identity) {
+    $org = Read-Org
+    Find-Object $org 'Servers' $Identity | Where-Object { [string]$_.ServerRole -match 'HubTransport|Edge' -or $_.PickupDirectoryPath } | ForEach-Object {
+        [pscustomobject]@{ Name = $_.Name; Identity = $_.Name; PickupDirectoryPath = $_.PickupDirectoryPath; ReplayDirectoryPath = $_.ReplayDirectoryPath }
+    }
+}
+
+function Get-TransportServer { [CmdletBinding()] param([Parameter(Position = 0)] $Identity) Get-TransportServerOutput $Identity }
+function Get-TransportService { [CmdletBinding()] param([Parameter(Position = 0)] $Identity) Get-TransportServerOutput $Identity }
+
+# ---- storage groups and databases ----
+function Get-StorageGroup {
+    [CmdletBinding()]
+    param([Parameter(Position = 0)] $Identity, $Server)
+    $org = Read-Org
+    Find-Object $org 'StorageGroups' $Identity { "$($_.Server)\$($_.Name)" } |
+        Where-Object { $null -eq $Server -or $_.Server -eq [string]$Server } | ForEach-Object {
+            [pscustomobject]@{ Name = $_.Name; Identity = "$($_.Server)\$($_.Name)"; Server = New-IdObject $_.Server; RecoveryOnly = [bool]$_.RecoveryOnly; LogFolderPath = $_.LogFolderPath }
+        }
+}
+
+function ConvertTo-DatabaseOutput($db, [bool]$status) {
+    $sg = $db.StorageGroup
+    [pscustomobject][ordered]@{
+        Name                  = $db.Name
+        Identity              = $(if ($sg) { "$($db.Server)\$sg\$($db.Name)" } else { $db.Name })
+        Guid                  = $db.Guid
+        Server                = New-IdObject $db.Server
+        ServerName            = $db.Server
+        StorageGroup          = $(if ($sg) { New-IdObject "$($db.Server)\$sg" } else { $null })
+        StorageGroupName      = $sg
+        EdbFilePath           = $db.EdbFilePath
+        StmFilePath           = $db.StmFilePath
+        LogFolderPath         = $db.LogFolderPath
+        Recovery              = [bool]$db.Recovery
+        RpcClientAccessServer = $db.RpcClientAccessServer
+        Mounted               = $(if ($status) { [bool]$db.Mounted } else { $null })
+    }
+}
+
+function Find-Database([string]$kind, $Identity, $Server, $StorageGroup) {
+    $org = Read-Org
+    Find-Object $org $kind $Identity { "$($_.Server)\$($_.StorageGroup)\$($_.Name)" } |
+        Where-Object { ($null -eq $Server -or $_.Server -eq [string]$Server) -and ($null -eq $StorageGroup -or "$($_.Server)\$($_.StorageGroup)" -eq [string]$StorageGroup) }
+}
+
+function Get-MailboxDatabase {
+    [CmdletBinding()]
+    param([Parameter(Position = 0)] $Identity, $Server, $StorageGroup, [switch] $Status, [switch] $IncludePreExchange2013)
+    Find-Database 'MailboxDatabases' $Identity $Server $StorageGroup | ForEach-Object { ConvertTo-DatabaseOutput $_ $Status }
+}
+
+function Get-PublicFolderDatabase {
+    [CmdletBinding()]
+    param([Parameter(Position = 0)] $Identity, $Server, $StorageGroup, [switch] $Status)
+    Find-Database 'PublicFolderDatabases' $Identity $Server $StorageGroup | ForEach-Object { ConvertTo-DatabaseOutput $_ $Status }
+}
+
+function Get-MailboxDatabaseCopyStatus {
+    [CmdletBinding()]
+    param([Parameter(Position = 0)] $Identity, $Server)
+    $org = Read-Org
+    $found = @(Get-Kind $org 'MailboxDatabases' | Where-Object { Test-Identity $_ $Identity { "$($_.Name)\$($_.Server)" } })
+    if ($found.Count -eq 0) { Write-NotFound $Identity }
+    foreach ($db in $found) {
+        $state = if ($db.CopyStatus) { $db.CopyStatus } elseif ($db.Mounted) { 'Mounted' } else { 'Dismounted' }
+        [pscustomobject]@{ Name = "$($db.Name)\$($db.Server)"; DatabaseName = $db.Name; MailboxServer = $db.Server; Status = $state }
+    }
+}
+
+function New-MailboxDatabase {
+    [CmdletBinding(SupportsShouldProcess)]
+    param([Parameter(Mandatory)] [string] $Name, $Server, $StorageGroup, [string] $EdbFilePath, [string] $LogFolderPath)
+    $org = Read-Org
+    if (@(Get-Kind $org 'MailboxDatabases' | Where-Object { $_.Name -eq $Name }).Count -gt 0) {
+        Write-Error -Message "Database '$Name' already exists." -Category ResourceExists
+        return
+    }
+    $db = [ordered]@{ Name = $Name; Server = [string]$Server; Guid = [guid]::NewGuid().ToString(); Mounted = $false; EdbFilePath = $EdbFilePath; LogFolderPath = $LogFolderPath }
+    if ($StorageGroup) { $db.StorageGroup = ([string]$StorageGroup -split '\\')[-1] }
+    Add-OrgObject $org 'MailboxDatabases' $db
+    ConvertTo-DatabaseOutput ([pscustomobject]$db) $false
+}
+
+function Mount-Database {
+    [CmdletBinding(SupportsShouldProcess)]
+    param([Parameter(Mandatory, Position = 0)] $Identity)
+    $org = Read-Org
+    $found = @(Find-Object $org 'MailboxDatabases' $Identity) + @(Find-Object $org 'PublicFolderDatabases' $Identity -ErrorAction SilentlyContinue)
+    if ($found.Count -eq 0) { Stop-Request "Database '$Identity' couldn't be found." }
+    foreach ($db in $found) { Set-OrgProperty $db 'Mounted' $true }
+    Write-Org $org
+}
+
+# ---- queues ----
+function Get-Queue {
+    [CmdletBinding()]
+    param([Parameter(Position = 0)] $Identity, $Server, $Filter)
+    $org = Read-Org
+    $items = Find-Object $org 'Queues' $Identity | Where-Object { $null -eq $Server -or $_.Server -eq [string]$Server } | ForEach-Object {
+        [pscustomobject]@{ Identity = $_.Identity; Server = $_.Server; NextHopDomain = $_.NextHopDomain; MessageCount = [int]$_.MessageCount; Status = 'Active' }
+    }
+    Select-Filtered @($items) $Filter $null
+}
+
+# ---- recipients ----
+function ConvertTo-MailboxOutput($org, $m) {
+    $db = @(Get-Kind $org 'MailboxDatabases' | Where-Object { $_.Name -eq $m.Database })[0]
+    $o = [ordered]@{}
+    foreach ($p in $m.PSObject.Properties) { $o[$p.Name] = $p.Value }
+    if (-not $o.Contains('Identity')) { $o.Identity = $m.Name }
+    if (-not $o.Contains('RecipientType')) { $o.RecipientType = 'UserMailbox' }
+    if (-not $o.Contains('RecipientTypeDetails')) { $o.RecipientTypeDetails = 'UserMailbox' }
+    $o.Database = New-IdObject $m.Database
+    $o.ServerName = $(if ($db) { $db.Server } else { $null })
+    return [pscustomobject]$o
+}
+
+function Get-Mailbox {
+    [CmdletBinding()]
+    param([Parameter(Position = 0)] $Identity, $Database, $Server, $Filter, $ResultSize, [switch] $PublicFolder, [switch] $Arbitration, [switch] $Archive, $OrganizationalUnit)
+    $org = Read-Org
+    $items = @(Find-Object $org 'Mailboxes' $Identity |
+        Where-Object { [bool]$_.PublicFolder -eq [bool]$PublicFolder } |
+        Where-Object { $null -eq $Database -or $_.Database -eq [string]$Database } |
+        ForEach-Object { ConvertTo-MailboxOutput $org $_ } |
+        Where-Object { $null -eq $Server -or $_.ServerName -eq [string]$Server })
+    Select-Filtered $items $Filter $ResultSize
+}
+
+function Get-DistributionGroup {
+    [CmdletBinding()]
+    param([Parameter(Position = 0)] $Identity, $Filter, $ResultSize)
+    $org = Read-Org
+    $items = @(Find-Object $org 'DistributionGroups' $Identity | ForEach-Object {
+        $o = [ordered]@{ Identity = $_.Name; RecipientType = 'MailUniversalDistributionGroup'; RecipientTypeDetails = 'MailUniversalDistributionGroup' }
+        foreach ($p in $_.PSObject.Properties) { $o[$p.Name] = $p.Value }
+        [pscustomobject]$o
+    })
+    Select-Filtered $items $Filter $ResultSize
+}
+
+function Get-Recipient {
+    [CmdletBinding()]
+    param([Parameter(Position = 0)] $Identity, $Filter, $ResultSize, $RecipientType)
+    $org = Read-Org
+    $all = @(Get-Kind $org 'Mailboxes' | ForEach-Object { ConvertTo-MailboxOutput $org $_ }) + @(Get-DistributionGroup)
+    if ($null -ne $Identity) {
+        $all = @($all | Where-Object { Test-Identity $_ $Identity })
+        if ($all.Count -eq 0) { Write-NotFound $Identity }
+    }
+    if ($RecipientType) { $all = @($all | Where-Object { @($RecipientType) -contains $_.RecipientType }) }
+    Select-Filtered $all $Filter $ResultSize
+}
+
+function Get-DistributionGroupMember {
+    [CmdletBinding()]
+    param([Parameter(Mandatory, Position = 0)] $Identity, $ResultSize)
+    $group = @(Get-DistributionGroup -Identity $Identity)
+    foreach ($g in $group) {
+        $members = @(foreach ($m in @($g.Members)) { Get-Recipient -Identity $m -ErrorAction SilentlyContinue | Select-Object -First 1 })
+        Select-Filtered $members $null $ResultSize
+    }
+}
+
+function Get-User {
+    [CmdletBinding()]
+    param([Parameter(Position = 0)] $Identity, $Filter, $ResultSize)
+    $org = Read-Org
+    Select-Filtered @(Find-Object $org 'Users' $Identity) $Filter $ResultSize
+}
+
+function Get-AcceptedDomain {
+    [CmdletBinding()]
+    param([Parameter(Position = 0)] $Identity)
+    $org = Read-Org
+    Find-Object $org 'AcceptedDomains' $Identity { $_.DomainName }
+}
+
+function Get-ExchangeAdministrator {
+    [CmdletBinding()]
+    param([Parameter(Position = 0)] $Identity)
+    $org = Read-Org
+    Find-Object $org 'ExchangeAdministrators' $Identity
+}
+
+function Find-Mailbox($org, $Identity) {
+    $found = @(Find-Object $org 'Mailboxes' $Identity -ErrorAction SilentlyContinue)
+    if ($found.Count -eq 0) { Stop-Request "The operation couldn't be performed because object '$Identity' couldn't be found on '$env:COMPUTERNAME'." }
+    return $found[0]
+}
+
+function Get-DefaultSmtpDomain($org) {
+    $d = @(Get-Kind $org 'AcceptedDomains' | Where-Object { $_.DomainType -eq 'Authoritative' })[0]
+    if ($d) { return $d.DomainName } else { return 'localhost' }
+}
+
+function New-Mailbox {
+    [CmdletBinding(SupportsShouldProcess)]
+    param([Parameter(Mandatory)] [string] $Name, $Database, [string] $UserPrincipalName, $OrganizationalUnit, [switch] $Room, $Password, [string] $Alias, [string] $DisplayName)
+    $org = Read-Org
+    if (@(Get-Kind $org 'Users' | Where-Object { $_.Name -eq $Name }).Count -gt 0) { Stop-Request "The user '$Name' already exists." }
+    if (@(Find-Object $org 'MailboxDatabases' $Database -ErrorAction SilentlyContinue).Count -eq 0) { Stop-Request "Database '$Database' couldn't be found." }
+    $ou = if ($OrganizationalUnit) { [string]$OrganizationalUnit } else { 'Users' }
+    $upn = if ($UserPrincipalName) { $UserPrincipalName } else { "$Name@$(Get-DefaultSmtpDomain $org)" }
+    Add-OrgObject $org 'Users' @{ Name = $Name; SamAccountName = $Name; UserPrincipalName = $upn; OrganizationalUnit = $ou }
+    New-MailboxFor (Read-Org) $Name $upn ([string]$Database) $(if ($Room) { 'RoomMailbox' } else { 'UserMailbox' })
+}
+
+function New-MailboxFor($org, [string]$name, [string]$address, [string]$database, [string]$details) {
+    $m = [ordered]@{
+        Name = $name; DisplayName = $name; Alias = $name; PrimarySmtpAddress = $address; Database = $database
+        Guid = [guid]::NewGuid().ToString(); RecipientTypeDetails = $details
+        LegacyExchangeDN = "/o=Organization/ou=Exchange Administrative Group/cn=Recipients/cn=$name"
+        DistinguishedName = "CN=$name,CN=Users,DC=$((($address -split '@')[-1]) -replace '\.', ',DC=')"
+    }
+    Add-OrgObject $org 'Mailboxes' $m
+    ConvertTo-MailboxOutput $org ([pscustomobject]$m)
+}
+
+function Enable-Mailbox {
+    [CmdletBinding(SupportsShouldProcess)]
+    param([Parameter(Mandatory, Position = 0)] $Identity, $Database)
+    $org = Read-Org
+    $user = @(Find-Object $org 'Users' $Identity -ErrorAction SilentlyContinue)[0]
+    if (-not $user) { Stop-Request "The user '$Identity' couldn't be found." }
+    if (@(Find-Object $org 'Mailboxes' $user.Name -ErrorAction SilentlyContinue).Count -gt 0) { Stop-Request "The user '$Identity' already has a mailbox." }
+    $address = if ($user.UserPrincipalName) { $user.UserPrincipalName } else { "$($user.Name)@$(Get-DefaultSmtpDomain $org)" }
+    New-MailboxFor $org $user.Name $address ([string]$Database) 'UserMailbox'
+}
+
+function Remove-Mailbox {
+    [CmdletBinding(SupportsShouldProcess)]
+    param([Parameter(Mandatory, Position = 0)] $Identity, [bool] $Permanent)
+    $org = Read-Org
+    $m = Find-Mailbox $org $Identity
+    Remove-OrgObject $org 'Mailboxes' @($m)
+    $org = Read-Org
+    Remove-OrgObject $org 'Users' @(Get-Kind $org 'Users' | Where-Object { $_.Name -eq $m.Name })
+}
+
+function Test-MapiConnectivity {
+    [CmdletBinding()]
+    param([Parameter(Position = 0)] $Identity, $Server)
+    $org = Read-Org
+    $m = Find-Mailbox $org $Identity
+    $db = @(Get-Kind $org 'MailboxDatabases' | Where-Object { $_.Name -eq $m.Database })[0]
+    [pscustomobject]@{ Mailbox = $m.Name; Database = $m.Database; Result = $(if ($db -and $db.Mounted) { 'Success' } else { 'Failure' }) }
+}
+
+# ---- permissions and roles ----
+function Get-MailboxPermission {
+    [CmdletBinding()]
+    param([Parameter(Position = 0)] $Identity, $User)
+    $org = Read-Org
+    $m = @(Find-Object $org 'Mailboxes' $Identity)[0]
+    if (-not $m) { return }
+    Get-Kind $org 'MailboxPermissions' | Where-Object { $_.Identity -eq $m.Name -and ($null -eq $User -or $_.User -eq [string]$User) } | ForEach-Object {
+        [pscustomobject]@{ Identity = $_.Identity; User = $_.User; AccessRights = [string[]]@($_.AccessRights); InheritanceType = $_.InheritanceType; IsInherited = $false; Deny = $false }
+    }
+}
+
+function Add-MailboxPermission {
+    [CmdletBinding(SupportsShouldProcess)]
+    param([Parameter(Mandatory, Position = 0)] $Identity, [Parameter(Mandatory)] $User, [string[]] $AccessRights, [string] $InheritanceType = 'All', [switch] $AutoMapping)
+    $org = Read-Org
+    $m = Find-Mailbox $org $Identity
+    Add-OrgObject $org 'MailboxPermissions' @{ Identity = $m.Name; User = [string]$User; AccessRights = $AccessRights; InheritanceType = $InheritanceType }
+    Get-MailboxPermission -Identity $m.Name -User $User
+}
+
+function Remove-MailboxPermission {
+    [CmdletBinding(SupportsShouldProcess)]
+    param([Parameter(Mandatory, Position = 0)] $Identity, [Parameter(Mandatory)] $User, [string[]] $AccessRights, [string] $InheritanceType)
+    $org = Read-Org
+    $m = Find-Mailbox $org $Identity
+    $gone = @(Get-Kind $org 'MailboxPermissions' | Where-Object { $_.Identity -eq $m.Name -and $_.User -eq [string]$User -and (@($_.AccessRights) | Where-Object { $AccessRights -contains $_ }) })
+    if ($gone.Count -eq 0) { Stop-Request "Can't remove the access control entry on the object '$Identity' for account '$User' because the ACE doesn't exist on the object." }
+    Remove-OrgObject $org 'MailboxPermissions' $gone
+}
+
+function Get-ManagementRoleAssignment {
+    [CmdletBinding()]
+    param([Parameter(Position = 0)] $Identity, $Role, $RoleAssignee, [switch] $GetEffectiveUsers, $Delegating)
+    $org = Read-Org
+    $items = @(Find-Object $org 'ManagementRoleAssignments' $Identity |
+        Where-Object { ($null -eq $Role -or $_.Role -eq [string]$Role) -and ($null -eq $RoleAssignee -or $_.RoleAssignee -eq [string]$RoleAssignee) -and ($null -eq $Delegating -or [bool]$_.Delegating -eq [bool]$Delegating) })
+    foreach ($a in $items) {
+        $base = [ordered]@{ Name = $a.Name; Identity = $a.Name; Role = $a.Role; RoleAssigneeName = $a.RoleAssignee; Delegating = [bool]$a.Delegating }
+        if ($GetEffectiveUsers) {
+            $users = @($a.EffectiveUsers)
+            $group = @(Get-Kind $org 'SecurityGroups' | Where-Object { $_.Name -eq $a.RoleAssignee })[0]
+            if ($group) { $users += @($group.Members) }
+            if (-not $group -and $users.Count -eq 0) { $users = @($a.RoleAssignee) }
+            foreach ($u in ($users | Where-Object { $_ } | Select-Object -Unique)) { $o = [ordered]@{} + $base; $o.EffectiveUserName = $u; [pscustomobject]$o }
+        } else { [pscustomobject]$base }
+    }
+}
+
+function New-ManagementRoleAssignment {
+    [CmdletBinding(SupportsShouldProcess)]
+    param([string] $Name, [Parameter(Mandatory)] $Role, $SecurityGroup, $User)
+    $org = Read-Org
+    $assignee = if ($SecurityGroup) { [string]$SecurityGroup } else { [string]$User }
+    if (-not $Name) { $Name = "$Role-$assignee" }
+    if (@(Get-Kind $org 'ManagementRoleAssignments' | Where-Object { $_.Name -eq $Name }).Count -gt 0) { Stop-Request "The role assignment '$Name' already exists." }
+    Add-OrgObject $org 'ManagementRoleAssignments' @{ Name = $Name; Role = [string]$Role; RoleAssignee = $assignee; Delegating = $false }
+    Get-ManagementRoleAssignment -Identity $Name
+}
+
+function Remove-ManagementRoleAssignment {
+    [CmdletBinding(SupportsShouldProcess)]
+    param([Parameter(Mandatory, Position = 0)] $Identity)
+    $org = Read-Org
+    $found = @(Find-Object $org 'ManagementRoleAssignments' $Identity -ErrorAction SilentlyContinue)
+    if ($found.Count -eq 0) { Stop-Request "The role assignment '$Identity' couldn't be found." }
+    Remove-OrgObject $org 'ManagementRoleAssignments' $found
+}
+
+function Get-RpcClientAccess {
+    [CmdletBinding()]
+    param($Server)
+    $org = Read-Org
+    Get-Kind $org 'Servers' | Where-Object { [string]$_.ServerRole -match 'ClientAccess' -and ($null -eq $Server -or (Test-Identity $_ $Server)) } | ForEach-Object {
+        $name = $_.Name
+        $setting = @(Get-Kind $org 'RpcClientAccess' | Where-Object { $_.Server -eq $name })[0]
+        [pscustomobject]@{ Server = $name; Identity = $name; EncryptionRequired = $(if ($setting) { [bool]$setting.EncryptionRequired } else { $true }) }
+    }
+}
+
+function Set-RpcClientAccess {
+    [CmdletBinding(SupportsShouldProcess)]
+    param([Parameter(Mandatory)] $Server, [bool] $EncryptionRequired)
+    $org = Read-Org
+    $srv = @(Find-Object $org 'Servers' $Server -ErrorAction SilentlyContinue)[0]
+    if (-not $srv) { Stop-Request "The server '$Server' couldn't be found." }
+    $old = @(Get-Kind $org 'RpcClientAccess' | Where-Object { $_.Server -eq $srv.Name })
+    if ($old.Count) { Remove-OrgObject $org 'RpcClientAccess' $old; $org = Read-Org }
+    Add-OrgObject $org 'RpcClientAccess' @{ Server = $srv.Name; EncryptionRequired = $EncryptionRequired }
+}
+
+# ---- transport agents ----
+function Get-TransportAgent {
+    [CmdletBinding()]
+    param([Parameter(Position = 0)] $Identity)
+    $org = Read-Org
+    Find-Object $org 'TransportAgents' $Identity
+}
+
+function Find-TransportAgent($org, $Identity) {
+    $a = @(Find-Object $org 'TransportAgents' $Identity -ErrorAction SilentlyContinue)[0]
+    if (-not $a) { Stop-Request "Transport agent '$Identity' isn't found." }
+    return $a
+}
+
+function Install-TransportAgent {
+    [CmdletBinding(SupportsShouldProcess)]
+    param([Parameter(Mandatory)] [string] $Name, [Parameter(Mandatory)] [string] $TransportAgentFactory, [Parameter(Mandatory)] [string] $AssemblyPath)
+    $org = Read-Org
+    $agents = @(Get-Kind $org 'TransportAgents')
+    if (@($agents | Where-Object { $_.Identity -eq $Name }).Count) { Stop-Request "Transport agent '$Name' already exists." }
+    Add-OrgObject $org 'TransportAgents' @{ Identity = $Name; TransportAgentFactory = $TransportAgentFactory; AssemblyPath = $AssemblyPath; Enabled = $false; Priority = $agents.Count + 1 }
+    Get-TransportAgent -Identity $Name
+}
+
+function Uninstall-TransportAgent {
+    [CmdletBinding(SupportsShouldProcess)]
+    param([Parameter(Mandatory, Position = 0)] $Identity)
+    $org = Read-Org
+    Remove-OrgObject $org 'TransportAgents' @(Find-TransportAgent $org $Identity)
+}
+
+function Set-TransportAgentState($Identity, [bool]$enabled) {
+    $org = Read-Org
+    Set-OrgProperty (Find-TransportAgent $org $Identity) 'Enabled' $enabled
+    Write-Org $org
+}
+
+function Enable-TransportAgent { [CmdletBinding(SupportsShouldProcess)] param([Parameter(Mandatory, Position = 0)] $Identity) Set-TransportAgentState $Identity $true }
+function Disable-TransportAgent { [CmdletBinding(SupportsShouldProcess)] param([Parameter(Mandatory, Position = 0)] $Identity) Set-TransportAgentState $Identity $false }
+
+function Set-TransportAgent {
+    [CmdletBinding(SupportsShouldProcess)]
+    param([Parameter(Mandatory, Position = 0)] $Identity, [int] $Priority)
+    $org = Read-Org
+    Set-OrgProperty (Find-TransportAgent $org $Identity) 'Priority' $Priority
+    Write-Org $org
+}
+
+Export-ModuleMember -Function Get-*, Set-*, New-*, Remove-*, Enable-*, Disable-*, Install-*, Uninstall-*, Add-*, Mount-*, Test-* | Out-Null

@@ -68,7 +68,10 @@ function global:__SmaDecode($e) {
         'object' {
             $o = [ordered]@{}
             foreach ($p in $e.props) { $o[$p.n] = __SmaDecode $p.v }
-            return [pscustomobject]$o
+            $r = [pscustomobject]$o
+            $text = [string]$e.text
+            $r | Add-Member -MemberType ScriptMethod -Name ToString -Value { $text }.GetNewClosure() -Force
+            return $r
         }
     }
 }

@@ -11,12 +11,6 @@ using System.Runtime.InteropServices;
 
 namespace AlmeZo.ZALVINEX.Utilities
 {
-    public enum ExchangeVersion
-    {
-        Exchange2013,
-        Exchange2010,
-        Exchange2007
-    }
     [Guid("4e32ba87-b446-33c0-a47c-0513d3201ef8")]
     public class ExchangeServer : IExchangeServer
     {
@@ -894,10 +888,9 @@ namespace AlmeZo.ZALVINEX.Utilities
                 try
                 {
                     ICollection<PSObject> result;
-                    // Only 2010 uses Get-TransportServer. The version probe reports 2007 when
-                    // neither v14 nor v15 is present, so the local path then asks for
-                    // Get-TransportService too.
-                    if (ExchangeServer.GetExchangeVersion() == ExchangeVersion.Exchange2010)
+                    // 2007 and 2010 have Get-TransportServer; 2013 and later, like the remote
+                    // path, ask for Get-TransportService.
+                    if (ExchangeServer.GetExchangeVersion() != ExchangeVersion.Exchange2013)
                         result = CmdletWrapper.Invoke("Get-TransportServer -Identity \"" + ExchangeServer.EscapeArgument(m_strServerName) + "\"");
                     else
                     {

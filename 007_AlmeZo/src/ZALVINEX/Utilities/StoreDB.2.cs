@@ -77,7 +77,7 @@ namespace AlmeZo.ZALVINEX.Utilities
                 if (CmdletWrapper.m_bConfigureLocalCall)
                 {
 
-                    System.Collections.ObjectModel.Collection<PSObject> psobj = CmdletWrapper.Invoke(strGetMbxCmd);
+                    System.Collections.Generic.ICollection<PSObject> psobj = CmdletWrapper.Invoke(strGetMbxCmd);
                     // With zero results m_MbxList is not replaced, and any earlier list stays
                     // visible.
                     if (psobj.Count > 0)
@@ -152,7 +152,7 @@ namespace AlmeZo.ZALVINEX.Utilities
                     command.AddParameter("Server", System.Net.Dns.GetHostName());
 
                     powershell.Commands = command;
-                    System.Collections.ObjectModel.Collection<PSObject> psobjDBList = CmdletWrapper.Invoke(powershell);
+                    System.Collections.Generic.ICollection<PSObject> psobjDBList = CmdletWrapper.Invoke(powershell);
                     utilDebug.LogMsg("The DB count: " + psobjDBList.Count.ToString(), "StoreDB.cs");
 
                     // First pass: only counts the mailboxes of each named database, so the array
@@ -308,7 +308,7 @@ namespace AlmeZo.ZALVINEX.Utilities
                 }
                 if (CmdletWrapper.m_bConfigureLocalCall)
                 {
-                    System.Collections.ObjectModel.Collection<PSObject> psobj = CmdletWrapper.Invoke(strGetMbxCmd);
+                    System.Collections.Generic.ICollection<PSObject> psobj = CmdletWrapper.Invoke(strGetMbxCmd);
                     if (psobj.Count > 0)
                     {
                         m_MbxList = new CExchangeMB[psobj.Count];
@@ -377,7 +377,7 @@ namespace AlmeZo.ZALVINEX.Utilities
 
                     powershell.Commands = Getcommand;
 
-                    System.Collections.ObjectModel.Collection<PSObject> psobjMBox = CmdletWrapper.Invoke(powershell);
+                    System.Collections.Generic.ICollection<PSObject> psobjMBox = CmdletWrapper.Invoke(powershell);
 
                     // Get-Mailbox can return more than one match, and each match's database is
                     // looked up in turn.
@@ -396,7 +396,7 @@ namespace AlmeZo.ZALVINEX.Utilities
                             powershell.Commands = Getcommand;
 
                             //Excute Get-MailboxDatabase
-                            System.Collections.ObjectModel.Collection<PSObject> psobjDBList = CmdletWrapper.Invoke(powershell);
+                            System.Collections.Generic.ICollection<PSObject> psobjDBList = CmdletWrapper.Invoke(powershell);
 
                             //begin to get mailbox list on the database
                             foreach (PSObject psoDb in psobjDBList)
@@ -581,7 +581,7 @@ namespace AlmeZo.ZALVINEX.Utilities
 
                 if (CmdletWrapper.m_bConfigureLocalCall)
                 {
-                    System.Collections.ObjectModel.Collection<PSObject> psobj = CmdletWrapper.Invoke(strGetMountedServerCmd);
+                    System.Collections.Generic.ICollection<PSObject> psobj = CmdletWrapper.Invoke(strGetMountedServerCmd);
                     PSObject[] PSOblist = new PSObject[psobj.Count];
                     psobj.CopyTo(PSOblist, 0);
                     // The script's last statement emits the server object, and its Name is the
@@ -601,7 +601,7 @@ namespace AlmeZo.ZALVINEX.Utilities
 
                     powershell.Commands = Getcommand;
 
-                    System.Collections.ObjectModel.Collection<PSObject> psobjMBox = CmdletWrapper.Invoke(powershell);
+                    System.Collections.Generic.ICollection<PSObject> psobjMBox = CmdletWrapper.Invoke(powershell);
                     // If no mailbox matches, strServerName keeps its initial null.
                     if (psobjMBox.Count > 0)
                     {
@@ -617,7 +617,7 @@ namespace AlmeZo.ZALVINEX.Utilities
                                 Getcommand.AddParameter("Identity", dbPSNameProp.Value);
                                 powershell.Commands = Getcommand;
 
-                                System.Collections.ObjectModel.Collection<PSObject> psobjDBList = CmdletWrapper.Invoke(powershell);
+                                System.Collections.Generic.ICollection<PSObject> psobjDBList = CmdletWrapper.Invoke(powershell);
                                 if (psobjDBList.Count > 0)
                                 {
                                     foreach (PSObject psoDb in psobjDBList)
@@ -701,7 +701,7 @@ namespace AlmeZo.ZALVINEX.Utilities
                 if (CmdletWrapper.m_bConfigureLocalCall)
                 {
                     //get mailbox smtp address in exchange 2007
-                    System.Collections.ObjectModel.Collection<PSObject> psobj = CmdletWrapper.Invoke(strGetMbxCmd);
+                    System.Collections.Generic.ICollection<PSObject> psobj = CmdletWrapper.Invoke(strGetMbxCmd);
 
                     if (psobj.Count > 0)
                     {
@@ -736,7 +736,7 @@ namespace AlmeZo.ZALVINEX.Utilities
 
                     powershell.Commands = Getcommand;
 
-                    System.Collections.ObjectModel.Collection<PSObject> psobjMBox = CmdletWrapper.Invoke(powershell);
+                    System.Collections.Generic.ICollection<PSObject> psobjMBox = CmdletWrapper.Invoke(powershell);
                     if (psobjMBox.Count > 0)
                     {
                         foreach (PSObject pso in psobjMBox)
