@@ -23,7 +23,8 @@ namespace Tests
         public ExchangeTestHost(string orgFile, params string[] keys)
         {
             OrgDir = TestEnvironment.NewTempFolder("org");
-            File.Copy(Path.Combine(TestEnvironment.BinDir, orgFile), Path.Combine(OrgDir, "org.json"));
+            // @HOST@ names this machine, as the code's Dns.GetHostName() and MachineName do.
+            File.WriteAllText(Path.Combine(OrgDir, "org.json"), File.ReadAllText(Path.Combine(TestEnvironment.BinDir, orgFile)).Replace("@HOST@", System.Net.Dns.GetHostName()));
             Registry = TestEnvironment.NewRegistry(keys);
             Trace = Path.Combine(OrgDir, "trace.log");
         }

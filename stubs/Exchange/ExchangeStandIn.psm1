@@ -64,6 +64,11 @@ function Stop-Request([string]$message) {
     throw $message
 }
 
+# An object whose text is its name, as Exchange's objects print.
+function Add-Text($object, [string]$text) {
+    $object | Add-Member -MemberType ScriptMethod -Name ToString -Value { $text }.GetNewClosure() -Force -PassThru
+}
+
 # A reference to another object (a server, a database ...): its Name, and its name as its text.
 function New-IdObject([string]$name, [hashtable]$more) {
     $o = [ordered]@{ Name = $name }
@@ -207,7 +212,7 @@ function Get-StorageGroup {
 
 function ConvertTo-DatabaseOutput($db, [bool]$status) {
     $sg = $db.StorageGroup
-    [pscustomobject][ordered]@{
+    Add-Text ([pscustomobject][ordered]@{
         Name                  = $db.Name
         Identity              = $(if ($sg) { "$($db.Server)\$sg\$($db.Name)" } else { $db.Name })
         Guid                  = $db.Guid
@@ -221,7 +226,7 @@ function ConvertTo-DatabaseOutput($db, [bool]$status) {
         Recovery              = [bool]$db.Recovery
         RpcClientAccessServer = $db.RpcClientAccessServer
         Mounted               = $(if ($status) { [bool]$db.Mounted } else { $null })
-    }
+    }) $db.Name
 }
 
 function Find-Database([string]$kind, $Identity, $Server, $StorageGroup) {
@@ -299,7 +304,7 @@ function ConvertTo-MailboxOutput($org, $m) {
     if (-not $o.Contains('RecipientTypeDetails')) { $o.RecipientTypeDetails = 'UserMailbox' }
     $o.Database = New-IdObject $m.Database
     $o.ServerName = $(if ($db) { $db.Server } else { $null })
-    return [pscustomobject]$o
+    return Add-Text ([pscustomobject]$o) $m.Name
 }
 
 function Get-Mailbox {
@@ -421,6 +426,8 @@ function Remove-Mailbox {
     $org = Read-Org
     $m = Find-Mailbox $org $Identity
     Remove-OrgObject $org 'Mailboxes' @($m)
+    $org = Read-Org
+    Remove-OrgObject $org 'MailboxPermissions' @(Get-Kind $org 'MailboxPermissions' | Where-Object { $_.Identity -eq $m.Name })
     $org = Read-Org
     Remove-OrgObject $org 'Users' @(Get-Kind $org 'Users' | Where-Object { $_.Name -eq $m.Name })
 }
