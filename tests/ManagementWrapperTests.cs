@@ -256,5 +256,29 @@ namespace Tests
             // 2007 asks Get-TransportServer too.
             Assert.True(new TransportServer().Open("EX01"));
         }
+    
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void DBMailboxGrouperGroupsTheDatabasesMailboxes(bool remote)
+        {
+            Host(remote).Run(GetType(), nameof(DBMailboxGrouperBody));
+        }
+
+        static void DBMailboxGrouperBody()
+        {
+            var grouper = new DBMailboxGrouper();
+            Assert.True(grouper.DoGroup("DB1; DB2", 2));
+            Assert.Equal(2, grouper.GetGroupCount());
+            string group;
+            Assert.True(grouper.GetMailboxGroup(0, out group));
+            Assert.Equal("alice@test.local,bob@test.local,", group);
+            Assert.True(grouper.GetMailboxGroup(1, out group));
+            Assert.Equal("carol@test.local,", group);
+            Assert.False(grouper.GetMailboxGroup(2, out group));
+            Assert.True(grouper.DoGroup("HOSTDB", 5));
+            Assert.Equal(1, grouper.GetGroupCount());
+            Assert.False(grouper.DoGroup("", 2));
+        }
     }
 }

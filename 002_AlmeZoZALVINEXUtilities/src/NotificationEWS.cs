@@ -51,7 +51,7 @@ namespace AlmeZo.ZALVINEX.Utilities
         public NotificationEWS()
         {
             ServicePointManager.ServerCertificateValidationCallback = CertificateValidationCallBack;
-            m_service = new ExchangeService(ExchangeVersion.Exchange2010);
+            m_service = new ExchangeService(Microsoft.Exchange.WebServices.Data.ExchangeVersion.Exchange2010);
             m_message = new EmailMessage(m_service);
             m_bAlreadySetBody = false;
         }
@@ -1145,7 +1145,7 @@ namespace AlmeZo.ZALVINEX.Utilities
                             if (X509ChainStatusFlags.NoError != status.Status)
                             {
                                 if (bDayChanged)
-                                    s_eventLog.WriteEventLog((UInt32)utilEventLog.EVTID.EVTID_UNKNOWN_SSL_CERTIFICATE_PROBLEM,
+                                    s_eventLog.WriteEventLog((UInt32)utilEventLog.EVTID_UNKNOWN_SSL_CERTIFICATE_PROBLEM,
                                         resE12Hook.strings.IDS_EVTID_UNKNOWN_SSL_CERTIFICATE_PROBLEM);
                                 utilDebug.LogOpFail(resE12Hook.strings.IDS_EVTID_UNKNOWN_SSL_CERTIFICATE_PROBLEM, "NotificationEWS::CertificateValidationCallBack()");
                                 return false;
@@ -1156,13 +1156,13 @@ namespace AlmeZo.ZALVINEX.Utilities
                 if (0 != (sslPolicyErrors & (SslPolicyErrors.RemoteCertificateNameMismatch | SslPolicyErrors.RemoteCertificateNotAvailable)))
                 {
                     if (bDayChanged)
-                        s_eventLog.WriteEventLog((UInt32)utilEventLog.EVTID.EVTID_SSL_CERTIFICATE_MISMATCH,
+                        s_eventLog.WriteEventLog((UInt32)utilEventLog.EVTID_SSL_CERTIFICATE_MISMATCH,
                             resE12Hook.strings.IDS_EVTID_SSL_CERTIFICATE_MISMATCH);
                     utilDebug.LogOpFail(resE12Hook.strings.IDS_EVTID_SSL_CERTIFICATE_MISMATCH, "NotificationEWS::CertificateValidationCallBack()");
                     return false;
                 }
                 if (bDayChanged)
-                    s_eventLog.WriteEventLog((UInt32)utilEventLog.EVTID.EVTID_SELF_SIGNED_CERTIFICATE,
+                    s_eventLog.WriteEventLog((UInt32)utilEventLog.EVTID_SELF_SIGNED_CERTIFICATE,
                         resE12Hook.strings.IDS_EVTID_SELF_SIGNED_CERTIFICATE);
                 utilDebug.LogMsg(resE12Hook.strings.IDS_EVTID_SELF_SIGNED_CERTIFICATE, "NotificationEWS::CertificateValidationCallBack()");
                 return true;
@@ -1170,7 +1170,7 @@ namespace AlmeZo.ZALVINEX.Utilities
             else if (0 != (sslPolicyErrors & SslPolicyErrors.RemoteCertificateNameMismatch))
             {
                 if (bDayChanged)
-                    s_eventLog.WriteEventLog((UInt32)utilEventLog.EVTID.EVTID_SSL_CERTIFICATE_MISMATCH,
+                    s_eventLog.WriteEventLog((UInt32)utilEventLog.EVTID_SSL_CERTIFICATE_MISMATCH,
                         resE12Hook.strings.IDS_EVTID_SSL_CERTIFICATE_MISMATCH);
                 utilDebug.LogOpFail(resE12Hook.strings.IDS_EVTID_SSL_CERTIFICATE_MISMATCH, "NotificationEWS::CertificateValidationCallBack()");
                 return false;
@@ -1178,7 +1178,7 @@ namespace AlmeZo.ZALVINEX.Utilities
             else if (0 != (sslPolicyErrors & SslPolicyErrors.RemoteCertificateNotAvailable))
             {
                 if (bDayChanged)
-                    s_eventLog.WriteEventLog((UInt32)utilEventLog.EVTID.EVTID_NO_SSL_CERTIFICATE,
+                    s_eventLog.WriteEventLog((UInt32)utilEventLog.EVTID_NO_SSL_CERTIFICATE,
                         resE12Hook.strings.IDS_EVTID_NO_SSL_CERTIFICATE);
                 utilDebug.LogOpFail(resE12Hook.strings.IDS_EVTID_NO_SSL_CERTIFICATE, "NotificationEWS::CertificateValidationCallBack()");
                 return false;
@@ -1186,7 +1186,7 @@ namespace AlmeZo.ZALVINEX.Utilities
             else
             {
                 if (bDayChanged)
-                    s_eventLog.WriteEventLog((UInt32)utilEventLog.EVTID.EVTID_UNKNOWN_SSL_CERTIFICATE_PROBLEM,
+                    s_eventLog.WriteEventLog((UInt32)utilEventLog.EVTID_UNKNOWN_SSL_CERTIFICATE_PROBLEM,
                         resE12Hook.strings.IDS_EVTID_UNKNOWN_SSL_CERTIFICATE_PROBLEM);
                 utilDebug.LogOpFail(resE12Hook.strings.IDS_EVTID_UNKNOWN_SSL_CERTIFICATE_PROBLEM, "NotificationEWS::CertificateValidationCallBack()");
                 return false;
@@ -1202,8 +1202,9 @@ namespace AlmeZo.ZALVINEX.Utilities
                 if (0 != strHeaderValue.Length)
                 {
                     ExtendedPropertyDefinition extDef = new ExtendedPropertyDefinition(DefaultExtendedPropertySet.InternetHeaders, strHeaderName, MapiPropertyType.String);
+                    // The header goes out with the message when it is sent; a message being
+                    // composed has no Id, so it cannot be updated on the server first.
                     m_message.SetExtendedProperty(extDef, strHeaderValue);
-                    m_message.Update(ConflictResolutionMode.AlwaysOverwrite);
                     bResult = true;
                 }
                 else

@@ -27,7 +27,7 @@ namespace AlmeZo.ZALVINEX.Utilities
             {
                 System.Net.ServicePointManager.ServerCertificateValidationCallback = CertificateValidationCallBack;
                 
-                m_service = new ExchangeService(ExchangeVersion.Exchange2010_SP1);
+                m_service = new ExchangeService(Microsoft.Exchange.WebServices.Data.ExchangeVersion.Exchange2010_SP1);
                 m_service.Url = (new Uri(uri));
 
                 string primarySmtpAddress = "";
@@ -226,7 +226,8 @@ namespace AlmeZo.ZALVINEX.Utilities
                 // Define a search filter that checks search key property of the item.
                 do
                 {
-                    // Request one page of 100 items, starting at the current offset.
+                    // Request one page of 100 items. The offset stays at 0: the deleted items have
+                    // left the folder, so the next matches come first.
                     ItemView view = new ItemView(pageSize, offset);
 
                     // Identify the Shallow traversal option
@@ -246,7 +247,6 @@ namespace AlmeZo.ZALVINEX.Utilities
                         utilDebug.LogMsg("delete message searchKey = " + searchKey, "SearchDestroy.cs");
                         item.Delete(DeleteMode.HardDelete);
                     }
-                    offset += pageSize;
                 }
                 while (findResults.MoreAvailable);
                                 

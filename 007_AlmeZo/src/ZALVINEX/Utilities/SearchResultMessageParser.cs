@@ -55,7 +55,7 @@ namespace AlmeZo.ZALVINEX.Utilities
                 utilDebug.LogMsg("sUri: " + sUri, "SearchDestroy.cs");
 
                 // Service the Exchange version as E2010
-                m_service = new ExchangeService(ExchangeVersion.Exchange2010);
+                m_service = new ExchangeService(Microsoft.Exchange.WebServices.Data.ExchangeVersion.Exchange2010);
                 m_service.Credentials = new WebCredentials(sUsername, sPassword, sDomain);
                 m_service.Url = new Uri(sUri);
                 retValue = ParseErrorCode.Success;
