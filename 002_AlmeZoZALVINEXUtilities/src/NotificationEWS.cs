@@ -642,6 +642,7 @@ namespace AlmeZo.ZALVINEX.Utilities
 
 
                     m_message.Body = new MessageBody(BodyType.HTML, strModifiedHtml);
+                    m_bAlreadySetBody = true;
 
                     bResult = true;
                 }

@@ -196,6 +196,16 @@ function Get-TransportServerOutput($Identity) {
     }
 }
 
+function Get-WebServicesVirtualDirectory {
+    [CmdletBinding()]
+    param([Parameter(Position = 0)] $Identity, $Server)
+    $org = Read-Org
+    Get-Kind $org 'Servers' | Where-Object { [string]$_.ServerRole -match 'ClientAccess' -and ($null -eq $Server -or (Test-Identity $_ $Server)) } | ForEach-Object {
+        $url = if ($_.EwsInternalUrl) { $_.EwsInternalUrl } else { "https://$($_.Fqdn)/EWS/Exchange.asmx" }
+        [pscustomobject]@{ Name = 'EWS (Default Web Site)'; Identity = "$($_.Name)\EWS (Default Web Site)"; Server = New-IdObject $_.Name; InternalUrl = $url; ExternalUrl = $null }
+    } | Where-Object { $null -eq $Identity -or $_.Identity -eq [string]$Identity }
+}
+
 function Get-TransportServer { [CmdletBinding()] param([Parameter(Position = 0)] $Identity) Get-TransportServerOutput $Identity }
 function Get-TransportService { [CmdletBinding()] param([Parameter(Position = 0)] $Identity) Get-TransportServerOutput $Identity }
 

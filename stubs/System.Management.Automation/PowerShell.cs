@@ -57,7 +57,19 @@ namespace System.Management.Automation
 
         public static PowerShell Create() { return new PowerShell(); }
 
-        public Runspace Runspace { get; set; }
+        Runspace m_runspace;
+
+        /// <summary>As in Windows PowerShell, a new runspace of its own until one is given; it
+        /// opens at the first Invoke.</summary>
+        public Runspace Runspace
+        {
+            get
+            {
+                if (m_runspace == null) m_runspace = m_ownRunspace = RunspaceFactory.CreateRunspace();
+                return m_runspace;
+            }
+            set { m_runspace = value; }
+        }
 
         public PSCommand Commands
         {
@@ -74,15 +86,7 @@ namespace System.Management.Automation
         public Collection<PSObject> Invoke()
         {
             Runspace runspace = Runspace;
-            if (runspace == null)
-            {
-                if (m_ownRunspace == null)
-                {
-                    m_ownRunspace = RunspaceFactory.CreateRunspace();
-                    m_ownRunspace.Open();
-                }
-                runspace = m_ownRunspace;
-            }
+            if (runspace == m_ownRunspace && runspace.RunspaceStateInfo.State == RunspaceState.BeforeOpen) runspace.Open();
             if (m_commands.Commands.Count == 0)
                 throw new InvalidOperationException("No commands are specified.");
             return runspace.Process.RunPipeline(m_commands.Commands);

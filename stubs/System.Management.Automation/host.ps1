@@ -7,6 +7,7 @@
 #   {"op":"pipeline","commands":[...]}    runs commands as one pipeline, parameters bound by name
 # Values travel tagged with their type (see __SmaEncode / __SmaDecode).
 $global:__SmaMarker = [char]1 + 'SMA:'
+$global:__SmaHome = $PSScriptRoot
 
 function global:__SmaEncode($value, [int]$depth = 0) {
     if ($null -eq $value) { return @{ t = 'null' } }
@@ -74,6 +75,35 @@ function global:__SmaDecode($e) {
             return $r
         }
     }
+}
+
+# Execution policy does not exist on this platform: setting it for the process changes nothing.
+function global:Set-ExecutionPolicy {
+    [CmdletBinding(SupportsShouldProcess)]
+    param($ExecutionPolicy, $Scope, [switch] $Force)
+}
+
+# Exchange's remote endpoint (http://<host>/PowerShell, configuration Microsoft.Exchange): a
+# session to it, imported, brings in the Exchange shell stand-in. Other endpoints don't answer.
+function global:New-PSSession {
+    [CmdletBinding()]
+    param($ConfigurationName, $ConnectionUri, $Authentication, $Credential)
+    if ($ConfigurationName -ne 'Microsoft.Exchange' -or ([string]$ConnectionUri).TrimEnd('/') -notmatch '/PowerShell$') {
+        throw "Connecting to remote server $ConnectionUri failed: no such endpoint."
+    }
+    [pscustomobject]@{ Name = 'Session' + [guid]::NewGuid().ToString('N'); ConfigurationName = $ConfigurationName; ComputerName = ([uri][string]$ConnectionUri).Host; State = 'Opened' }
+}
+
+function global:Import-PSSession {
+    [CmdletBinding()]
+    param($Session, [switch] $AllowClobber)
+    if ($Session.ConfigurationName -ne 'Microsoft.Exchange') { throw 'The session is not open.' }
+    Import-Module (Join-Path $global:__SmaHome '../Exchange/ExchangeStandIn.psm1') -Global -DisableNameChecking
+}
+
+function global:Remove-PSSession {
+    [CmdletBinding(SupportsShouldProcess)]
+    param($Session)
 }
 
 function global:__SmaAnswer($answer) {
