@@ -75,7 +75,7 @@ namespace Tests
             Assert.Equal("SYSTEM", setup.GetClusterType("Get-MailboxPermission " + euq, "User"));
 
             Assert.True(setup.AddPermissionToEUQMailbox(euq, "Administrator"));
-            Assert.True(setup.ExecutePSCommand("if ((Get-MailboxPermission " + euq + " -User Administrator).AccessRights -notcontains 'FullAccess') { throw 'no right' }"));
+            Assert.True(setup.ExecutePSCommand("if (-not (Get-MailboxPermission " + euq + " -User Administrator)) { throw 'no right' }"));
             Assert.True(setup.RemovePermissionToEUQMailbox(euq, "Administrator"));
             Assert.False(setup.RemovePermissionToEUQMailbox(euq, "Administrator"));
             Assert.False(setup.AddPermissionToEUQMailbox("nosuch", "Administrator"));

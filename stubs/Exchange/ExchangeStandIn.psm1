@@ -4,6 +4,11 @@
 # A small generic core (read, find by identity, write) serves every cmdlet; each cmdlet adds only
 # what it needs of its own.
 
+# Imported for a remote session ($Remote), objects come back as remoting deserializes them; a
+# session opened with a credential is refused unless it names a user of the organization as
+# DOMAIN\user, with that user's password when org.json holds one.
+param([bool] $Remote = $false, [pscredential] $Credential = $null)
+
 function Get-OrgPath {
     if (-not $env:EXCHANGE_STANDIN_DIR) { throw 'EXCHANGE_STANDIN_DIR names no organization folder.' }
     return Join-Path $env:EXCHANGE_STANDIN_DIR 'org.json'
@@ -34,8 +39,11 @@ function Test-Identity($item, $identity, [scriptblock]$forms) {
     $text = [string]$identity
     $values = @(foreach ($name in $script:IdentityProperties) { $p = $item.PSObject.Properties[$name]; if ($null -ne $p) { $p.Value } })
     if ($forms) { $values += @($item | ForEach-Object $forms) }
+    $wild = $text.Contains('*')
     foreach ($v in $values) {
-        if ($null -ne $v -and [string]::Equals([string]$v, $text, [StringComparison]::OrdinalIgnoreCase)) { return $true }
+        if ($null -eq $v) { continue }
+        if ($wild) { if ([System.Management.Automation.WildcardPattern]::new($text, 'IgnoreCase').IsMatch([string]$v)) { return $true } }
+        elseif ([string]::Equals([string]$v, $text, [StringComparison]::OrdinalIgnoreCase)) { return $true }
     }
     return $false
 }
@@ -135,10 +143,18 @@ function Select-Filtered($items, $filter, $resultSize) {
     return $items
 }
 
+if ($Credential) {
+    $parts = $Credential.UserName -split '\\'
+    $user = if ($parts.Count -eq 2 -and $parts[0] -and $parts[1]) { @(Get-Kind (Read-Org) 'Users' | Where-Object { $_.SamAccountName -eq $parts[1] -or $_.Name -eq $parts[1] })[0] }
+    if (-not $user -or ($user.Password -and $user.Password -ne $Credential.GetNetworkCredential().Password)) {
+        throw "Connecting to remote server failed with the following error message: Access is denied."
+    }
+}
+
 # ---- servers ----
 function Get-ExchangeServer {
     [CmdletBinding()]
-    param([Parameter(Position = 0)] $Identity, [string] $Domain, [switch] $Status)
+    param([Parameter(Position = 0)] [ValidateNotNull()] $Identity, [string] $Domain, [switch] $Status)
     $org = Read-Org
     Find-Object $org 'Servers' $Identity | ForEach-Object {
         $roles = @([string]$_.ServerRole -split ',\s*' | Where-Object { $_ })
@@ -155,7 +171,7 @@ function Get-ExchangeServer {
 
 function Get-MailboxServer {
     [CmdletBinding()]
-    param([Parameter(Position = 0)] $Identity, [switch] $Status)
+    param([Parameter(Position = 0)] [ValidateNotNull()] $Identity, [switch] $Status)
     $org = Read-Org
     Find-Object $org 'Servers' $Identity | Where-Object { [string]$_.ServerRole -match 'Mailbox' } | ForEach-Object {
         $storage = if ($_.ClusteredStorageType) { $_.ClusteredStorageType } else { 'Disabled' }
@@ -165,7 +181,7 @@ function Get-MailboxServer {
 
 function Get-ClusteredMailboxServerStatus {
     [CmdletBinding()]
-    param([Parameter(Position = 0)] $Identity)
+    param([Parameter(Position = 0)] [ValidateNotNull()] $Identity)
     $org = Read-Org
     $clustered = @(Get-Kind $org 'Servers' | Where-Object { $_.ClusteredStorageType -in 'Shared', 'NonShared' })
     $found = @($clustered | Where-Object { $null -eq $Identity -or (Test-Identity $_ $Identity) })
@@ -182,7 +198,7 @@ function Get-ClusteredMailboxServerStatus {
 
 function Get-ClientAccessServer {
     [CmdletBinding()]
-    param([Parameter(Position = 0)] $Identity)
+    param([Parameter(Position = 0)] [ValidateNotNull()] $Identity)
     $org = Read-Org
     Find-Object $org 'Servers' $Identity | Where-Object { [string]$_.ServerRole -match 'ClientAccess' } | ForEach-Object {
         [pscustomobject]@{ Name = $_.Name; Identity = $_.Name; Fqdn = $_.Fqdn }
@@ -198,7 +214,7 @@ function Get-TransportServerOutput($Identity) {
 
 function Get-WebServicesVirtualDirectory {
     [CmdletBinding()]
-    param([Parameter(Position = 0)] $Identity, $Server)
+    param([Parameter(Position = 0)] [ValidateNotNull()] $Identity, $Server)
     $org = Read-Org
     Get-Kind $org 'Servers' | Where-Object { [string]$_.ServerRole -match 'ClientAccess' -and ($null -eq $Server -or (Test-Identity $_ $Server)) } | ForEach-Object {
         $url = if ($_.EwsInternalUrl) { $_.EwsInternalUrl } else { "https://$($_.Fqdn)/EWS/Exchange.asmx" }
@@ -206,13 +222,13 @@ function Get-WebServicesVirtualDirectory {
     } | Where-Object { $null -eq $Identity -or $_.Identity -eq [string]$Identity }
 }
 
-function Get-TransportServer { [CmdletBinding()] param([Parameter(Position = 0)] $Identity) Get-TransportServerOutput $Identity }
-function Get-TransportService { [CmdletBinding()] param([Parameter(Position = 0)] $Identity) Get-TransportServerOutput $Identity }
+function Get-TransportServer { [CmdletBinding()] param([Parameter(Position = 0)] [ValidateNotNull()] $Identity) Get-TransportServerOutput $Identity }
+function Get-TransportService { [CmdletBinding()] param([Parameter(Position = 0)] [ValidateNotNull()] $Identity) Get-TransportServerOutput $Identity }
 
 # ---- storage groups and databases ----
 function Get-StorageGroup {
     [CmdletBinding()]
-    param([Parameter(Position = 0)] $Identity, $Server)
+    param([Parameter(Position = 0)] [ValidateNotNull()] $Identity, $Server)
     $org = Read-Org
     Find-Object $org 'StorageGroups' $Identity { "$($_.Server)\$($_.Name)" } |
         Where-Object { $null -eq $Server -or $_.Server -eq [string]$Server } | ForEach-Object {
@@ -247,19 +263,19 @@ function Find-Database([string]$kind, $Identity, $Server, $StorageGroup) {
 
 function Get-MailboxDatabase {
     [CmdletBinding()]
-    param([Parameter(Position = 0)] $Identity, $Server, $StorageGroup, [switch] $Status, [switch] $IncludePreExchange2013)
+    param([Parameter(Position = 0)] [ValidateNotNull()] $Identity, $Server, $StorageGroup, [switch] $Status, [switch] $IncludePreExchange2013)
     Find-Database 'MailboxDatabases' $Identity $Server $StorageGroup | ForEach-Object { ConvertTo-DatabaseOutput $_ $Status }
 }
 
 function Get-PublicFolderDatabase {
     [CmdletBinding()]
-    param([Parameter(Position = 0)] $Identity, $Server, $StorageGroup, [switch] $Status)
+    param([Parameter(Position = 0)] [ValidateNotNull()] $Identity, $Server, $StorageGroup, [switch] $Status)
     Find-Database 'PublicFolderDatabases' $Identity $Server $StorageGroup | ForEach-Object { ConvertTo-DatabaseOutput $_ $Status }
 }
 
 function Get-MailboxDatabaseCopyStatus {
     [CmdletBinding()]
-    param([Parameter(Position = 0)] $Identity, $Server)
+    param([Parameter(Position = 0)] [ValidateNotNull()] $Identity, $Server)
     $org = Read-Org
     $found = @(Get-Kind $org 'MailboxDatabases' | Where-Object { Test-Identity $_ $Identity { "$($_.Name)\$($_.Server)" } })
     if ($found.Count -eq 0) { Write-NotFound $Identity }
@@ -285,7 +301,7 @@ function New-MailboxDatabase {
 
 function Mount-Database {
     [CmdletBinding(SupportsShouldProcess)]
-    param([Parameter(Mandatory, Position = 0)] $Identity)
+    param([Parameter(Mandatory, Position = 0)] [ValidateNotNull()] $Identity)
     $org = Read-Org
     $found = @(Find-Object $org 'MailboxDatabases' $Identity) + @(Find-Object $org 'PublicFolderDatabases' $Identity -ErrorAction SilentlyContinue)
     if ($found.Count -eq 0) { Stop-Request "Database '$Identity' couldn't be found." }
@@ -296,7 +312,7 @@ function Mount-Database {
 # ---- queues ----
 function Get-Queue {
     [CmdletBinding()]
-    param([Parameter(Position = 0)] $Identity, $Server, $Filter)
+    param([Parameter(Position = 0)] [ValidateNotNull()] $Identity, $Server, $Filter)
     $org = Read-Org
     $items = Find-Object $org 'Queues' $Identity | Where-Object { $null -eq $Server -or $_.Server -eq [string]$Server } | ForEach-Object {
         [pscustomobject]@{ Identity = $_.Identity; Server = $_.Server; NextHopDomain = $_.NextHopDomain; MessageCount = [int]$_.MessageCount; Status = 'Active' }
@@ -319,9 +335,9 @@ function ConvertTo-MailboxOutput($org, $m) {
 
 function Get-Mailbox {
     [CmdletBinding()]
-    param([Parameter(Position = 0)] $Identity, $Database, $Server, $Filter, $ResultSize, [switch] $PublicFolder, [switch] $Arbitration, [switch] $Archive, $OrganizationalUnit)
+    param([Parameter(Position = 0)] [ValidateNotNull()] $Identity, $Database, $Server, $Filter, $ResultSize, [string] $Anr, [switch] $PublicFolder, [switch] $Arbitration, [switch] $Archive, $OrganizationalUnit)
     $org = Read-Org
-    $items = @(Find-Object $org 'Mailboxes' $Identity |
+    $items = @(Find-Object $org 'Mailboxes' $Identity | Where-Object { Test-Anr $_ $Anr } |
         Where-Object { [bool]$_.PublicFolder -eq [bool]$PublicFolder } |
         Where-Object { $null -eq $Database -or $_.Database -eq [string]$Database } |
         ForEach-Object { ConvertTo-MailboxOutput $org $_ } |
@@ -331,9 +347,9 @@ function Get-Mailbox {
 
 function Get-DistributionGroup {
     [CmdletBinding()]
-    param([Parameter(Position = 0)] $Identity, $Filter, $ResultSize)
+    param([Parameter(Position = 0)] [ValidateNotNull()] $Identity, $Filter, $ResultSize, [string] $Anr)
     $org = Read-Org
-    $items = @(Find-Object $org 'DistributionGroups' $Identity | ForEach-Object {
+    $items = @(Find-Object $org 'DistributionGroups' $Identity | Where-Object { Test-Anr $_ $Anr } | ForEach-Object {
         $o = [ordered]@{ Identity = $_.Name; RecipientType = 'MailUniversalDistributionGroup'; RecipientTypeDetails = 'MailUniversalDistributionGroup' }
         foreach ($p in $_.PSObject.Properties) { $o[$p.Name] = $p.Value }
         [pscustomobject]$o
@@ -343,7 +359,7 @@ function Get-DistributionGroup {
 
 function Get-Recipient {
     [CmdletBinding()]
-    param([Parameter(Position = 0)] $Identity, $Filter, $ResultSize, $RecipientType)
+    param([Parameter(Position = 0)] [ValidateNotNull()] $Identity, $Filter, $ResultSize, $RecipientType)
     $org = Read-Org
     $all = @(Get-Kind $org 'Mailboxes' | ForEach-Object { ConvertTo-MailboxOutput $org $_ }) + @(Get-DistributionGroup)
     if ($null -ne $Identity) {
@@ -356,7 +372,7 @@ function Get-Recipient {
 
 function Get-DistributionGroupMember {
     [CmdletBinding()]
-    param([Parameter(Mandatory, Position = 0)] $Identity, $ResultSize)
+    param([Parameter(Mandatory, Position = 0)] [ValidateNotNull()] $Identity, $ResultSize)
     $group = @(Get-DistributionGroup -Identity $Identity)
     foreach ($g in $group) {
         $members = @(foreach ($m in @($g.Members)) { Get-Recipient -Identity $m -ErrorAction SilentlyContinue | Select-Object -First 1 })
@@ -366,21 +382,21 @@ function Get-DistributionGroupMember {
 
 function Get-User {
     [CmdletBinding()]
-    param([Parameter(Position = 0)] $Identity, $Filter, $ResultSize)
+    param([Parameter(Position = 0)] [ValidateNotNull()] $Identity, $Filter, $ResultSize)
     $org = Read-Org
     Select-Filtered @(Find-Object $org 'Users' $Identity) $Filter $ResultSize
 }
 
 function Get-AcceptedDomain {
     [CmdletBinding()]
-    param([Parameter(Position = 0)] $Identity)
+    param([Parameter(Position = 0)] [ValidateNotNull()] $Identity)
     $org = Read-Org
     Find-Object $org 'AcceptedDomains' $Identity { $_.DomainName }
 }
 
 function Get-ExchangeAdministrator {
     [CmdletBinding()]
-    param([Parameter(Position = 0)] $Identity)
+    param([Parameter(Position = 0)] [ValidateNotNull()] $Identity)
     $org = Read-Org
     Find-Object $org 'ExchangeAdministrators' $Identity
 }
@@ -389,6 +405,16 @@ function Find-Mailbox($org, $Identity) {
     $found = @(Find-Object $org 'Mailboxes' $Identity -ErrorAction SilentlyContinue)
     if ($found.Count -eq 0) { Stop-Request "The operation couldn't be performed because object '$Identity' couldn't be found on '$env:COMPUTERNAME'." }
     return $found[0]
+}
+
+# Ambiguous name resolution: a name, display name, alias or address that starts with the text.
+function Test-Anr($item, [string]$anr) {
+    if (-not $anr) { return $true }
+    foreach ($name in 'Name', 'DisplayName', 'Alias', 'PrimarySmtpAddress', 'SamAccountName') {
+        $v = $item.PSObject.Properties[$name]
+        if ($v -and ([string]$v.Value).StartsWith($anr, [StringComparison]::OrdinalIgnoreCase)) { return $true }
+    }
+    return $false
 }
 
 function Get-DefaultSmtpDomain($org) {
@@ -421,7 +447,7 @@ function New-MailboxFor($org, [string]$name, [string]$address, [string]$database
 
 function Enable-Mailbox {
     [CmdletBinding(SupportsShouldProcess)]
-    param([Parameter(Mandatory, Position = 0)] $Identity, $Database)
+    param([Parameter(Mandatory, Position = 0)] [ValidateNotNull()] $Identity, $Database)
     $org = Read-Org
     $user = @(Find-Object $org 'Users' $Identity -ErrorAction SilentlyContinue)[0]
     if (-not $user) { Stop-Request "The user '$Identity' couldn't be found." }
@@ -432,7 +458,7 @@ function Enable-Mailbox {
 
 function Remove-Mailbox {
     [CmdletBinding(SupportsShouldProcess)]
-    param([Parameter(Mandatory, Position = 0)] $Identity, [bool] $Permanent)
+    param([Parameter(Mandatory, Position = 0)] [ValidateNotNull()] $Identity, [bool] $Permanent)
     $org = Read-Org
     $m = Find-Mailbox $org $Identity
     Remove-OrgObject $org 'Mailboxes' @($m)
@@ -444,7 +470,7 @@ function Remove-Mailbox {
 
 function Test-MapiConnectivity {
     [CmdletBinding()]
-    param([Parameter(Position = 0)] $Identity, $Server)
+    param([Parameter(Position = 0)] [ValidateNotNull()] $Identity, $Server)
     $org = Read-Org
     $m = Find-Mailbox $org $Identity
     $db = @(Get-Kind $org 'MailboxDatabases' | Where-Object { $_.Name -eq $m.Database })[0]
@@ -452,20 +478,29 @@ function Test-MapiConnectivity {
 }
 
 # ---- permissions and roles ----
+# Exchange's MailboxRights values. In a local shell AccessRights is an array of them; over a
+# remote session it arrives as its text.
+$script:MailboxRights = [ordered]@{ FullAccess = 1; SendAs = 2; ExternalAccount = 4; DeleteItem = 65536; ReadPermission = 131072; ChangePermission = 262144; ChangeOwner = 524288 }
+
+function ConvertTo-MailboxRights([string[]]$rights) {
+    if ($Remote) { return New-IdObject ($rights -join ', ') }
+    return , [int[]]@(foreach ($r in $rights) { $script:MailboxRights[$r] })
+}
+
 function Get-MailboxPermission {
     [CmdletBinding()]
-    param([Parameter(Position = 0)] $Identity, $User)
+    param([Parameter(Position = 0)] [ValidateNotNull()] $Identity, $User)
     $org = Read-Org
     $m = @(Find-Object $org 'Mailboxes' $Identity)[0]
     if (-not $m) { return }
     Get-Kind $org 'MailboxPermissions' | Where-Object { $_.Identity -eq $m.Name -and ($null -eq $User -or $_.User -eq [string]$User) } | ForEach-Object {
-        [pscustomobject]@{ Identity = $_.Identity; User = $_.User; AccessRights = [string[]]@($_.AccessRights); InheritanceType = $_.InheritanceType; IsInherited = $false; Deny = $false }
+        [pscustomobject]@{ Identity = $_.Identity; User = $_.User; AccessRights = (ConvertTo-MailboxRights @($_.AccessRights)); InheritanceType = $_.InheritanceType; IsInherited = $false; Deny = $false }
     }
 }
 
 function Add-MailboxPermission {
     [CmdletBinding(SupportsShouldProcess)]
-    param([Parameter(Mandatory, Position = 0)] $Identity, [Parameter(Mandatory)] $User, [string[]] $AccessRights, [string] $InheritanceType = 'All', [switch] $AutoMapping)
+    param([Parameter(Mandatory, Position = 0)] [ValidateNotNull()] $Identity, [Parameter(Mandatory)] $User, [string[]] $AccessRights, [string] $InheritanceType = 'All', [switch] $AutoMapping)
     $org = Read-Org
     $m = Find-Mailbox $org $Identity
     Add-OrgObject $org 'MailboxPermissions' @{ Identity = $m.Name; User = [string]$User; AccessRights = $AccessRights; InheritanceType = $InheritanceType }
@@ -474,7 +509,7 @@ function Add-MailboxPermission {
 
 function Remove-MailboxPermission {
     [CmdletBinding(SupportsShouldProcess)]
-    param([Parameter(Mandatory, Position = 0)] $Identity, [Parameter(Mandatory)] $User, [string[]] $AccessRights, [string] $InheritanceType)
+    param([Parameter(Mandatory, Position = 0)] [ValidateNotNull()] $Identity, [Parameter(Mandatory)] $User, [string[]] $AccessRights, [string] $InheritanceType)
     $org = Read-Org
     $m = Find-Mailbox $org $Identity
     $gone = @(Get-Kind $org 'MailboxPermissions' | Where-Object { $_.Identity -eq $m.Name -and $_.User -eq [string]$User -and (@($_.AccessRights) | Where-Object { $AccessRights -contains $_ }) })
@@ -484,14 +519,15 @@ function Remove-MailboxPermission {
 
 function Get-ManagementRoleAssignment {
     [CmdletBinding()]
-    param([Parameter(Position = 0)] $Identity, $Role, $RoleAssignee, [switch] $GetEffectiveUsers, $Delegating)
+    param([Parameter(Position = 0)] [ValidateNotNull()] $Identity, $Role, $RoleAssignee, [switch] $GetEffectiveUsers, $Delegating)
     $org = Read-Org
     $items = @(Find-Object $org 'ManagementRoleAssignments' $Identity |
         Where-Object { ($null -eq $Role -or $_.Role -eq [string]$Role) -and ($null -eq $RoleAssignee -or $_.RoleAssignee -eq [string]$RoleAssignee) -and ($null -eq $Delegating -or [bool]$_.Delegating -eq [bool]$Delegating) })
     foreach ($a in $items) {
-        $base = [ordered]@{ Name = $a.Name; Identity = $a.Name; Role = $a.Role; RoleAssigneeName = $a.RoleAssignee; Delegating = [bool]$a.Delegating }
+        $base = [ordered]@{ Name = $a.Name; Identity = $a.Name; Role = $a.Role; RoleAssigneeName = $a.RoleAssignee; Delegating = [bool]$a.Delegating
+            RoleAssignmentDelegationType = $(if ($a.Delegating) { 'DelegatingOrgWide' } else { 'Regular' }) }
         if ($GetEffectiveUsers) {
-            $users = @($a.EffectiveUsers)
+            $users = @($a.EffectiveUsers | Where-Object { $_ })
             $group = @(Get-Kind $org 'SecurityGroups' | Where-Object { $_.Name -eq $a.RoleAssignee })[0]
             if ($group) { $users += @($group.Members) }
             if (-not $group -and $users.Count -eq 0) { $users = @($a.RoleAssignee) }
@@ -513,7 +549,7 @@ function New-ManagementRoleAssignment {
 
 function Remove-ManagementRoleAssignment {
     [CmdletBinding(SupportsShouldProcess)]
-    param([Parameter(Mandatory, Position = 0)] $Identity)
+    param([Parameter(Mandatory, Position = 0)] [ValidateNotNull()] $Identity)
     $org = Read-Org
     $found = @(Find-Object $org 'ManagementRoleAssignments' $Identity -ErrorAction SilentlyContinue)
     if ($found.Count -eq 0) { Stop-Request "The role assignment '$Identity' couldn't be found." }
@@ -542,10 +578,210 @@ function Set-RpcClientAccess {
     Add-OrgObject $org 'RpcClientAccess' @{ Server = $srv.Name; EncryptionRequired = $EncryptionRequired }
 }
 
+function Get-RoleGroupMember {
+    [CmdletBinding()]
+    param([Parameter(Mandatory, Position = 0)] [ValidateNotNull()] $Identity, $ResultSize)
+    $org = Read-Org
+    $group = @(Find-Object $org 'RoleGroups' $Identity)[0]
+    if (-not $group) { return }
+    $members = @(foreach ($m in @($group.Members)) { Get-Recipient -Identity $m -ErrorAction SilentlyContinue | Select-Object -First 1 })
+    Select-Filtered $members $null $ResultSize
+}
+
+function Get-ThrottlingPolicy {
+    [CmdletBinding()]
+    param([Parameter(Position = 0)] [ValidateNotNull()] $Identity)
+    $org = Read-Org
+    Find-Object $org 'ThrottlingPolicies' $Identity
+}
+
+# ---- mailbox searches ----
+# A message of the store as a search sees it: its headers, its text (subject and decoded text
+# parts), its size and item class.
+function Read-StoreMessage([string]$file) {
+    $raw = [IO.File]::ReadAllText($file)
+    $split = $raw.IndexOf("`r`n`r`n"); if ($split -lt 0) { $split = $raw.IndexOf("`n`n") }
+    $head = if ($split -ge 0) { $raw.Substring(0, $split) } else { $raw }
+    $headers = @{}
+    foreach ($line in ($head -replace "`r?`n[ `t]+", ' ') -split "`r?`n") {
+        $colon = $line.IndexOf(':')
+        if ($colon -gt 0) { $name = $line.Substring(0, $colon).Trim(); if (-not $headers.ContainsKey($name)) { $headers[$name] = (ConvertFrom-EncodedWord $line.Substring($colon + 1).Trim()) } }
+    }
+    $text = [string]$headers['Subject'] + "`n" + $raw
+    foreach ($m in [regex]::Matches($raw, '(?s)Content-Transfer-Encoding:\s*base64\s*\r?\n\r?\n([A-Za-z0-9+/=\r\n]+)')) {
+        try { $text += "`n" + [Text.Encoding]::UTF8.GetString([Convert]::FromBase64String(($m.Groups[1].Value -replace '\s', ''))) } catch { }
+    }
+    $propsFile = [IO.Path]::ChangeExtension($file, '.props')
+    $class = 'IPM.Note'
+    if (Test-Path -LiteralPath $propsFile) { $p = Get-Content -LiteralPath $propsFile -Raw | ConvertFrom-Json; if ($p.ItemClass) { $class = $p.ItemClass } }
+    $date = [datetime]::MinValue
+    if ($headers['Date']) { [void][datetime]::TryParse($headers['Date'], [ref]$date) }
+    [pscustomobject]@{ From = [string]$headers['From']; To = "$($headers['To']), $($headers['Cc'])"; Date = $date; Text = $text; Size = (Get-Item -LiteralPath $file).Length; ItemClass = $class }
+}
+
+function ConvertFrom-EncodedWord([string]$value) {
+    [regex]::Replace($value, '=\?([^?]+)\?[Bb]\?([^?]*)\?=', { param($m) [Text.Encoding]::UTF8.GetString([Convert]::FromBase64String($m.Groups[2].Value)) })
+}
+
+# The message types of New-MailboxSearch, by item class.
+$script:MessageTypes = @{ Email = 'IPM.Note'; Meetings = 'IPM.Schedule|IPM.Appointment'; Tasks = 'IPM.Task'; Notes = 'IPM.StickyNote'; Docs = 'IPM.Document'; Journals = 'IPM.Activity'; Contacts = 'IPM.Contact'; IM = 'IPM.Note.Microsoft.Conversation' }
+
+function Test-SearchMatch($message, $search) {
+    if ($search.SearchQuery) {
+        $terms = @([regex]::Matches($search.SearchQuery, '"([^"]+)"|(\S+)') | ForEach-Object { if ($_.Groups[1].Success) { $_.Groups[1].Value } else { $_.Groups[2].Value } } | Where-Object { $_ -notin 'AND', 'OR' })
+        $hits = @($terms | Where-Object { $message.Text.IndexOf($_, [StringComparison]::OrdinalIgnoreCase) -ge 0 })
+        if ($search.SearchQuery -match '\sOR\s') { if ($hits.Count -eq 0) { return $false } } elseif ($hits.Count -ne $terms.Count) { return $false }
+    }
+    $senders = @($search.Senders | Where-Object { $_ }); $recipients = @($search.Recipients | Where-Object { $_ }); $types = @($search.MessageTypes | Where-Object { $_ })
+    if ($senders.Count -and -not @($senders | Where-Object { $message.From.IndexOf($_, [StringComparison]::OrdinalIgnoreCase) -ge 0 }).Count) { return $false }
+    if ($recipients.Count -and -not @($recipients | Where-Object { $message.To.IndexOf($_, [StringComparison]::OrdinalIgnoreCase) -ge 0 }).Count) { return $false }
+    if ($search.StartDate -and $message.Date -lt [datetime]$search.StartDate) { return $false }
+    if ($search.EndDate -and $message.Date -gt [datetime]$search.EndDate) { return $false }
+    if ($types.Count -and -not @($types | Where-Object { $message.ItemClass -match "^($($script:MessageTypes[$_]))" }).Count) { return $false }
+    return $true
+}
+
+function Get-StoreRoot([string]$address) { Join-Path (Join-Path $env:EXCHANGE_STANDIN_DIR 'mailboxes') $address.ToLowerInvariant() }
+
+# Runs a search on the mail store: counts and sizes the matches and, unless it is estimate only,
+# copies them into the target mailbox under a folder named for the search, one subfolder per
+# source mailbox, keeping their folder paths.
+function Invoke-StoredSearch($org, $search) {
+    $sources = if (@($search.SourceMailboxes | Where-Object { $_ }).Count) { @($search.SourceMailboxes | Where-Object { $_ }) } else { @(Get-Kind $org 'Mailboxes' | Where-Object { $_.RecipientTypeDetails -ne 'DiscoveryMailbox' } | ForEach-Object { $_.PrimarySmtpAddress }) }
+    $target = @(Find-Object $org 'Mailboxes' $search.TargetMailbox -ErrorAction SilentlyContinue)[0]
+    $count = 0; $size = 0; $errors = @()
+    $stamp = (Get-Date).ToString('yyyyMMddHHmmss')
+    # A search run again replaces its earlier results.
+    if ($target) { Remove-Item -LiteralPath ([IO.Path]::Combine((Get-StoreRoot $target.PrimarySmtpAddress), 'primary', 'Top of Information Store', $search.Name)) -Recurse -Force -ErrorAction SilentlyContinue }
+    foreach ($source in $sources) {
+        $mbx = @(Find-Object $org 'Mailboxes' $source -ErrorAction SilentlyContinue)[0]
+        if (-not $mbx) { $errors += "The mailbox '$source' couldn't be found."; continue }
+        $root = Get-StoreRoot $mbx.PrimarySmtpAddress
+        foreach ($kind in @(@('primary', 'Primary Mailbox'), @('archive', 'Archive Mailbox'))) {
+            $base = Join-Path $root $kind[0]
+            if (-not (Test-Path -LiteralPath $base)) { continue }
+            foreach ($file in Get-ChildItem -LiteralPath $base -Recurse -File -Filter '*.eml') {
+                $message = Read-StoreMessage $file.FullName
+                if (-not (Test-SearchMatch $message $search)) { continue }
+                $count++; $size += $message.Size
+                if ($search.EstimateOnly -or -not $target) { continue }
+                $relative = [IO.Path]::GetRelativePath($base, $file.DirectoryName) -replace '^Top of Information Store[\\/]?', ''
+                $dest = [IO.Path]::Combine((Get-StoreRoot $target.PrimarySmtpAddress), 'primary', 'Top of Information Store', $search.Name, "$($mbx.DisplayName)-$stamp", $kind[1], $relative)
+                [void](New-Item -ItemType Directory -Force -Path $dest)
+                Copy-Item -LiteralPath $file.FullName -Destination $dest
+                $props = [IO.Path]::ChangeExtension($file.FullName, '.props')
+                if (Test-Path -LiteralPath $props) { Copy-Item -LiteralPath $props -Destination $dest }
+            }
+        }
+    }
+    Set-OrgProperty $search 'Status' $(if ($errors.Count) { if ($count) { 'PartiallySucceeded' } else { 'Failed' } } else { 'Succeeded' })
+    Set-OrgProperty $search 'Errors' ($errors -join '; ')
+    foreach ($n in 'ResultNumber', 'ResultNumberEstimate') { Set-OrgProperty $search $n $count }
+    foreach ($n in 'ResultSize', 'ResultSizeEstimate') { Set-OrgProperty $search $n "$size B ($size bytes)" }
+}
+
+function New-MailboxSearch {
+    [CmdletBinding(SupportsShouldProcess)]
+    param([Parameter(Mandatory)] [string] $Name, $TargetMailbox, [bool] $ExcludeDuplicateMessages, [string] $SearchQuery, [string[]] $MessageTypes,
+        [string[]] $Senders, [string[]] $Recipients, $StartDate, $EndDate, [string[]] $SourceMailboxes, [switch] $EstimateOnly, [string] $LogLevel,
+        [Parameter(ValueFromPipeline)] $InputObject)
+    begin { $piped = @() }
+    process { if ($InputObject) { $piped += [string]$InputObject.PrimarySmtpAddress } }
+    end {
+        $org = Read-Org
+        if (@(Get-Kind $org 'MailboxSearches' | Where-Object { $_.Name -eq $Name }).Count) { Stop-Request "The mailbox search '$Name' already exists." }
+        if (-not $EstimateOnly -and @(Find-Object $org 'Mailboxes' $TargetMailbox -ErrorAction SilentlyContinue).Count -eq 0) { Stop-Request "The target mailbox '$TargetMailbox' couldn't be found." }
+        $search = [pscustomobject]@{ Name = $Name; Identity = $Name; TargetMailbox = [string]$TargetMailbox; SearchQuery = $SearchQuery; MessageTypes = $MessageTypes
+            Senders = $Senders; Recipients = $Recipients; StartDate = [string]$StartDate; EndDate = [string]$EndDate
+            SourceMailboxes = $(if ($SourceMailboxes) { $SourceMailboxes } else { $piped }); EstimateOnly = [bool]$EstimateOnly; LogLevel = $LogLevel }
+        # As in Exchange 2010, a new search starts at once.
+        Invoke-StoredSearch $org $search
+        Add-OrgObject $org 'MailboxSearches' $search
+        Get-MailboxSearch -Identity $Name
+    }
+}
+
+function Get-MailboxSearch {
+    [CmdletBinding()]
+    param([Parameter(Position = 0)] [ValidateNotNull()] $Identity)
+    Find-Object (Read-Org) 'MailboxSearches' $Identity
+}
+
+function Find-MailboxSearch($org, $Identity) {
+    $search = @(Find-Object $org 'MailboxSearches' $Identity -ErrorAction SilentlyContinue)[0]
+    if (-not $search) { Stop-Request "The mailbox search '$Identity' couldn't be found." }
+    return $search
+}
+
+function Start-MailboxSearch {
+    [CmdletBinding(SupportsShouldProcess, ConfirmImpact = 'Medium')]
+    param([Parameter(Mandatory, Position = 0)] [ValidateNotNull()] $Identity)
+    $org = Read-Org
+    Invoke-StoredSearch $org (Find-MailboxSearch $org $Identity)
+    Write-Org $org
+}
+
+function Stop-MailboxSearch {
+    [CmdletBinding(SupportsShouldProcess)]
+    param([Parameter(Mandatory, Position = 0)] [ValidateNotNull()] $Identity)
+    $org = Read-Org
+    $search = Find-MailboxSearch $org $Identity
+    if ($search.Status -eq 'InProgress') { Set-OrgProperty $search 'Status' 'Stopped' }
+    Write-Org $org
+}
+
+function Remove-MailboxSearch {
+    [CmdletBinding(SupportsShouldProcess)]
+    param([Parameter(Mandatory, Position = 0)] [ValidateNotNull()] $Identity)
+    $org = Read-Org
+    Remove-OrgObject $org 'MailboxSearches' @(Find-MailboxSearch $org $Identity)
+}
+
+# ---- export requests ----
+function New-MailboxExportRequest {
+    [CmdletBinding(SupportsShouldProcess)]
+    param([Parameter(Mandatory)] $Mailbox, [string] $Name, [Parameter(Mandatory)] [string] $FilePath, [string[]] $IncludeFolders)
+    $org = Read-Org
+    $mbx = Find-Mailbox $org $Mailbox
+    if (-not $Name) { $Name = 'MailboxExport' }
+    if (@(Get-Kind $org 'MailboxExportRequests' | Where-Object { $_.Name -eq $Name -and $_.Mailbox -eq $mbx.Name }).Count) { Stop-Request "The export request '$Name' already exists." }
+    # The export goes to a folder named for the request, beside the file named.
+    $dest = Join-Path ([IO.Path]::GetDirectoryName(($FilePath -replace '\\', '/'))) $Name
+    $top = Join-Path (Join-Path (Get-StoreRoot $mbx.PrimarySmtpAddress) 'primary') 'Top of Information Store'
+    foreach ($folder in @(if ($IncludeFolders) { $IncludeFolders } else { '*' })) {
+        $path = ($folder -replace '^#Inbox#', 'Inbox' -replace '^#SentItems#', 'Sent Items') -replace '[\\/]\*$', '' -replace '^\*$', ''
+        $source = if ($path) { Join-Path $top $path } else { $top }
+        if (-not (Test-Path -LiteralPath $source)) { continue }
+        foreach ($file in Get-ChildItem -LiteralPath $source -Recurse -File -Filter '*.eml') {
+            $target = Join-Path $dest ([IO.Path]::GetRelativePath($top, $file.DirectoryName))
+            [void](New-Item -ItemType Directory -Force -Path $target)
+            Copy-Item -LiteralPath $file.FullName -Destination $target
+        }
+    }
+    Add-OrgObject $org 'MailboxExportRequests' @{ Name = $Name; Identity = "$($mbx.Name)\$Name"; Mailbox = $mbx.Name; FilePath = $FilePath; Status = 'Completed' }
+    Get-MailboxExportRequest -Name $Name
+}
+
+function Get-MailboxExportRequest {
+    [CmdletBinding()]
+    param([Parameter(Position = 0)] [ValidateNotNull()] $Identity, [string] $Name, $Mailbox)
+    $org = Read-Org
+    Find-Object $org 'MailboxExportRequests' $Identity | Where-Object { (-not $Name -or $_.Name -eq $Name) -and ($null -eq $Mailbox -or $_.Mailbox -eq [string]$Mailbox) }
+}
+
+function Remove-MailboxExportRequest {
+    [CmdletBinding(SupportsShouldProcess)]
+    param([Parameter(Mandatory, Position = 0)] [ValidateNotNull()] $Identity)
+    $org = Read-Org
+    $found = @(Find-Object $org 'MailboxExportRequests' $Identity -ErrorAction SilentlyContinue)
+    if ($found.Count -eq 0) { Stop-Request "The export request '$Identity' couldn't be found." }
+    Remove-OrgObject $org 'MailboxExportRequests' $found
+}
+
 # ---- transport agents ----
 function Get-TransportAgent {
     [CmdletBinding()]
-    param([Parameter(Position = 0)] $Identity)
+    param([Parameter(Position = 0)] [ValidateNotNull()] $Identity)
     $org = Read-Org
     Find-Object $org 'TransportAgents' $Identity
 }
@@ -568,7 +804,7 @@ function Install-TransportAgent {
 
 function Uninstall-TransportAgent {
     [CmdletBinding(SupportsShouldProcess)]
-    param([Parameter(Mandatory, Position = 0)] $Identity)
+    param([Parameter(Mandatory, Position = 0)] [ValidateNotNull()] $Identity)
     $org = Read-Org
     Remove-OrgObject $org 'TransportAgents' @(Find-TransportAgent $org $Identity)
 }
@@ -579,15 +815,15 @@ function Set-TransportAgentState($Identity, [bool]$enabled) {
     Write-Org $org
 }
 
-function Enable-TransportAgent { [CmdletBinding(SupportsShouldProcess)] param([Parameter(Mandatory, Position = 0)] $Identity) Set-TransportAgentState $Identity $true }
-function Disable-TransportAgent { [CmdletBinding(SupportsShouldProcess)] param([Parameter(Mandatory, Position = 0)] $Identity) Set-TransportAgentState $Identity $false }
+function Enable-TransportAgent { [CmdletBinding(SupportsShouldProcess)] param([Parameter(Mandatory, Position = 0)] [ValidateNotNull()] $Identity) Set-TransportAgentState $Identity $true }
+function Disable-TransportAgent { [CmdletBinding(SupportsShouldProcess)] param([Parameter(Mandatory, Position = 0)] [ValidateNotNull()] $Identity) Set-TransportAgentState $Identity $false }
 
 function Set-TransportAgent {
     [CmdletBinding(SupportsShouldProcess)]
-    param([Parameter(Mandatory, Position = 0)] $Identity, [int] $Priority)
+    param([Parameter(Mandatory, Position = 0)] [ValidateNotNull()] $Identity, [int] $Priority)
     $org = Read-Org
     Set-OrgProperty (Find-TransportAgent $org $Identity) 'Priority' $Priority
     Write-Org $org
 }
 
-Export-ModuleMember -Function Get-*, Set-*, New-*, Remove-*, Enable-*, Disable-*, Install-*, Uninstall-*, Add-*, Mount-*, Test-* | Out-Null
+Export-ModuleMember -Function Get-*, Set-*, New-*, Remove-*, Enable-*, Disable-*, Install-*, Uninstall-*, Add-*, Mount-*, Test-*, Start-*, Stop-* | Out-Null

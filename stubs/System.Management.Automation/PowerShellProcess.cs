@@ -52,10 +52,12 @@ namespace System.Management.Automation
             m_process.StandardInput.AutoFlush = true;
         }
 
-        internal void Import(string path)
+        /// <summary>Imports a module into the global scope, with its arguments.</summary>
+        internal void Import(string path, params object[] arguments)
         {
-            var request = new Dictionary<string, object> { { "op", "import" }, { "path", path } };
-            Send(request);
+            var args = new List<object>();
+            foreach (object a in arguments) args.Add(Encode(a));
+            Send(new Dictionary<string, object> { { "op", "import" }, { "path", path }, { "args", args } });
         }
 
         internal Collection<PSObject> RunScript(string text)
@@ -102,7 +104,7 @@ namespace System.Management.Automation
             return o as object[] ?? (IEnumerable)new[] { o };
         }
 
-        static object Encode(object value)
+        internal static object Encode(object value)
         {
             var psobj = value as PSObject;
             if (psobj != null) value = psobj.BaseObject;

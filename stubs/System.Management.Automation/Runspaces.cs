@@ -115,8 +115,12 @@ namespace System.Management.Automation.Runspaces
             try
             {
                 m_process = new PowerShellProcess();
-                if ((RunspaceConfiguration != null && RunspaceConfiguration.HasExchangeSnapIn) || (wsman != null && wsman.IsExchangeEndpoint))
-                    m_process.Import(PowerShellProcess.ExchangeModulePath);
+                if (RunspaceConfiguration != null && RunspaceConfiguration.HasExchangeSnapIn)
+                    m_process.Import(PowerShellProcess.ExchangeModulePath, false, null);
+                else if (wsman != null && wsman.IsExchangeEndpoint)
+                    // A remote session: the endpoint checks the credential it is given, and its
+                    // objects arrive as remoting deserializes them.
+                    m_process.Import(PowerShellProcess.ExchangeModulePath, true, wsman.Credential);
                 m_state = RunspaceState.Opened;
             }
             catch (Exception)

@@ -98,7 +98,7 @@ function global:Import-PSSession {
     [CmdletBinding()]
     param($Session, [switch] $AllowClobber)
     if ($Session.ConfigurationName -ne 'Microsoft.Exchange') { throw 'The session is not open.' }
-    Import-Module (Join-Path $global:__SmaHome '../Exchange/ExchangeStandIn.psm1') -Global -DisableNameChecking
+    Import-Module (Join-Path $global:__SmaHome '../Exchange/ExchangeStandIn.psm1') -Global -DisableNameChecking -ArgumentList $true, $null
 }
 
 function global:Remove-PSSession {
@@ -116,7 +116,11 @@ while ($null -ne ($global:__SmaLine = [Console]::In.ReadLine())) {
     $global:__SmaErrorCount = $global:Error.Count
     try {
         switch ($global:__SmaRequest.op) {
-            'import' { Import-Module -Name $global:__SmaRequest.path -Global -DisableNameChecking -ErrorAction Stop; $global:__SmaOut = @() }
+            'import' {
+                $global:__SmaModuleArgs = @(foreach ($a in @($global:__SmaRequest.args)) { __SmaDecode $a })
+                Import-Module -Name $global:__SmaRequest.path -Global -DisableNameChecking -ErrorAction Stop -ArgumentList $global:__SmaModuleArgs
+                $global:__SmaOut = @()
+            }
             'script' { $global:__SmaOut = @(. ([scriptblock]::Create($global:__SmaRequest.text)) 2>$null) }
             'pipeline' {
                 # Each command's parameters are splatted from a global variable, so values are

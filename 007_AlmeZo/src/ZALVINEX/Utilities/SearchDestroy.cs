@@ -8,8 +8,6 @@ using System.IO;
 using System.Collections.ObjectModel;
 using System.Threading;
 using Microsoft.Exchange.WebServices.Data;
-using utilCSharpDebug;
-using utilCSharpCmdline;
 using System.Security;
 
 namespace AlmeZo.ZALVINEX.Utilities
@@ -1771,7 +1769,7 @@ namespace AlmeZo.ZALVINEX.Utilities
                 {
                     // The second statement relies on $db from the first, so both are sent as one
                     // script in the local session.
-                    string sCommand = "$db = Get-Mailbox -Identity \"" + EscapeForDoubleQuotes(strDiscoveryMbx) + "\" |select database;" + "Get-MailboxDatabase -Identity $db.name|select RpcClientAccessServer";
+                    string sCommand = "$db = Get-Mailbox -Identity \"" + EscapeForDoubleQuotes(strDiscoveryMbx) + "\" |select database;" + "Get-MailboxDatabase -Identity $db.database|select RpcClientAccessServer";
                     utilDebug.LogMsg("Executing command: " + sCommand,
                       "SearchDestroy.cs");
                     if (CmdletWrapper.m_bConfigureLocalCall)
@@ -2022,6 +2020,85 @@ namespace AlmeZo.ZALVINEX.Utilities
                 }
             }
             return mailboxDomain;
+        }
+
+        public bool NewExportRequest(string sUsername,
+            string sDomain,
+            string sPassword,
+            string sFQDN,
+            string sDiscoveryMailbox,
+            string sTaskName,
+            string sShareFolder,
+            string sIncludeFolders,
+            out string sException)
+        {
+            bool bRet = false;
+
+            sException = "";
+            utilDebug.LogFuncCallIn("SearchDestroy::NewExportRequest",
+                "SearchDestroy.cs");
+
+            string sUser = sDomain + "\\" + sUsername;
+            char[] charArray = sPassword.ToCharArray();
+            SecureString SecurePassword = new SecureString();
+
+            foreach (char c in charArray)
+            {
+                SecurePassword.AppendChar(c);
+            }
+
+            PSCredential theCredential =
+            new PSCredential(sUser, SecurePassword);
+
+            string sConnString = "http://" + sFQDN + "/PowerShell";
+
+            WSManConnectionInfo theWSManConnInfo
+                = new WSManConnectionInfo(new Uri(sConnString),
+                "http://schemas.microsoft.com/powershell/Microsoft.Exchange",
+                theCredential);
+            theWSManConnInfo.AuthenticationMechanism =
+                AuthenticationMechanism.Kerberos;
+            Runspace theRunSpace = RunspaceFactory.CreateRunspace(theWSManConnInfo);
+            PowerShell thePowerShell = PowerShell.Create();
+            PSCommand thePSCmdlet = new PSCommand();
+
+            // The request is named for the task and exports the discovery mailbox's given folders
+            // (separated by ';' or ',') to <share folder>\<task name>.pst.
+            string sFilePath = sShareFolder.TrimEnd('\\') + "\\" + sTaskName + ".pst";
+            string[] sFolders = sIncludeFolders.Split(new char[] { ';', ',' }, StringSplitOptions.RemoveEmptyEntries);
+            TrimAllStringInArray(ref sFolders);
+            thePSCmdlet.AddCommand("New-MailboxExportRequest");
+            thePSCmdlet.AddParameter("Mailbox", sDiscoveryMailbox);
+            thePSCmdlet.AddParameter("Name", sTaskName);
+            thePSCmdlet.AddParameter("FilePath", sFilePath);
+            thePSCmdlet.AddParameter("IncludeFolders", sFolders);
+            string sCmdletStr = "New-MailboxExportRequest -Mailbox \"" + sDiscoveryMailbox +
+                "\" -Name \"" + sTaskName + "\" -FilePath \"" + sFilePath +
+                "\" -IncludeFolders \"" + string.Join("\",\"", sFolders) + "\"";
+
+            try
+            {
+                theRunSpace.Open();
+                thePowerShell.Runspace = theRunSpace;
+                thePowerShell.Commands = thePSCmdlet;
+                utilDebug.LogMsg("Executing command: " + sCmdletStr,
+                    "SearchDestroy.cs");
+                thePowerShell.Invoke();
+                bRet = true;
+            }
+            catch (Exception e)
+            {
+                utilDebug.LogException(e, "SearchDestroy.cs");
+                sException = e.Message;
+            }
+            finally
+            {
+                theRunSpace.Dispose(); theRunSpace = null;
+                thePowerShell.Dispose(); thePowerShell = null;
+            }
+            utilDebug.LogFuncCallOut("SearchDestroy::NewExportRequest",
+                "SearchDestroy.cs");
+            return bRet;
         }
 
         public bool GetExportRequest(string sUsername,
