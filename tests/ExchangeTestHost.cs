@@ -59,39 +59,17 @@ namespace Tests
             Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Registry);
             Environment.SetEnvironmentVariable("EXCHANGE_STANDIN_DIR", OrgDir);
             Environment.SetEnvironmentVariable("UTILDEBUG_LOG", Trace);
-            AppDomain domain = AppDomain.CreateDomain("host-" + Guid.NewGuid().ToString("N"), null,
-                new AppDomainSetup { ApplicationBase = TestEnvironment.BinDir });
             try
             {
-                var runner = (DomainRunner)domain.CreateInstanceAndUnwrap(typeof(DomainRunner).Assembly.FullName, typeof(DomainRunner).FullName);
-                string failure = runner.Run(type.AssemblyQualifiedName, method);
-                if (failure != null) throw new Xunit.Sdk.XunitException(failure);
+                TestEnvironment.RunInDomain(type, method);
             }
             finally
             {
-                AppDomain.Unload(domain);
                 Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", oldRegistry);
                 Environment.SetEnvironmentVariable("UTILDEBUG_LOG", TestEnvironment.TraceLog);
             }
         }
 
         public string TraceText { get { return File.Exists(Trace) ? File.ReadAllText(Trace) : ""; } }
-    }
-
-    public sealed class DomainRunner : MarshalByRefObject
-    {
-        /// <summary>Gives null on success, else the failure's text.</summary>
-        public string Run(string typeName, string method)
-        {
-            try
-            {
-                Type.GetType(typeName, true).GetMethod(method, System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic).Invoke(null, null);
-                return null;
-            }
-            catch (System.Reflection.TargetInvocationException e)
-            {
-                return e.InnerException.ToString();
-            }
-        }
     }
 }

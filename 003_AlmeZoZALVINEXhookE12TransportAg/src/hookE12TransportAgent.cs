@@ -10,7 +10,6 @@ using Microsoft.Exchange.Data.Transport.Smtp;
 using Microsoft.Exchange.Data.Transport.Routing;
 using AlmeZo.ZALVINEX.hookE12ComInterop;
 using AlmeZo.ZALVINEX.Utilities;
-using AlmeZo.ZALVINEX.HookConfiguration;
 
 namespace AlmeZo.ZALVINEX.hookE12TransportAgent
 {

@@ -117,12 +117,14 @@ namespace AlmeZo.ZALVINEX.Utilities
 			{
 				throw new ObjectDisposedException(null, @"This instance is already disposed");
 			}
-			if (null != m_thread)
+			// The watch thread clears m_thread as it ends, so it is read once.
+			Thread thread = m_thread;
+			if (null != thread)
 			{
 				// Must not be called from a RegChanged or Error handler. Those run on the watch
 				// thread, and Join would then wait on its own thread.
 				m_evtExit.Set();
-				m_thread.Join();
+				thread.Join();
 				m_thread = null;
 			}
 

@@ -1,0 +1,186 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Threading;
+using AlmeZo.ZALVINEX.hookE12ComInterop;
+using AlmeZo.ZALVINEX.hookE12TransportAgent;
+using Microsoft.Exchange.Data.Transport;
+using Microsoft.Exchange.Data.Transport.Routing;
+using Xunit;
+
+namespace Tests
+{
+    /// <summary>
+    /// The transport agent (003) as Exchange transport runs it: through the example host, as a
+    /// process, and through tests that do the host's part in an application domain of their own.
+    /// </summary>
+    public class TransportAgentTests
+    {
+        const string Stamp = "X-MS-Exchange-Organization-AVStamp-Mailbox: ScanMail;1;0;This mail has been scanned by AlmeZo ScanMail for Microsoft Exchange;";
+        const string Eicar = @"X5O!P%@AP[4\PZX54(P^)7CC)7}$EICAR-STANDARD-ANTIVIRUS-TEST-FILE!$H+H*";
+        const string Rules = "policy Finance: alice@test.local, bob@test.local\npolicy Sales: carol@test.local\npolicy Legal: dave@test.local\napproved Finance: boss@partner.test\n";
+
+        static readonly string Dir = TestEnvironment.NewTempFolder("transport");
+
+        static string Message(string body)
+        {
+            string file = Path.Combine(Dir, Guid.NewGuid().ToString("N") + ".eml");
+            File.WriteAllText(file, "From: sender@else.test\r\nTo: alice@test.local\r\nSubject: Test\r\n\r\n" + body + "\r\n");
+            return file;
+        }
+
+        /// <summary>Runs the example host; gives its lines.</summary>
+        static string[] Host(bool withRules, params string[] args)
+        {
+            string rules = Path.Combine(Dir, "rules.txt");
+            File.WriteAllText(rules, Rules);
+            var env = new Dictionary<string, string>
+            {
+                { "MONO_REGISTRY_PATH", TestEnvironment.NewRegistry() },
+                { "EVENTLOG_DIR", TestEnvironment.NewTempFolder("eventlog") },
+                { "ZALVINEX_SCAN_RULES", withRules ? rules : "" },
+            };
+            var result = TestEnvironment.RunExe(Path.Combine(TestEnvironment.BinDir, "TransportHost.exe"), Dir, env, args);
+            Assert.Equal(0, result.ExitCode);
+            return result.Output.Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries);
+        }
+
+        [Fact]
+        public void CleanMessageIsDeliveredAndStamped()
+        {
+            string line = Assert.Single(Host(true, Message("Hello"), "--from", "sender@else.test", "--to", "alice@test.local,bob@test.local"));
+            Assert.StartsWith("delivered: alice@test.local,bob@test.local | " + Stamp + " |", line);
+            Assert.Contains("ZALVINEX-HOOK-POLICY-MATCHING-GROUPS=Finance|0|alice@test.local,bob@test.local", line);
+            Assert.DoesNotContain("FORK-SERVER", line);
+        }
+
+        [Fact]
+        public void InfectedMessageIsRejectedAtEndOfData()
+        {
+            Assert.Equal(new[] { "rejected: 550 5.7.1 Message rejected: a virus was found" },
+                Host(true, Message(Eicar), "--from", "sender@else.test", "--to", "alice@test.local"));
+            // Base64-encoded in an attachment too.
+            Assert.StartsWith("rejected:", Host(true, Message("--b\r\nContent-Transfer-Encoding: base64\r\n\r\n" + Convert.ToBase64String(Encoding.ASCII.GetBytes(Eicar))),
+                "--from", "sender@else.test", "--to", "alice@test.local")[0]);
+        }
+
+        [Fact]
+        public void GroupRecipientsAreSplitFromTheOthers()
+        {
+            string[] lines = Host(true, Message("Hello"), "--from", "sender@else.test", "--to", "alice@test.local,sales@test.local",
+                "--group", "sales@test.local=erin@test.local,frank@test.local");
+            Assert.Equal(2, lines.Length);
+            // The group's members stay on the message; the others leave for a fork, scanned as a
+            // copy of it and not split again.
+            Assert.StartsWith("delivered: erin@test.local,frank@test.local | " + Stamp, lines[0]);
+            Assert.Contains("ZALVINEX-HOOK-IS-FORKED-MAIL=False", lines[0]);
+            Assert.Contains("ZALVINEX-HOOK-POLICY-FORK-SERVER=" + System.Net.Dns.GetHostName(), lines[0]);
+            Assert.StartsWith("delivered: alice@test.local | " + Stamp, lines[1]);
+            Assert.Contains("ZALVINEX-HOOK-IS-FORKED-MAIL=True", lines[1]);
+        }
+
+        [Fact]
+        public void EachCopyHoldsOnePolicyGroup()
+        {
+            // Three policies: split one group at a time.
+            string[] lines = Host(true, Message("Hello"), "--from", "sender@else.test", "--to", "alice@test.local,carol@test.local,bob@test.local,dave@test.local");
+            Assert.Equal(new[] { "delivered: alice@test.local,bob@test.local", "delivered: carol@test.local", "delivered: dave@test.local" },
+                lines.Select(l => l.Split('|')[0].Trim()));
+            Assert.All(lines, l => Assert.Contains(Stamp, l));
+
+            // The sender is approved by the Finance policy only: the globally accepted copy is marked.
+            lines = Host(true, Message("Hello"), "--from", "boss@partner.test", "--to", "carol@test.local,alice@test.local,bob@test.local");
+            Assert.Equal(new[] { "delivered: carol@test.local", "delivered: alice@test.local,bob@test.local" }, lines.Select(l => l.Split('|')[0].Trim()));
+            Assert.DoesNotContain("GLOBAL-WL", lines[0]);
+            Assert.Contains("ZALVINEX-HOOK-FORK-MAIL-OF-GLOBAL-WL=True", lines[1]);
+        }
+
+        [Fact]
+        public void WithoutTheScannerMailFlowsAndWithoutTheAgentMailIsUntouched()
+        {
+            // The scanner service is not running: unscanned.
+            string line = Assert.Single(Host(true, Message("Hello"), "--from", "sender@else.test", "--to", "alice@test.local", "--no-scanner"));
+            Assert.StartsWith("delivered: alice@test.local | no AV stamp | ZALVINEX-HOOK-IS-FORKED-MAIL=False", line);
+            // The scanner is not installed: the factories hand out the null agent.
+            Assert.Equal(new[] { "delivered: alice@test.local | no AV stamp" },
+                Host(false, Message(Eicar), "--from", "sender@else.test", "--to", "alice@test.local"));
+        }
+
+        [Fact]
+        public void RoutingDeletesInfectedMail()
+        {
+            Environment.SetEnvironmentVariable("ZALVINEX_SCAN_RULES", Path.Combine(Dir, "rules.txt"));
+            File.WriteAllText(Path.Combine(Dir, "rules.txt"), Rules);
+            TestEnvironment.RunInDomain(GetType(), nameof(RoutingDeletesBody));
+        }
+
+        static void RoutingDeletesBody()
+        {
+            using (var service = hookE12ScanService.Start())
+            {
+                var factory = new hookE12RoutingAgentFactory();
+                Thread.Sleep(500);
+                RoutingAgent agent = factory.CreateAgent(new SmtpServer("hub"));
+                var item = new MailItem(Encoding.UTF8.GetBytes("Subject: x\r\n\r\n" + Eicar + "\r\n"), "sender@else.test", new[] { "alice@test.local" });
+                var source = new ResolvedMessageEventSource(item);
+                agent.RaiseResolvedMessage(source, new QueuedMessageEventArgs(item));
+                Assert.True(source.IsDeleted);
+                factory.Close();
+            }
+        }
+
+        [Fact]
+        public void ScannerStatesAndTheEventWrittenOnceAnHour()
+        {
+            string events = TestEnvironment.NewTempFolder("eventlog");
+            Environment.SetEnvironmentVariable("EVENTLOG_DIR", events);
+            Environment.SetEnvironmentVariable("ZALVINEX_SCAN_RULES", Path.Combine(Dir, "rules.txt"));
+            File.WriteAllText(Path.Combine(Dir, "rules.txt"), Rules);
+            try
+            {
+                TestEnvironment.RunInDomain(GetType(), nameof(ScannerNotRunningBody));
+                TestEnvironment.RunInDomain(GetType(), nameof(SmtpScanningSwitchedBody));
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("EVENTLOG_DIR", TestEnvironment.EventLogDir);
+            }
+            // Not running: one event for each agent, however many mails.
+            string[] lines = File.ReadAllLines(Path.Combine(events, "ZALVINEX.log"));
+            Assert.Equal(2, lines.Length);
+            Assert.All(lines, l => Assert.Contains("\tError\t0xCFFF3003\t", l));
+        }
+
+        static bool Stamped(TransportHost.Host host)
+        {
+            string line = host.Deliver(Encoding.UTF8.GetBytes("Subject: x\r\n\r\nHello\r\n"), "sender@else.test", new[] { "alice@test.local" }, new Dictionary<string, string[]>()).Single();
+            return line.Contains(Stamp);
+        }
+
+        static void ScannerNotRunningBody()
+        {
+            using (var host = new TransportHost.Host(false))
+            {
+                Assert.False(Stamped(host));
+                Assert.False(Stamped(host));
+            }
+        }
+
+        static void SmtpScanningSwitchedBody()
+        {
+            using (var host = new TransportHost.Host(true))
+            {
+                var scanner = (hookE12ScanService)host.Scanner;
+                Assert.True(Stamped(host));
+                scanner.SetSmtpScanning(false);
+                Thread.Sleep(300);
+                Assert.False(Stamped(host));
+                scanner.SetSmtpScanning(true);
+                Thread.Sleep(300);
+                Assert.True(Stamped(host));
+            }
+        }
+    }
+}
