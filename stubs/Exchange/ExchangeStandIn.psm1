@@ -62,6 +62,13 @@ function Find-Object {
     return $found
 }
 
+# The first object an identity names, for a cmdlet that acts on it: none is a terminating error.
+function Find-Required($org, [string]$kind, $identity, [string]$what) {
+    $found = @(Find-Object $org $kind $identity -ErrorAction SilentlyContinue)
+    if ($found.Count -eq 0) { Stop-Request "The $what '$identity' couldn't be found." }
+    return $found[0]
+}
+
 # Exchange's own error for an identity that names nothing, non-terminating.
 function Write-NotFound($identity) {
     Write-Error -Message "The operation couldn't be performed because object '$identity' couldn't be found on '$env:COMPUTERNAME'." -Category ObjectNotFound -TargetObject $identity
@@ -303,9 +310,7 @@ function Mount-Database {
     [CmdletBinding(SupportsShouldProcess)]
     param([Parameter(Mandatory, Position = 0)] [ValidateNotNull()] $Identity)
     $org = Read-Org
-    $found = @(Find-Object $org 'MailboxDatabases' $Identity) + @(Find-Object $org 'PublicFolderDatabases' $Identity -ErrorAction SilentlyContinue)
-    if ($found.Count -eq 0) { Stop-Request "Database '$Identity' couldn't be found." }
-    foreach ($db in $found) { Set-OrgProperty $db 'Mounted' $true }
+    Set-OrgProperty (Find-Required $org 'MailboxDatabases' $Identity 'database') 'Mounted' $true
     Write-Org $org
 }
 
@@ -401,12 +406,6 @@ function Get-ExchangeAdministrator {
     Find-Object $org 'ExchangeAdministrators' $Identity
 }
 
-function Find-Mailbox($org, $Identity) {
-    $found = @(Find-Object $org 'Mailboxes' $Identity -ErrorAction SilentlyContinue)
-    if ($found.Count -eq 0) { Stop-Request "The operation couldn't be performed because object '$Identity' couldn't be found on '$env:COMPUTERNAME'." }
-    return $found[0]
-}
-
 # Ambiguous name resolution: a name, display name, alias or address that starts with the text.
 function Test-Anr($item, [string]$anr) {
     if (-not $anr) { return $true }
@@ -449,8 +448,7 @@ function Enable-Mailbox {
     [CmdletBinding(SupportsShouldProcess)]
     param([Parameter(Mandatory, Position = 0)] [ValidateNotNull()] $Identity, $Database)
     $org = Read-Org
-    $user = @(Find-Object $org 'Users' $Identity -ErrorAction SilentlyContinue)[0]
-    if (-not $user) { Stop-Request "The user '$Identity' couldn't be found." }
+    $user = Find-Required $org 'Users' $Identity 'user'
     if (@(Find-Object $org 'Mailboxes' $user.Name -ErrorAction SilentlyContinue).Count -gt 0) { Stop-Request "The user '$Identity' already has a mailbox." }
     $address = if ($user.UserPrincipalName) { $user.UserPrincipalName } else { "$($user.Name)@$(Get-DefaultSmtpDomain $org)" }
     New-MailboxFor $org $user.Name $address ([string]$Database) 'UserMailbox'
@@ -460,7 +458,7 @@ function Remove-Mailbox {
     [CmdletBinding(SupportsShouldProcess)]
     param([Parameter(Mandatory, Position = 0)] [ValidateNotNull()] $Identity, [bool] $Permanent)
     $org = Read-Org
-    $m = Find-Mailbox $org $Identity
+    $m = Find-Required $org 'Mailboxes' $Identity 'mailbox'
     Remove-OrgObject $org 'Mailboxes' @($m)
     $org = Read-Org
     Remove-OrgObject $org 'MailboxPermissions' @(Get-Kind $org 'MailboxPermissions' | Where-Object { $_.Identity -eq $m.Name })
@@ -472,7 +470,7 @@ function Test-MapiConnectivity {
     [CmdletBinding()]
     param([Parameter(Position = 0)] [ValidateNotNull()] $Identity, $Server)
     $org = Read-Org
-    $m = Find-Mailbox $org $Identity
+    $m = Find-Required $org 'Mailboxes' $Identity 'mailbox'
     $db = @(Get-Kind $org 'MailboxDatabases' | Where-Object { $_.Name -eq $m.Database })[0]
     [pscustomobject]@{ Mailbox = $m.Name; Database = $m.Database; Result = $(if ($db -and $db.Mounted) { 'Success' } else { 'Failure' }) }
 }
@@ -502,7 +500,7 @@ function Add-MailboxPermission {
     [CmdletBinding(SupportsShouldProcess)]
     param([Parameter(Mandatory, Position = 0)] [ValidateNotNull()] $Identity, [Parameter(Mandatory)] $User, [string[]] $AccessRights, [string] $InheritanceType = 'All', [switch] $AutoMapping)
     $org = Read-Org
-    $m = Find-Mailbox $org $Identity
+    $m = Find-Required $org 'Mailboxes' $Identity 'mailbox'
     Add-OrgObject $org 'MailboxPermissions' @{ Identity = $m.Name; User = [string]$User; AccessRights = $AccessRights; InheritanceType = $InheritanceType }
     Get-MailboxPermission -Identity $m.Name -User $User
 }
@@ -511,7 +509,7 @@ function Remove-MailboxPermission {
     [CmdletBinding(SupportsShouldProcess)]
     param([Parameter(Mandatory, Position = 0)] [ValidateNotNull()] $Identity, [Parameter(Mandatory)] $User, [string[]] $AccessRights, [string] $InheritanceType)
     $org = Read-Org
-    $m = Find-Mailbox $org $Identity
+    $m = Find-Required $org 'Mailboxes' $Identity 'mailbox'
     $gone = @(Get-Kind $org 'MailboxPermissions' | Where-Object { $_.Identity -eq $m.Name -and $_.User -eq [string]$User -and (@($_.AccessRights) | Where-Object { $AccessRights -contains $_ }) })
     if ($gone.Count -eq 0) { Stop-Request "Can't remove the access control entry on the object '$Identity' for account '$User' because the ACE doesn't exist on the object." }
     Remove-OrgObject $org 'MailboxPermissions' $gone
@@ -551,9 +549,7 @@ function Remove-ManagementRoleAssignment {
     [CmdletBinding(SupportsShouldProcess)]
     param([Parameter(Mandatory, Position = 0)] [ValidateNotNull()] $Identity)
     $org = Read-Org
-    $found = @(Find-Object $org 'ManagementRoleAssignments' $Identity -ErrorAction SilentlyContinue)
-    if ($found.Count -eq 0) { Stop-Request "The role assignment '$Identity' couldn't be found." }
-    Remove-OrgObject $org 'ManagementRoleAssignments' $found
+    Remove-OrgObject $org 'ManagementRoleAssignments' @(Find-Required $org 'ManagementRoleAssignments' $Identity 'role assignment')
 }
 
 function Get-RpcClientAccess {
@@ -571,8 +567,7 @@ function Set-RpcClientAccess {
     [CmdletBinding(SupportsShouldProcess)]
     param([Parameter(Mandatory)] $Server, [bool] $EncryptionRequired)
     $org = Read-Org
-    $srv = @(Find-Object $org 'Servers' $Server -ErrorAction SilentlyContinue)[0]
-    if (-not $srv) { Stop-Request "The server '$Server' couldn't be found." }
+    $srv = Find-Required $org 'Servers' $Server 'server'
     $old = @(Get-Kind $org 'RpcClientAccess' | Where-Object { $_.Server -eq $srv.Name })
     if ($old.Count) { Remove-OrgObject $org 'RpcClientAccess' $old; $org = Read-Org }
     Add-OrgObject $org 'RpcClientAccess' @{ Server = $srv.Name; EncryptionRequired = $EncryptionRequired }
@@ -707,17 +702,11 @@ function Get-MailboxSearch {
     Find-Object (Read-Org) 'MailboxSearches' $Identity
 }
 
-function Find-MailboxSearch($org, $Identity) {
-    $search = @(Find-Object $org 'MailboxSearches' $Identity -ErrorAction SilentlyContinue)[0]
-    if (-not $search) { Stop-Request "The mailbox search '$Identity' couldn't be found." }
-    return $search
-}
-
 function Start-MailboxSearch {
     [CmdletBinding(SupportsShouldProcess, ConfirmImpact = 'Medium')]
     param([Parameter(Mandatory, Position = 0)] [ValidateNotNull()] $Identity)
     $org = Read-Org
-    Invoke-StoredSearch $org (Find-MailboxSearch $org $Identity)
+    Invoke-StoredSearch $org (Find-Required $org 'MailboxSearches' $Identity 'mailbox search')
     Write-Org $org
 }
 
@@ -725,7 +714,7 @@ function Stop-MailboxSearch {
     [CmdletBinding(SupportsShouldProcess)]
     param([Parameter(Mandatory, Position = 0)] [ValidateNotNull()] $Identity)
     $org = Read-Org
-    $search = Find-MailboxSearch $org $Identity
+    $search = Find-Required $org 'MailboxSearches' $Identity 'mailbox search'
     if ($search.Status -eq 'InProgress') { Set-OrgProperty $search 'Status' 'Stopped' }
     Write-Org $org
 }
@@ -734,7 +723,7 @@ function Remove-MailboxSearch {
     [CmdletBinding(SupportsShouldProcess)]
     param([Parameter(Mandatory, Position = 0)] [ValidateNotNull()] $Identity)
     $org = Read-Org
-    Remove-OrgObject $org 'MailboxSearches' @(Find-MailboxSearch $org $Identity)
+    Remove-OrgObject $org 'MailboxSearches' @(Find-Required $org 'MailboxSearches' $Identity 'mailbox search')
 }
 
 # ---- export requests ----
@@ -742,7 +731,7 @@ function New-MailboxExportRequest {
     [CmdletBinding(SupportsShouldProcess)]
     param([Parameter(Mandatory)] $Mailbox, [string] $Name, [Parameter(Mandatory)] [string] $FilePath, [string[]] $IncludeFolders)
     $org = Read-Org
-    $mbx = Find-Mailbox $org $Mailbox
+    $mbx = Find-Required $org 'Mailboxes' $Mailbox 'mailbox'
     if (-not $Name) { $Name = 'MailboxExport' }
     if (@(Get-Kind $org 'MailboxExportRequests' | Where-Object { $_.Name -eq $Name -and $_.Mailbox -eq $mbx.Name }).Count) { Stop-Request "The export request '$Name' already exists." }
     # The export goes to a folder named for the request, beside the file named.
@@ -773,9 +762,7 @@ function Remove-MailboxExportRequest {
     [CmdletBinding(SupportsShouldProcess)]
     param([Parameter(Mandatory, Position = 0)] [ValidateNotNull()] $Identity)
     $org = Read-Org
-    $found = @(Find-Object $org 'MailboxExportRequests' $Identity -ErrorAction SilentlyContinue)
-    if ($found.Count -eq 0) { Stop-Request "The export request '$Identity' couldn't be found." }
-    Remove-OrgObject $org 'MailboxExportRequests' $found
+    Remove-OrgObject $org 'MailboxExportRequests' @(Find-Required $org 'MailboxExportRequests' $Identity 'export request')
 }
 
 # ---- transport agents ----
@@ -784,12 +771,6 @@ function Get-TransportAgent {
     param([Parameter(Position = 0)] [ValidateNotNull()] $Identity)
     $org = Read-Org
     Find-Object $org 'TransportAgents' $Identity
-}
-
-function Find-TransportAgent($org, $Identity) {
-    $a = @(Find-Object $org 'TransportAgents' $Identity -ErrorAction SilentlyContinue)[0]
-    if (-not $a) { Stop-Request "Transport agent '$Identity' isn't found." }
-    return $a
 }
 
 function Install-TransportAgent {
@@ -806,12 +787,12 @@ function Uninstall-TransportAgent {
     [CmdletBinding(SupportsShouldProcess)]
     param([Parameter(Mandatory, Position = 0)] [ValidateNotNull()] $Identity)
     $org = Read-Org
-    Remove-OrgObject $org 'TransportAgents' @(Find-TransportAgent $org $Identity)
+    Remove-OrgObject $org 'TransportAgents' @(Find-Required $org 'TransportAgents' $Identity 'transport agent')
 }
 
 function Set-TransportAgentState($Identity, [bool]$enabled) {
     $org = Read-Org
-    Set-OrgProperty (Find-TransportAgent $org $Identity) 'Enabled' $enabled
+    Set-OrgProperty (Find-Required $org 'TransportAgents' $Identity 'transport agent') 'Enabled' $enabled
     Write-Org $org
 }
 
@@ -822,7 +803,7 @@ function Set-TransportAgent {
     [CmdletBinding(SupportsShouldProcess)]
     param([Parameter(Mandatory, Position = 0)] [ValidateNotNull()] $Identity, [int] $Priority)
     $org = Read-Org
-    Set-OrgProperty (Find-TransportAgent $org $Identity) 'Priority' $Priority
+    Set-OrgProperty (Find-Required $org 'TransportAgents' $Identity 'transport agent') 'Priority' $Priority
     Write-Org $org
 }
 
