@@ -113,7 +113,23 @@ namespace Tests
         {
             Environment.SetEnvironmentVariable("ZALVINEX_SCAN_RULES", Path.Combine(Dir, "rules.txt"));
             File.WriteAllText(Path.Combine(Dir, "rules.txt"), Rules);
-            TestEnvironment.RunInDomain(GetType(), nameof(RoutingDeletesBody));
+            string trace = Path.Combine(TestEnvironment.NewTempFolder("trace"), "trace.log");
+            Environment.SetEnvironmentVariable("UTILDEBUG_LOG", trace);
+            try
+            {
+                TestEnvironment.RunInDomain(GetType(), nameof(RoutingDeletesBody));
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("UTILDEBUG_LOG", TestEnvironment.TraceLog);
+            }
+            // Close disposed the agent (its monitor thread ended) and the settings (their
+            // registry monitor ended).
+            string[] lines = File.ReadAllLines(trace);
+            int closed = Array.FindIndex(lines, l => l.EndsWith("\thookE12RoutingAgentFactory::Close()"));
+            Assert.True(closed >= 0);
+            Assert.Contains(lines.Skip(closed), l => l.EndsWith("\thookE12MonitorThread::Run()") && l.Contains("\t0x0111\t"));
+            Assert.Contains(lines.Skip(closed), l => l.EndsWith("\tRegistry monitor thread ends"));
         }
 
         static void RoutingDeletesBody()

@@ -177,7 +177,7 @@ namespace System.Management.Automation
                     {
                         var pd = (Dictionary<string, object>)p;
                         object pv = Decode((Dictionary<string, object>)pd["v"]);
-                        obj.AddProperty((string)pd["n"], pv is PSObject ? pv : pv);
+                        obj.AddProperty((string)pd["n"], pv);
                     }
                     return obj;
                 }
