@@ -133,7 +133,7 @@ namespace System.Management.Automation
                 e["e"] = et == typeof(string) ? "string" : et == typeof(int) ? "int" : et == typeof(long) ? "long" : et == typeof(bool) ? "bool" : "object";
                 e["v"] = items;
             }
-            else if (psobj != null || value is PSObject)
+            else if (psobj != null)
             {
                 var props = new List<object>();
                 foreach (PSPropertyInfo p in psobj.Properties) props.Add(new Dictionary<string, object> { { "n", p.Name }, { "v", Encode(p.Value) } });
