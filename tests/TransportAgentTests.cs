@@ -175,6 +175,16 @@ namespace Tests
             return line.Contains(Stamp);
         }
 
+        static bool Eventually(Func<bool> condition)
+        {
+            for (int i = 0; i < 50; i++)
+            {
+                if (condition()) return true;
+                Thread.Sleep(100);
+            }
+            return false;
+        }
+
         static void ScannerNotRunningBody()
         {
             using (var host = new TransportHost.Host(false))
@@ -190,12 +200,11 @@ namespace Tests
             {
                 var scanner = (hookE12ScanService)host.Scanner;
                 Assert.True(Stamped(host));
+                // The agent's monitor sees the scanner's events on its own thread.
                 scanner.SetSmtpScanning(false);
-                Thread.Sleep(300);
-                Assert.False(Stamped(host));
+                Assert.True(Eventually(() => !Stamped(host)));
                 scanner.SetSmtpScanning(true);
-                Thread.Sleep(300);
-                Assert.True(Stamped(host));
+                Assert.True(Eventually(() => Stamped(host)));
             }
         }
     }
