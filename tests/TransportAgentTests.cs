@@ -199,7 +199,7 @@ namespace Tests
             using (var host = new TransportHost.Host(true))
             {
                 var scanner = (hookE12ScanService)host.Scanner;
-                Assert.True(Stamped(host));
+                Assert.True(Eventually(() => Stamped(host)));
                 // The agent's monitor sees the scanner's events on its own thread.
                 scanner.SetSmtpScanning(false);
                 Assert.True(Eventually(() => !Stamped(host)));
