@@ -35,7 +35,7 @@ namespace TransportHost
             m_smtpFactory = new hookE12SmtpReceiveAgentFactory();
             m_routingFactory = new hookE12RoutingAgentFactory();
             // The agent's monitor sees the scanner's events on its own thread.
-            Thread.Sleep(1000);
+            Thread.Sleep(2000);
         }
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
