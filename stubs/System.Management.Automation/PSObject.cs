@@ -73,7 +73,6 @@ namespace System.Management.Automation
         }
 
         public object BaseObject { get { return m_base ?? this; } }
-        public object ImmediateBaseObject { get { return BaseObject; } }
 
         public PSMemberInfoCollection<PSPropertyInfo> Properties
         {

@@ -114,14 +114,6 @@ namespace System.Management.Automation
     public class RunspaceInvoke : IDisposable
     {
         readonly Runspace m_runspace;
-        readonly bool m_own;
-
-        public RunspaceInvoke()
-        {
-            m_runspace = RunspaceFactory.CreateRunspace();
-            m_runspace.Open();
-            m_own = true;
-        }
 
         public RunspaceInvoke(Runspace runspace) { m_runspace = runspace; }
 
@@ -130,9 +122,7 @@ namespace System.Management.Automation
             return m_runspace.Process.RunScript(script);
         }
 
-        public void Dispose()
-        {
-            if (m_own) m_runspace.Dispose();
-        }
+        /// <summary>The runspace belongs to the caller, which closes it.</summary>
+        public void Dispose() { }
     }
 }

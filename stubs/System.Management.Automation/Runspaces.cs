@@ -44,7 +44,6 @@ namespace System.Management.Automation.Runspaces
         public int OpenTimeout { get; set; }
         public int OperationTimeout { get; set; }
         public int IdleTimeout { get; set; }
-        public int CancelTimeout { get; set; }
         public AuthenticationMechanism AuthenticationMechanism { get; set; }
     }
 
@@ -63,7 +62,6 @@ namespace System.Management.Automation.Runspaces
         public bool SkipCACheck { get; set; }
         public bool SkipCNCheck { get; set; }
         public bool SkipRevocationCheck { get; set; }
-        public int MaximumConnectionRedirectionCount { get; set; }
 
         internal bool IsExchangeEndpoint
         {
@@ -187,9 +185,5 @@ namespace System.Management.Automation.Runspaces
         public override string ToString() { return CommandText; }
     }
 
-    public sealed class CommandCollection : Collection<Command>
-    {
-        public void Add(string command) { Add(new Command(command)); }
-        public void AddScript(string script) { Add(new Command(script, true)); }
-    }
+    public sealed class CommandCollection : Collection<Command> { }
 }
