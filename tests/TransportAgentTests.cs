@@ -115,6 +115,8 @@ namespace Tests
             File.WriteAllText(Path.Combine(Dir, "rules.txt"), Rules);
             string trace = Path.Combine(TestEnvironment.NewTempFolder("trace"), "trace.log");
             Environment.SetEnvironmentVariable("UTILDEBUG_LOG", trace);
+            // A registry of its own: the process's registry holds what other tests wrote.
+            Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", TestEnvironment.NewRegistry());
             try
             {
                 TestEnvironment.RunInDomain(GetType(), nameof(RoutingDeletesBody));
@@ -122,6 +124,7 @@ namespace Tests
             finally
             {
                 Environment.SetEnvironmentVariable("UTILDEBUG_LOG", TestEnvironment.TraceLog);
+                Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", TestEnvironment.RegistryPath);
             }
             // Close disposed the agent (its monitor thread ended) and the settings (their
             // registry monitor ended).
@@ -154,6 +157,7 @@ namespace Tests
             Environment.SetEnvironmentVariable("EVENTLOG_DIR", events);
             Environment.SetEnvironmentVariable("ZALVINEX_SCAN_RULES", Path.Combine(Dir, "rules.txt"));
             File.WriteAllText(Path.Combine(Dir, "rules.txt"), Rules);
+            Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", TestEnvironment.NewRegistry());
             try
             {
                 TestEnvironment.RunInDomain(GetType(), nameof(ScannerNotRunningBody));
@@ -162,6 +166,7 @@ namespace Tests
             finally
             {
                 Environment.SetEnvironmentVariable("EVENTLOG_DIR", TestEnvironment.EventLogDir);
+                Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", TestEnvironment.RegistryPath);
             }
             // Not running: one event for each agent, however many mails.
             string[] lines = File.ReadAllLines(Path.Combine(events, "ZALVINEX.log"));
