@@ -54,20 +54,12 @@ namespace Tests
         /// <summary>Runs a static method of a test class in a new application domain.</summary>
         public void Run(Type type, string method)
         {
-            TestEnvironment.Init();
-            string oldRegistry = Environment.GetEnvironmentVariable("MONO_REGISTRY_PATH");
-            Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Registry);
-            Environment.SetEnvironmentVariable("EXCHANGE_STANDIN_DIR", OrgDir);
-            Environment.SetEnvironmentVariable("UTILDEBUG_LOG", Trace);
-            try
+            TestEnvironment.RunInDomain(type, method, new Dictionary<string, string>
             {
-                TestEnvironment.RunInDomain(type, method);
-            }
-            finally
-            {
-                Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", oldRegistry);
-                Environment.SetEnvironmentVariable("UTILDEBUG_LOG", TestEnvironment.TraceLog);
-            }
+                { "MONO_REGISTRY_PATH", Registry },
+                { "EXCHANGE_STANDIN_DIR", OrgDir },
+                { "UTILDEBUG_LOG", Trace },
+            });
         }
 
         public string TraceText { get { return File.Exists(Trace) ? File.ReadAllText(Trace) : ""; } }

@@ -31,17 +31,24 @@ namespace Tests
             return file;
         }
 
-        /// <summary>Runs the example host; gives its lines.</summary>
-        static string[] Host(bool withRules, params string[] args)
+        /// <summary>The host's environment: a registry and an event log of its own (the process's
+        /// registry holds what other tests wrote), and the scanner's rules.</summary>
+        static Dictionary<string, string> HostEnvironment(bool withRules)
         {
             string rules = Path.Combine(Dir, "rules.txt");
             File.WriteAllText(rules, Rules);
-            var env = new Dictionary<string, string>
+            return new Dictionary<string, string>
             {
                 { "MONO_REGISTRY_PATH", TestEnvironment.NewRegistry() },
                 { "EVENTLOG_DIR", TestEnvironment.NewTempFolder("eventlog") },
                 { "ZALVINEX_SCAN_RULES", withRules ? rules : "" },
             };
+        }
+
+        /// <summary>Runs the example host; gives its lines.</summary>
+        static string[] Host(bool withRules, params string[] args)
+        {
+            var env = HostEnvironment(withRules);
             var result = TestEnvironment.RunExe(Path.Combine(TestEnvironment.BinDir, "TransportHost.exe"), Dir, env, args);
             Assert.Equal(0, result.ExitCode);
             return result.Output.Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries);
@@ -111,21 +118,10 @@ namespace Tests
         [Fact]
         public void RoutingDeletesInfectedMail()
         {
-            Environment.SetEnvironmentVariable("ZALVINEX_SCAN_RULES", Path.Combine(Dir, "rules.txt"));
-            File.WriteAllText(Path.Combine(Dir, "rules.txt"), Rules);
+            var env = HostEnvironment(true);
             string trace = Path.Combine(TestEnvironment.NewTempFolder("trace"), "trace.log");
-            Environment.SetEnvironmentVariable("UTILDEBUG_LOG", trace);
-            // A registry of its own: the process's registry holds what other tests wrote.
-            Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", TestEnvironment.NewRegistry());
-            try
-            {
-                TestEnvironment.RunInDomain(GetType(), nameof(RoutingDeletesBody));
-            }
-            finally
-            {
-                Environment.SetEnvironmentVariable("UTILDEBUG_LOG", TestEnvironment.TraceLog);
-                Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", TestEnvironment.RegistryPath);
-            }
+            env["UTILDEBUG_LOG"] = trace;
+            TestEnvironment.RunInDomain(GetType(), nameof(RoutingDeletesBody), env);
             // Close disposed the agent (its monitor thread ended) and the settings (their
             // registry monitor ended).
             string[] lines = File.ReadAllLines(trace);
@@ -153,23 +149,11 @@ namespace Tests
         [Fact]
         public void ScannerStatesAndTheEventWrittenOnceAnHour()
         {
-            string events = TestEnvironment.NewTempFolder("eventlog");
-            Environment.SetEnvironmentVariable("EVENTLOG_DIR", events);
-            Environment.SetEnvironmentVariable("ZALVINEX_SCAN_RULES", Path.Combine(Dir, "rules.txt"));
-            File.WriteAllText(Path.Combine(Dir, "rules.txt"), Rules);
-            Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", TestEnvironment.NewRegistry());
-            try
-            {
-                TestEnvironment.RunInDomain(GetType(), nameof(ScannerNotRunningBody));
-                TestEnvironment.RunInDomain(GetType(), nameof(SmtpScanningSwitchedBody));
-            }
-            finally
-            {
-                Environment.SetEnvironmentVariable("EVENTLOG_DIR", TestEnvironment.EventLogDir);
-                Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", TestEnvironment.RegistryPath);
-            }
+            var env = HostEnvironment(true);
+            TestEnvironment.RunInDomain(GetType(), nameof(ScannerNotRunningBody), env);
+            TestEnvironment.RunInDomain(GetType(), nameof(SmtpScanningSwitchedBody), env);
             // Not running: one event for each agent, however many mails.
-            string[] lines = File.ReadAllLines(Path.Combine(events, "ZALVINEX.log"));
+            string[] lines = File.ReadAllLines(Path.Combine(env["EVENTLOG_DIR"], "ZALVINEX.log"));
             Assert.Equal(2, lines.Length);
             Assert.All(lines, l => Assert.Contains("\tError\t0xCFFF3003\t", l));
         }
