@@ -58,7 +58,7 @@ namespace Tests
             Assert.Equal("ex02.test.local", server.GetClientAccessServerFQDN("EX02"));
             Assert.Equal("NOSUCH", server.GetClientAccessServerFQDN("NOSUCH"));
             Assert.Equal("test.local;second.test;", server.GetAuthoritativeAcceptedDomains());
-            Assert.Equal(IsRemote ? "bob@test.local" : "bob@test.local;", server.GetSmtpAddressByDisplayName("Bob Brown"));
+            Assert.Equal(IsRemote ? "carol@test.local" : "carol@test.local;", server.GetSmtpAddressByDisplayName("Carol O'Hara"));
             Assert.Equal(IsRemote ? "" : "", server.GetSmtpAddressByDisplayName("Nobody"));
 
             Assert.Equal("Alice Adams;", server.GetUserName("alice"));

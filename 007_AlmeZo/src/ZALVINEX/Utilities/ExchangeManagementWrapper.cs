@@ -825,10 +825,9 @@ namespace AlmeZo.ZALVINEX.Utilities
                 {
                     PSCommand command = new PSCommand();
                     command.AddCommand("Get-Mailbox");
-                    // The display name is put between single quotes in the filter without
-                    // escaping, so a name containing a single quote changes the filter text. The
-                    // local path escapes for double quotes instead.
-                    command.AddParameter("filter", string.Format("DisplayName -eq '{0}'", strDisplayName));
+                    // The display name goes between single quotes in the filter, so a single
+                    // quote in it is doubled. The local path escapes for double quotes instead.
+                    command.AddParameter("filter", string.Format("DisplayName -eq '{0}'", strDisplayName.Replace("'", "''")));
                     powerShell.Commands = command;
                     ICollection<PSObject> result = CmdletWrapper.Invoke(powerShell);
                     if (result.Count > 0)
