@@ -66,7 +66,7 @@ namespace Tests
         [Fact]
         public void InfectedMessageIsRejectedAtEndOfData()
         {
-            Assert.Equal(new[] { "rejected: 550 5.7.1 Message rejected: a virus was found" },
+            Assert.Equal(new[] { "rejected: 550 5.7.1 Message rejected by the mail scanning agent" },
                 Host(true, Message(Eicar), "--from", "sender@else.test", "--to", "alice@test.local"));
             // Base64-encoded in an attachment too.
             Assert.StartsWith("rejected:", Host(true, Message("--b\r\nContent-Transfer-Encoding: base64\r\n\r\n" + Convert.ToBase64String(Encoding.ASCII.GetBytes(Eicar))),

@@ -29,7 +29,8 @@ namespace AlmeZo.ZALVINEX.hookE12TransportAgent
         }
     }
 
-    /// <summary>At end of data an infected mail is rejected to the sending server.</summary>
+    /// <summary>At end of data an infected mail, or an over-size one whose action is delete, is
+    /// rejected to the sending server.</summary>
     public class hookE12MailActionSmtpReceiveAgent : hookE12IMailAction
     {
         private ReceiveMessageEventSource m_Source;
@@ -41,7 +42,7 @@ namespace AlmeZo.ZALVINEX.hookE12TransportAgent
 
         public void DeleteMail()
         {
-            m_Source.RejectMessage(new SmtpResponse("550", "5.7.1", "Message rejected: a virus was found"));
+            m_Source.RejectMessage(new SmtpResponse("550", "5.7.1", "Message rejected by the mail scanning agent"));
         }
     }
 }

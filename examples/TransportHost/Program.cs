@@ -4,7 +4,10 @@
 // same events, and prints each resulting message. Then it closes the factories.
 //
 //   mono TransportHost.exe <message.eml> --from <sender> --to <recipient,...>
-//        [--group <group address>=<member,...>]... [--no-scanner]
+//        [--group <group address>=<member,...>]... [--no-scanner] [--submitted]
+//
+// With --submitted the message comes as a mailbox store submits it: no SMTP receive event, only
+// the routing agent's.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -44,14 +47,14 @@ namespace TransportHost
         /// <summary>The scanner service stand-in, when the host started it.</summary>
         public IDisposable Scanner { get { return m_scanner; } }
 
-        /// <summary>Receives one message over SMTP, resolves it (expanding groups) and routes it
-        /// and its forks; gives one line per resulting message.</summary>
-        public List<string> Deliver(byte[] mime, string from, string[] to, IDictionary<string, string[]> groups)
+        /// <summary>Receives one message over SMTP (unless a mailbox store submitted it), resolves
+        /// it (expanding groups) and routes it and its forks; gives one line per resulting message.</summary>
+        public List<string> Deliver(byte[] mime, string from, string[] to, IDictionary<string, string[]> groups, bool submitted = false)
         {
             var results = new List<string>();
             var received = new MailItem(mime, from, to);
             var endOfData = new EndOfDataEventSource();
-            m_smtpFactory.CreateAgent(m_server).RaiseEndOfData(endOfData, new EndOfDataEventArgs(received));
+            if (!submitted) m_smtpFactory.CreateAgent(m_server).RaiseEndOfData(endOfData, new EndOfDataEventArgs(received));
             if (endOfData.IsRejected)
             {
                 results.Add("rejected: " + endOfData.Rejection);
@@ -109,13 +112,13 @@ namespace TransportHost
         {
             if (args.Length < 1 || !File.Exists(args[0]))
             {
-                Console.Error.WriteLine("Usage: TransportHost.exe <message.eml> --from <sender> --to <recipient,...> [--group <group>=<member,...>]... [--no-scanner]");
+                Console.Error.WriteLine("Usage: TransportHost.exe <message.eml> --from <sender> --to <recipient,...> [--group <group>=<member,...>]... [--no-scanner] [--submitted]");
                 return 2;
             }
             string from = "";
             var to = new List<string>();
             var groups = new Dictionary<string, string[]>();
-            bool scanner = true;
+            bool scanner = true, submitted = false;
             for (int i = 1; i < args.Length; i++)
             {
                 switch (args[i])
@@ -127,10 +130,11 @@ namespace TransportHost
                         groups[g[0]] = g[1].Split(',');
                         break;
                     case "--no-scanner": scanner = false; break;
+                    case "--submitted": submitted = true; break;
                 }
             }
             using (var host = new Host(scanner))
-                foreach (string line in host.Deliver(File.ReadAllBytes(args[0]), from, to.ToArray(), groups))
+                foreach (string line in host.Deliver(File.ReadAllBytes(args[0]), from, to.ToArray(), groups, submitted))
                     Console.WriteLine(line);
             return 0;
         }
