@@ -79,12 +79,12 @@ namespace Tests
             string[] lines = Host(true, Message("Hello"), "--from", "sender@else.test", "--to", "alice@test.local,sales@test.local",
                 "--group", "sales@test.local=erin@test.local,frank@test.local");
             Assert.Equal(2, lines.Length);
-            // The group's members stay on the message; the others leave for a fork, scanned as a
+            // The others stay on the message; the group's members leave for a fork, scanned as a
             // copy of it and not split again.
-            Assert.StartsWith("delivered: erin@test.local,frank@test.local | " + Stamp, lines[0]);
+            Assert.StartsWith("delivered: alice@test.local | " + Stamp, lines[0]);
             Assert.Contains("ZALVINEX-HOOK-IS-FORKED-MAIL=False", lines[0]);
             Assert.Contains("ZALVINEX-HOOK-POLICY-FORK-SERVER=" + System.Net.Dns.GetHostName(), lines[0]);
-            Assert.StartsWith("delivered: alice@test.local | " + Stamp, lines[1]);
+            Assert.StartsWith("delivered: erin@test.local,frank@test.local | " + Stamp, lines[1]);
             Assert.Contains("ZALVINEX-HOOK-IS-FORKED-MAIL=True", lines[1]);
         }
 

@@ -36,8 +36,9 @@ namespace AlmeZo.ZALVINEX.hookE12TransportAgent
     ///   accept answer, or one policy. The global accept check can be made when some current
     ///   recipient is globally accepted; the content policy check when every current recipient
     ///   has a policy.
-    /// - A split keeps the group of the first recipient on this message; the recipients of the
-    ///   other groups go into m_PolicyRcpAdressDict, for a fork, which is split again in turn.
+    /// - A split keeps the group of the first recipient on this message: its recipients go into
+    ///   m_PolicyRcpAdressDict, which the fork keeps; the recipients of the other groups leave for
+    ///   a copy, which is split again in turn.
     /// - ZALVINEX-HOOK-IS-FORKED-MAIL and ZALVINEX-HOOK-FORK-MAIL-OF-GLOBAL-WL: this host forked
     ///   the message, and the copy is the globally accepted one.
     /// A group recipient is one that transport expanded from a distribution group.
@@ -49,7 +50,7 @@ namespace AlmeZo.ZALVINEX.hookE12TransportAgent
         private const string g_sForkMailOfGlobalWL = "ZALVINEX-HOOK-FORK-MAIL-OF-GLOBAL-WL";
 
         public MailItem m_MailItem;
-        /// <summary>Recipient address to policy, of the recipients a split forks.</summary>
+        /// <summary>Recipient address to policy, of the recipients a split keeps on this message.</summary>
         public Dictionary<string, string> m_PolicyRcpAdressDict = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
 
         public hookE12MailItem(MailItem mailItem)
@@ -201,8 +202,8 @@ namespace AlmeZo.ZALVINEX.hookE12TransportAgent
             return CurrentGroups(bGlobalAccept).Select(g => g.Value).Distinct().Count() > 1;
         }
 
-        /// <summary>Keeps the group of the first recipient on this message; the other recipients
-        /// go into m_PolicyRcpAdressDict, to be forked.</summary>
+        /// <summary>Keeps the group of the first recipient on this message: its recipients go into
+        /// m_PolicyRcpAdressDict, for the fork to keep.</summary>
         public void GetOnePolicyGroupResult(bool bGlobalAccept)
         {
             var groups = CurrentGroups(bGlobalAccept);
@@ -210,7 +211,7 @@ namespace AlmeZo.ZALVINEX.hookE12TransportAgent
             m_PolicyRcpAdressDict.Clear();
             if (groups.Count == 0) return;
             string kept = groups[0].Value;
-            foreach (var g in groups.Where(g => g.Value != kept))
+            foreach (var g in groups.Where(g => g.Value == kept))
                 m_PolicyRcpAdressDict[g.Key] = entries[g.Key].Split('|')[0];
         }
 

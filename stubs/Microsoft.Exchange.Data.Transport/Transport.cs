@@ -134,8 +134,9 @@ namespace Microsoft.Exchange.Data.Transport
     }
 
     /// <summary>
-    /// Fork: the given recipients leave this message now; the new copy is made from this message
-    /// as it stands when the event ends, and the host sends it through the same events.
+    /// Fork: the given recipients stay on this message; all the others leave it now, for a copy
+    /// made from this message as it stands when the event ends, which the host sends through the
+    /// same events afterwards.
     /// </summary>
     public abstract class QueuedMessageEventSource
     {
@@ -149,8 +150,9 @@ namespace Microsoft.Exchange.Data.Transport
             if (IsDeleted) throw new InvalidOperationException("The message has been deleted.");
             if (recipients == null || recipients.Count == 0 || recipients.Count >= m_item.Recipients.Count || recipients.Any(r => !m_item.Recipients.Contains(r)))
                 throw new ExchangeDataException("A fork takes some, not all, of the message's recipients.");
-            foreach (var r in recipients) m_item.Recipients.Remove(r);
-            m_forks.Add(recipients.ToList());
+            var others = m_item.Recipients.Where(r => !recipients.Contains(r)).ToList();
+            foreach (var r in others) m_item.Recipients.Remove(r);
+            m_forks.Add(others);
         }
 
         public void Delete() { IsDeleted = true; }
