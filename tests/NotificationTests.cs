@@ -165,7 +165,9 @@ namespace Tests
             Assert.False(hidden);
             Assert.Equal("https://localhost/EWS/Exchange.asmx", position);
             // Within the hour the cached URLs answer, without the shell.
-            File.Delete(Path.Combine(Environment.GetEnvironmentVariable("EXCHANGE_STANDIN_DIR"), "org.json"));
+            string org = Path.Combine(Environment.GetEnvironmentVariable("EXCHANGE_STANDIN_DIR"), "org.json");
+            string json = File.ReadAllText(org);
+            File.Delete(org);
             position = "";
             Assert.True(note.GetEWSPosition(true, ref hidden, ref position));
             Assert.Equal("https://ex01.test.local/EWS/Exchange.asmx", position);
@@ -174,6 +176,14 @@ namespace Tests
             Assert.True(note.InitEWS());
             note.UninitEWS();
             note.UninitEWS();
+
+            // An hour on, the shell names one URL, not a local one: the earlier local URL is not
+            // answered, and the remote one is tried and fails.
+            File.WriteAllText(org, json.Replace("\"ClientAccess\", \"EwsInternalUrl\"", "\"Mailbox\", \"EwsInternalUrl\""));
+            NotificationEWS.ticksLast = 0;
+            position = "";
+            Assert.False(note.GetEWSPosition(true, ref hidden, ref position));
+            Assert.Equal("", position);
         }
 
         static void EwsPositionFromTheRegistry()
@@ -204,8 +214,8 @@ namespace Tests
             var check = ServicePointManager.ServerCertificateValidationCallback;
             string log = Path.Combine(TestEnvironment.EventLogDir, "ZALVINEX.log");
             int before = File.Exists(log) ? File.ReadAllLines(log).Length : 0;
-            // A chain error without a chain to look into: a self-signed certificate, accepted.
-            Assert.True(check(null, null, null, SslPolicyErrors.RemoteCertificateChainErrors));
+            // A chain error without a chain to look into: a self-signed certificate, refused.
+            Assert.False(check(null, null, null, SslPolicyErrors.RemoteCertificateChainErrors));
             Assert.False(check(null, null, null, SslPolicyErrors.RemoteCertificateChainErrors | SslPolicyErrors.RemoteCertificateNameMismatch));
             Assert.False(check(null, null, null, SslPolicyErrors.RemoteCertificateNameMismatch));
             Assert.False(check(null, null, null, SslPolicyErrors.RemoteCertificateNotAvailable));

@@ -188,6 +188,11 @@ namespace AlmeZo.ZALVINEX.Utilities
                         catch (System.Exception ex)
                         {
                             utilDebug.LogException(ex);
+                            if (m_RemoteRunspace != null)
+                            {
+                                m_RemoteRunspace.Close();
+                                m_RemoteRunspace = null;
+                            }
                         }
                     }
                     else
@@ -272,7 +277,10 @@ namespace AlmeZo.ZALVINEX.Utilities
         {
             int tls12Enabled = 0;
             RegistryKey net45Key = Registry.LocalMachine.OpenSubKey(REGISTRY_KEY_DOTNET_FRAMEWORK_V40FULL_PATH);
-            if (net45Key == null || net45Key.GetValue("Release") == null)
+            object objRelease = (net45Key == null) ? null : net45Key.GetValue("Release");
+            if (net45Key != null)
+                net45Key.Close();
+            if (objRelease == null)
             {
                 return false;
             }
@@ -282,6 +290,7 @@ namespace AlmeZo.ZALVINEX.Utilities
                 return false;
             }
             object objEnabled = key3.GetValue("Enabled");
+            key3.Close();
             if (objEnabled == null)
             {
                 return false;
@@ -990,6 +999,8 @@ namespace AlmeZo.ZALVINEX.Utilities
                                         utilDebug.LogMsg("Insert EWS URL into cache: " + strEWSUrl);
                                     }
                                 }
+                                for (; i < arrayEWSURLInfo.Length; i++)
+                                    arrayEWSURLInfo[i] = new stEWSInfo("", false);
                                 break;
                             }
                         }
@@ -1016,6 +1027,8 @@ namespace AlmeZo.ZALVINEX.Utilities
                             utilDebug.LogMsg("Got the local EWS url from cmdlet: " + strEWSPosition);
                             break;
                         }
+                        strEWSPosition = "";
+                        bResult = false;
                     }
                     else
                     {
@@ -1061,9 +1074,9 @@ namespace AlmeZo.ZALVINEX.Utilities
                 Console.WriteLine("response: status code = " + response.StatusCode);
                 if (HttpStatusCode.OK == response.StatusCode)
                 {
-                    response.Close();
                     bResult = true;
                 }
+                response.Close();
             }
             catch (WebException e)
             {
@@ -1079,6 +1092,7 @@ namespace AlmeZo.ZALVINEX.Utilities
                     {
                         bResult = true;  
                     }
+                    e.Response.Close();
                 }
                 else
                 {
@@ -1138,7 +1152,7 @@ namespace AlmeZo.ZALVINEX.Utilities
                         if ((certificate.Subject == certificate.Issuer) &&
                            (status.Status == X509ChainStatusFlags.UntrustedRoot))
                         {
-                            // Self-signed certificates with an untrusted root are valid.
+                            // A self-signed certificate with an untrusted root is reported as such below, and refused.
                             continue;
                         }
                         else
@@ -1165,8 +1179,8 @@ namespace AlmeZo.ZALVINEX.Utilities
                 if (bDayChanged)
                     s_eventLog.WriteEventLog((UInt32)utilEventLog.EVTID_SELF_SIGNED_CERTIFICATE,
                         resE12Hook.strings.IDS_EVTID_SELF_SIGNED_CERTIFICATE);
-                utilDebug.LogMsg(resE12Hook.strings.IDS_EVTID_SELF_SIGNED_CERTIFICATE, "NotificationEWS::CertificateValidationCallBack()");
-                return true;
+                utilDebug.LogOpFail(resE12Hook.strings.IDS_EVTID_SELF_SIGNED_CERTIFICATE, "NotificationEWS::CertificateValidationCallBack()");
+                return false;
             }
             else if (0 != (sslPolicyErrors & SslPolicyErrors.RemoteCertificateNameMismatch))
             {
