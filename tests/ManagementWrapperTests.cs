@@ -64,9 +64,8 @@ namespace Tests
             Assert.Equal("Alice Adams;", server.GetUserName("alice"));
             Assert.Equal("", server.GetUserName("nobody"));
             Assert.True(server.IsUserHaveManagementRole("Mailbox Import Export", "admin"));
-            // Bob holds the role only through a delegating assignment, which the local branch
-            // leaves out and the remote branch does not.
-            Assert.Equal(IsRemote, server.IsUserHaveManagementRole("Mailbox Import Export", "bob"));
+            // Bob holds the role only through a delegating assignment, which both branches leave out.
+            Assert.False(server.IsUserHaveManagementRole("Mailbox Import Export", "bob"));
             Assert.False(server.IsUserHaveManagementRole("Mailbox Import Export", "alice"));
             wrapper.Uninit();
         }
@@ -147,6 +146,12 @@ namespace Tests
             Assert.Equal(@"C:\DB\PF1.edb", byGuid.GetEdbFilePath());
             Assert.False(new StoreDB().OpenByGUID(StoreDBType.Mailbox, "aaaaaaaa-bbbb-cccc-dddd-eeeeeeeeeeee"));
             Assert.False(new StoreDB().Open(StoreDBType.PublicFolder, "EX01", "SG1", "DB1"));
+
+            // The discovery mailbox's Guid is empty (null): the others' are still listed.
+            var found = new System.Collections.Generic.Dictionary<string, string>();
+            Assert.True(StoreDB.GetMailboxWithGUID("DB1", ref found));
+            Assert.Equal("alice@test.local;bob@test.local;discovery@test.local;", found["PrimarySmtpAddress"]);
+            Assert.Equal("a1a1a1a1-0000-0000-0000-000000000001;b2b2b2b2-0000-0000-0000-000000000002;", found["Guid"]);
             wrapper.Uninit();
         }
 

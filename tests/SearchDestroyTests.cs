@@ -61,8 +61,11 @@ namespace Tests
             Assert.True(new SetupActionImp().ExecutePSCommand("if ((Get-RpcClientAccess -Server EX03).EncryptionRequired) { throw 'still required' }"));
             int concurrency, mailboxes;
             Assert.True(sd.GetDiscoveryThrottling("discovery@test.local", out concurrency, out mailboxes));
-            Assert.Equal(new[] { 3, 100 }, new[] { concurrency, mailboxes });
+            Assert.Equal(new[] { 3, int.MaxValue }, new[] { concurrency, mailboxes });
             Assert.True(sd.GetDiscoveryThrottling("alice@test.local", out concurrency, out mailboxes));
+            Assert.Equal(new[] { 2, 5000 }, new[] { concurrency, mailboxes });
+            // Carol's own policy sets no discovery limits: the Global one answers.
+            Assert.True(sd.GetDiscoveryThrottling("carol@test.local", out concurrency, out mailboxes));
             Assert.Equal(new[] { 2, 5000 }, new[] { concurrency, mailboxes });
             Assert.True(sd.GetUserHasMailboxExportRole("admin", out error));
             Assert.False(sd.GetUserHasMailboxExportRole("alice", out error));

@@ -1,6 +1,8 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Security;
 using System.Text;
 using System.Xml;
 using AlmeZo.ZALVINEX.Utilities;
@@ -43,17 +45,23 @@ namespace Tests
             string kept = Put(Path.Combine(task, "Bob Brown-201412", "Primary Mailbox", "Inbox"), "Invoice", "Pay now");
             Put(Path.Combine(task, "Bob Brown-201412", "Primary Mailbox", "Inbox", "Old"), "Older", "Old body");
             Put(Path.Combine(task, "Carol Cole-201412", "Archive Mailbox", "Sent Items"), "Sent", "Body");
+            // A result folder named "mailbox.domain", with no hyphen.
+            Put(Path.Combine(task, "dave.test.local", "Primary Mailbox", "Inbox"), "Hello", "Hi");
 
             var parser = new SearchResultMessageParser();
             Assert.Equal(0, parser.Init("admin", "TEST", "secret", Uri));
+            // A self-signed server certificate (a chain error) is refused.
+            Assert.False(ServicePointManager.ServerCertificateValidationCallback(null, null, null, SslPolicyErrors.RemoteCertificateChainErrors));
             string xml = Path.Combine(Store, "..", "result.xml");
             Assert.Equal(1, parser.ParseResultMessages("discovery@test.local", "NoSuchTask", xml + ".none", "\\"));
+            // The output file of a failed parse is closed: it can be written again.
+            File.WriteAllText(xml + ".none", "");
             Assert.Equal(0, parser.ParseResultMessages("discovery@test.local", "Search-1", xml, "\\"));
 
             var doc = new XmlDocument();
             doc.Load(xml);
             var messages = doc.SelectNodes("/root/message").Cast<XmlElement>().ToList();
-            Assert.Equal(3, messages.Count);
+            Assert.Equal(4, messages.Count);
             XmlElement invoice = messages.Single(m => m.GetAttribute("srm_msg_subject") == "Invoice");
             Assert.Equal("Search-1", invoice.GetAttribute("srm_task_name"));
             Assert.Equal(Path.GetFileNameWithoutExtension(kept), invoice.GetAttribute("srm_msg_id"));
@@ -66,6 +74,7 @@ namespace Tests
             Assert.Equal(File.GetLastWriteTime(kept).ToString("s"), invoice.GetAttribute("srm_msg_date"));
             Assert.Equal("Primary Mailbox\\Inbox\\Old", messages.Single(m => m.GetAttribute("srm_msg_subject") == "Older").GetAttribute("srm_orig_folder"));
             Assert.Equal("Carol Cole", messages.Single(m => m.GetAttribute("srm_msg_subject") == "Sent").GetAttribute("srm_orig_mbx"));
+            Assert.Equal("dave.test.local", messages.Single(m => m.GetAttribute("srm_msg_subject") == "Hello").GetAttribute("srm_orig_mbx"));
 
             Assert.Equal(0, parser.DeleteResultMessage(Path.GetFileNameWithoutExtension(kept)));
             Assert.False(File.Exists(kept));
@@ -100,6 +109,7 @@ namespace Tests
             var deleter = new SearchResultMessageDeleter();
             Assert.False(deleter.Init(Uri, "Nobody", "Primary Mailbox", "Archive Mailbox"));
             Assert.True(deleter.Init(Uri, "Bob Brown", "Primary Mailbox", "Archive Mailbox"));
+            Assert.False(ServicePointManager.ServerCertificateValidationCallback(null, null, null, SslPolicyErrors.RemoteCertificateChainErrors | SslPolicyErrors.RemoteCertificateNameMismatch));
             Assert.False(deleter.Delete("Primary Mailbox\\Inbox\\NoSuchFolder", "\\", key));
             Assert.False(deleter.Delete("", "\\", key));
 

@@ -68,6 +68,11 @@ namespace AlmeZo.IMSecurity.Utilities
                     catch (Exception e)
                     {
                         utilDebug.LogException(e, "CmdletWrapper::Init()");
+                        if (m_runspace != null)
+                        {
+                            m_runspace.Dispose();
+                            m_runspace = null;
+                        }
                     }
                 }
                 else

@@ -160,9 +160,8 @@ namespace AlmeZo.IMSecurity.Utilities
                 int i = 0;
                 foreach (PSObject element in objs)
                 {
-                    // A missing member throws here. The catch below then returns the array as far
-                    // as it was filled, and slots not reached stay null. If Invoke itself throws,
-                    // the method returns null.
+                    // A missing member throws here. The catch below then returns null, as it does
+                    // when Invoke itself throws.
                     strDatas[i++] = element.Members[keykord].Value.ToString();
                 }
                 i = 0;
@@ -176,6 +175,7 @@ namespace AlmeZo.IMSecurity.Utilities
             {
                 utilDebug.LogOpFail("Executing command: failed");
                 utilDebug.LogException(e);
+                strDatas = null;
             }
             utilDebug.LogFuncCallOut("SetupActionImp::GetCsCmdOutput()");
             return strDatas;
@@ -293,6 +293,11 @@ namespace AlmeZo.IMSecurity.Utilities
             // Because it is not possible to create 2 pools with the same pool ID.
             int i1 = 0;
             string[] result = GetCsCmdOutput("Get-CsTrustedApplicationPool", "PoolFqdn");
+            if (result == null)
+            {
+                utilDebug.LogFuncCallOut("SetupActionImp::NewTrustApplicationPool()");
+                return false;
+            }
 
             for (i1 = 0; i1 < result.Length; i1++)
             {
@@ -346,6 +351,11 @@ namespace AlmeZo.IMSecurity.Utilities
             int i1 = 0;
             // Each returned Identity string is used only for the containment check below.
             string[] result = GetCsCmdOutput("Get-CsTrustedApplication", "Identity");
+            if (result == null)
+            {
+                utilDebug.LogFuncCallOut("SetupActionImp::NewTrustApplication()");
+                return false;
+            }
       
             for ( i1 = 0; i1 < result.Length; i1++)
             {
@@ -418,7 +428,7 @@ namespace AlmeZo.IMSecurity.Utilities
             if (!string.IsNullOrEmpty(strSipAddress))
             {
                 string[] strDomains = GetCsCmdOutput("Get-CsSipDomain", "Identity");
-                if (strDomains.Length > 0)
+                if (strDomains != null && strDomains.Length > 0)
                 {
                     strSipUri = "sip:" + strSipAddress + "@" + strDomains[0];
                     utilDebug.LogMsg("The sip address for TrustApplicationEndPoint: " + strSipUri);
@@ -602,7 +612,9 @@ namespace AlmeZo.IMSecurity.Utilities
             if (it_worked)
             {
                 string[] result = GetCsCmdOutput("Get-CsTrustedApplication", "Identity");
-                for (i = 0; i < result.Length; i++)
+                // A failed listing reports failure and removes nothing more.
+                it_worked = (result != null);
+                for (i = 0; it_worked && i < result.Length; i++)
                 {
                     // Only the first application whose Identity contains both the local pool and
                     // the literal im_security is removed. An application registered under a custom
@@ -626,8 +638,10 @@ namespace AlmeZo.IMSecurity.Utilities
                 string[] result = GetCsCmdOutput("Get-CsTrustedApplication", "Identity");
 
                 // if there are applications are using the trustapplication pool 
-                // skip removing the trustapplication pool
-                if (result.Length != 0) {
+                // skip removing the trustapplication pool; a failed listing reports failure
+                if (result == null)
+                    it_worked = bShouldRemove = false;
+                else if (result.Length != 0) {
                     for (i1 = 0; i1 < result.Length; i1++)
                     {
                         if (result[i1].Contains(strLocalPool))

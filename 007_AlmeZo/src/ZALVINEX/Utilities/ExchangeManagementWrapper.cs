@@ -27,6 +27,7 @@ namespace AlmeZo.ZALVINEX.Utilities
 
             if (null != key1)
             {
+                key1.Close();
                 return ExchangeVersion.Exchange2013;
             }
             else
@@ -34,6 +35,7 @@ namespace AlmeZo.ZALVINEX.Utilities
                 Microsoft.Win32.RegistryKey key2 = key.OpenSubKey(@"SOFTWARE\Microsoft\ExchangeServer\v14\Setup");
                 if (null != key2)
                 {
+                    key2.Close();
                     return ExchangeVersion.Exchange2010;
                 }
                 else
@@ -113,6 +115,7 @@ namespace AlmeZo.ZALVINEX.Utilities
         {
             // The name is stored before the lookup, so GetName returns it even when Open fails.
             m_strExServerName = strExServerName;
+            m_exServer = null;
             if (CmdletWrapper.m_bConfigureLocalCall)
             {
                 try
@@ -121,8 +124,7 @@ namespace AlmeZo.ZALVINEX.Utilities
                     foreach (PSObject PSObj in result)
                     {
                         // Only the first returned object is kept. An identity matching nothing
-                        // leaves m_exServer unchanged, which is null on a fresh instance but keeps
-                        // an earlier server if Open is called again.
+                        // leaves m_exServer null.
                         m_exServer = PSObj;
                         break;
                     }
@@ -133,9 +135,6 @@ namespace AlmeZo.ZALVINEX.Utilities
                     m_exServer = null;
                 }
 
-                // When Open is called again with an unknown name after a successful call, this
-                // still returns true with the previous server's object, while GetName reports the
-                // new name.
                 return (m_exServer != null);
             }
 
@@ -477,12 +476,10 @@ namespace AlmeZo.ZALVINEX.Utilities
             // GetUserName returns the names joined by semicolons, so only the first match is used
             // when the account resolves to more than one user.
             string strName = GetUserName(user);
-            // Split always returns at least one element, even for an empty string, so the else
-            // branch below is never reached. An empty lookup result makes strRealUser empty rather
-            // than falling back to the original account.
+            // An empty lookup result falls back to the original account.
             string[] temp = strName.Split(';');
             String strRealUser = "";
-            if (temp.Length > 0)
+            if (temp[0].Length > 0)
             {
                 strRealUser = temp[0];
                 utilDebug.LogMsg("strRealUser = " + strRealUser, "IsUserHaveManagementRole");
@@ -492,8 +489,7 @@ namespace AlmeZo.ZALVINEX.Utilities
                 strRealUser = user;
                 utilDebug.LogMsg("Error! can't get user name, use original name, strRealUser = " + strRealUser, "IsUserHaveManagementRole");
             }
-            // This flag picks the command text used on the local path only. The hosted path builds
-            // its command with neither -Delegating nor the filter pipeline.
+            // This flag picks whether -Delegating $false is passed, on both paths.
             bool b3SP2NewCmdlet = false;
             Microsoft.Win32.RegistryKey key = Microsoft.Win32.Registry.LocalMachine;
             Microsoft.Win32.RegistryKey key2 = key.OpenSubKey(@"SOFTWARE\Microsoft\ExchangeServer\v15\Setup");
@@ -503,6 +499,7 @@ namespace AlmeZo.ZALVINEX.Utilities
                 // than leaving the flag false. The exception is not caught in this method.
                 string exMajorVer = key2.GetValue("MsiProductMajor").ToString();
                 string exMinorVer = key2.GetValue("MsiProductMinor").ToString();
+                key2.Close();
                 if (!string.IsNullOrEmpty(exMajorVer) && !string.IsNullOrEmpty(exMinorVer))
                 {
                     // Only product version 15.2 drops "-Delegating $false". Every other version,
@@ -534,6 +531,8 @@ namespace AlmeZo.ZALVINEX.Utilities
                     // below instead.
                     command.AddCommand("Get-ManagementRoleAssignment");
                     command.AddParameter("Role", role);
+                    if (!b3SP2NewCmdlet)
+                        command.AddParameter("Delegating", false);
                     command.AddParameter("GetEffectiveUsers");
                     powerShell.Commands = command;
 
@@ -1014,6 +1013,7 @@ namespace AlmeZo.ZALVINEX.Utilities
         public bool Open(string strIdentity)
         {
             m_strIdentity = strIdentity;
+            m_Queue = null;
 
             if (CmdletWrapper.m_bConfigureLocalCall)
             {
@@ -1025,7 +1025,7 @@ namespace AlmeZo.ZALVINEX.Utilities
                     foreach (PSObject PSObj in result)
                     {
                         // As in the other Open methods, only the first match is kept, and a lookup
-                        // that returns nothing leaves any earlier queue object in place.
+                        // that returns nothing leaves no queue object.
                         m_Queue = PSObj;
                         break;
                     }

@@ -69,7 +69,7 @@ namespace AlmeZo.ZALVINEX.Utilities
 					{
 						if ( (certificate.Subject == certificate.Issuer) &&  (status.Status == X509ChainStatusFlags.UntrustedRoot) )
 						{
-							// Self-signed certificates with an untrusted root are valid. 
+							// A self-signed certificate with an untrusted root is refused below.
 							continue;
 						}
 						else
@@ -86,9 +86,9 @@ namespace AlmeZo.ZALVINEX.Utilities
 				}
 
                 // When processing reaches this line, the only errors in the certificate chain are untrusted root errors for self-signed certificates. 
-				// These certificates are valid; to allow the server to use a self-signed certificate, the method returns true.
-                utilDebug.LogMsg("Server certificate success, self-signed certificates", "SearchResultMessageDeleter::CertificateValidationCallBack()");
-				return true;
+				// A self-signed certificate is not trusted, so the method returns false.
+                utilDebug.LogOpFail("Server certificate failed, self-signed certificates", "SearchResultMessageDeleter::CertificateValidationCallBack()");
+				return false;
 			}
 
 			if ( (sslPolicyErrors & System.Net.Security.SslPolicyErrors.RemoteCertificateNameMismatch) != 0 )

@@ -2493,7 +2493,7 @@ namespace AlmeZo.ZALVINEX.Utilities
                     out sStrMaxConcurrency,
                     out sStrMaxMailboxes);
             }
-            else
+            if (!bRet)
             {
                 if (GetThrottlingPolicy(GET_THROTTLING_BY_SCOPE,
                     "Organization",
@@ -2515,10 +2515,9 @@ namespace AlmeZo.ZALVINEX.Utilities
             if (bRet)
             {
                 // These conversions run only after GetThrottlingPolicy returned true, which
-                // guarantees both strings are non-empty, but a non-numeric value would still throw
-                // here because this method has no try block.
-                maxConcurrency = Convert.ToInt32(sStrMaxConcurrency);
-                maxMailboxes = Convert.ToInt32(sStrMaxMailboxes);
+                // guarantees both strings are non-empty; a limit of Unlimited becomes Int32.MaxValue.
+                maxConcurrency = sStrMaxConcurrency.Equals("Unlimited", StringComparison.OrdinalIgnoreCase) ? Int32.MaxValue : Convert.ToInt32(sStrMaxConcurrency);
+                maxMailboxes = sStrMaxMailboxes.Equals("Unlimited", StringComparison.OrdinalIgnoreCase) ? Int32.MaxValue : Convert.ToInt32(sStrMaxMailboxes);
             }
             // When every lookup fails both outputs stay at zero and false is returned, so callers
             // must check the return value before treating zero as a limit.
@@ -2684,6 +2683,8 @@ namespace AlmeZo.ZALVINEX.Utilities
                             // lookup, are read.
                             if (bRtaType || GET_THROTTLING_BY_NAME == type || CmdletWrapper.m_bConfigureLocalCall)
                             {
+                                maxConcurrency = "";
+                                maxMailboxes = "";
                                 PSPropertyInfo psMaxConcurrency = result.Properties["DiscoveryMaxConcurrency"];
                                 if (psMaxConcurrency != null
                                     && psMaxConcurrency.Value != null)

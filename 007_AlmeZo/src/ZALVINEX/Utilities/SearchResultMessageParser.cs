@@ -97,7 +97,7 @@ namespace AlmeZo.ZALVINEX.Utilities
                     {
                         if ((certificate.Subject == certificate.Issuer) && (status.Status == X509ChainStatusFlags.UntrustedRoot))
                         {
-                            // Self-signed certificates with an untrusted root are valid.
+                            // A self-signed certificate with an untrusted root is refused below.
                         }
                         else
                         {
@@ -113,10 +113,10 @@ namespace AlmeZo.ZALVINEX.Utilities
                 }
 
                 // When processing reaches this line, the only errors in the certificate chain are
-                // untrusted root errors for self-signed certificates. These certificates are valid
-                // for default Exchange server installations, so return true.
-                utilDebug.LogMsg("Server certificate success, self-signed certificates", "SearchResultMessageParser::CertificateValidationCallBack()");
-                return true;
+                // untrusted root errors for self-signed certificates. These certificates are not
+                // trusted, so return false.
+                utilDebug.LogOpFail("Server certificate failed, self-signed certificates", "SearchResultMessageParser::CertificateValidationCallBack()");
+                return false;
             }
             else
             {
@@ -158,6 +158,10 @@ namespace AlmeZo.ZALVINEX.Utilities
                     retValue = ParseSearchResultMessages(folder, sTaskName, ref xmlWriter, sPathSeparator);
 
                     CloseFile(ref xmlWriter);
+                }
+                else
+                {
+                    xmlWriter.Close();
                 }
             }
 
@@ -317,6 +321,7 @@ namespace AlmeZo.ZALVINEX.Utilities
                 int pageSize = 100;
                 int offset = 0;   // offset = offset + pageSize
                 int total = 0;  // total found folder count
+                ParseErrorCode retValue = ParseErrorCode.Success;
                 do
                 {
                     //find the result folder 
@@ -338,19 +343,23 @@ namespace AlmeZo.ZALVINEX.Utilities
                         // Get target folder "MailboxName.Domain" or "Mailbox-GUID"
                         Folder folder = findFolderResults.Folders[i];
                         string displayName = folder.DisplayName;
-                        string sPath = displayName.Substring(0, displayName.LastIndexOf('-'));
+                        int iDashPos = displayName.LastIndexOf('-');
+                        string sPath = (iDashPos < 0) ? displayName : displayName.Substring(0, iDashPos);
 
-                        if (ParseErrorCode.Stopped == ParseMbxMessagesRecursively(folder, sPath, sTaskName, ref xmlWriter, sPathSeparator))
+                        ParseErrorCode mbxValue = ParseMbxMessagesRecursively(folder, sPath, sTaskName, ref xmlWriter, sPathSeparator);
+                        if (ParseErrorCode.Stopped == mbxValue)
                         {
                             utilDebug.LogMsg("SearchResultMessageParser::ParseSearchResultMessages(), Stop parsing messages in any other mailbox, because user choose to stop search", "SearchDestroy.cs");                            
                             return ParseErrorCode.Stopped;
                         }
+                        if (ParseErrorCode.Success != mbxValue)
+                            retValue = mbxValue;
                     }
                     
                     offset += pageSize;
                 } while (offset < total);
                 
-                return ParseErrorCode.Success;
+                return retValue;
             }
             catch (Exception e)
             {
@@ -373,7 +382,8 @@ namespace AlmeZo.ZALVINEX.Utilities
             try
             {
                 // Browsing all messages in current folder
-                if (ParseErrorCode.Stopped == ParseMessages(folder, path, sTaskName, ref xmlWriter, sPathSeparator))
+                ParseErrorCode retValue = ParseMessages(folder, path, sTaskName, ref xmlWriter, sPathSeparator);
+                if (ParseErrorCode.Stopped == retValue)
                 {
                     utilDebug.LogMsg("SearchResultMessageParser::ParseMbxMessagesRecursively(), Stop parsing messages in any other folder, because user choose to stop search", "SearchDestroy.cs");
                     return ParseErrorCode.Stopped;
@@ -410,17 +420,20 @@ namespace AlmeZo.ZALVINEX.Utilities
                         string newPath = path + sPathSeparator + displayName;
 
                         // Recursively backup contents of the child folders
-                        if (ParseErrorCode.Stopped == ParseMbxMessagesRecursively(tmpFolder, newPath, sTaskName, ref xmlWriter, sPathSeparator))
+                        ParseErrorCode subValue = ParseMbxMessagesRecursively(tmpFolder, newPath, sTaskName, ref xmlWriter, sPathSeparator);
+                        if (ParseErrorCode.Stopped == subValue)
                         {
                             utilDebug.LogMsg("SearchResultMessageParser::ParseMbxMessagesRecursively(), Stop parsing messages in any other sub folder, because user choose to stop search", "SearchDestroy.cs");
                             return ParseErrorCode.Stopped;
                         }
+                        if (ParseErrorCode.Success != subValue)
+                            retValue = subValue;
                     }
                     
                     offset += pageSize;
                 } while (offset < total);
                 
-                return ParseErrorCode.Success;
+                return retValue;
             }
             catch (Exception e)
             {
@@ -552,8 +565,8 @@ namespace AlmeZo.ZALVINEX.Utilities
             try
             {
                 int index = path.IndexOf(sPathSeparator);
-                string sMbx = path.Substring(0, index);
-                string sFolder = path.Substring(index + sPathSeparator.Length);
+                string sMbx = (index < 0) ? path : path.Substring(0, index);
+                string sFolder = (index < 0) ? "" : path.Substring(index + sPathSeparator.Length);
 
                 xmlWriter.WriteStartElement("message");
 

@@ -41,6 +41,7 @@ namespace AlmeZo.ZALVINEX.Utilities
             // when Open fails.
             m_strExServerName = strExServerName;
             m_strSGName = strSGName;
+            m_StorageGroup = null;
             if (CmdletWrapper.m_bConfigureLocalCall)
             {  
                 try

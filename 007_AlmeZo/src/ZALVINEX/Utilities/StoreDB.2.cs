@@ -60,12 +60,13 @@ namespace AlmeZo.ZALVINEX.Utilities
 
             utilDebug.LogMsg(strGetMbxCmd, "StoreDB.cs");
             PowerShell powershell = null;
+            CmdletWrapper cmdlet = new CmdletWrapper();
+            bool bInit = false;
             try
             {
-                CmdletWrapper cmdlet = new CmdletWrapper();
-                // Init must succeed before any Invoke. Uninit is paired with it only on the path
-                // that returns normally.
-                bool bInit = cmdlet.Init(false);
+                // Init must succeed before any Invoke. Uninit is paired with it on the normal path
+                // and in the catch.
+                bInit = cmdlet.Init(false);
                 if (false == bInit)
                 {
                     utilDebug.LogMsg("Init cmdlet wrapper failed", "StoreDB.cs");
@@ -177,8 +178,8 @@ namespace AlmeZo.ZALVINEX.Utilities
                     }
 
                     // Second pass: queries each database again and fills the array in the same
-                    // order. If a database gained mailboxes between the passes, the array is
-                    // smaller than the second result.
+                    // order. If the mailbox count changed between the passes, the array is resized
+                    // to what the second pass found.
                     m_MbxList = new CExchangeMB[totalMbx];
                     // iMbx is the running slot across all databases. For example, with databases
                     // of 3 and 2 mailboxes, the second database fills slots 3 and 4.
@@ -208,6 +209,8 @@ namespace AlmeZo.ZALVINEX.Utilities
                                 // results and iMbx indexes the combined array.
                                 for (int i = 0; i < psobj.Count; ++i, ++iMbx)
                                 {
+                                    if (iMbx >= m_MbxList.Length)
+                                        Array.Resize(ref m_MbxList, iMbx + 1);
                                     CExchangeMB MbxItem = new CExchangeMB();
 
                                     try
@@ -253,6 +256,8 @@ namespace AlmeZo.ZALVINEX.Utilities
                             }
                         }
                     }
+                    if (iMbx < m_MbxList.Length)
+                        Array.Resize(ref m_MbxList, iMbx);
 
                 }
 
@@ -263,6 +268,8 @@ namespace AlmeZo.ZALVINEX.Utilities
             }
             catch (System.Exception e)
             {
+                if (bInit)
+                    cmdlet.Uninit(false);
                 utilDebug.LogException(e, "StoreDB.cs");
                 bRet = false;
             }
@@ -297,10 +304,11 @@ namespace AlmeZo.ZALVINEX.Utilities
 
             utilDebug.LogMsg(strGetMbxCmd, "StoreDB.cs");
             PowerShell powershell = null;
+            CmdletWrapper cmdlet = new CmdletWrapper();
+            bool bInit = false;
             try
             {
-                CmdletWrapper cmdlet = new CmdletWrapper();
-                bool bInit = cmdlet.Init(false);
+                bInit = cmdlet.Init(false);
                 if (false == bInit)
                 {
                     utilDebug.LogMsg("Init cmdlet wrapper failed", "StoreDB.cs");
@@ -487,6 +495,8 @@ namespace AlmeZo.ZALVINEX.Utilities
             }
             catch (System.Exception e)
             {
+                if (bInit)
+                    cmdlet.Uninit(false);
                 utilDebug.LogException(e, "StoreDB.cs");
                 bRet = false;
             }
@@ -561,6 +571,8 @@ namespace AlmeZo.ZALVINEX.Utilities
             strServerName = null;
  
             PowerShell powershell = null;
+            CmdletWrapper cmdlet = new CmdletWrapper();
+            bool bInit = false;
             try
             {
                 // The name is quoted because it is placed inside the script text.
@@ -570,8 +582,7 @@ namespace AlmeZo.ZALVINEX.Utilities
 
                 utilDebug.LogMsg(strGetMountedServerCmd, "StoreDB.cs");
 
-                CmdletWrapper cmdlet = new CmdletWrapper();
-                bool bInit = cmdlet.Init(false);
+                bInit = cmdlet.Init(false);
                 if (false == bInit)
                 {
                     utilDebug.LogMsg("Init cmdlet wrapper failed", "StoreDB.cs");
@@ -650,6 +661,8 @@ namespace AlmeZo.ZALVINEX.Utilities
             }
             catch (System.Exception e)
             {
+                if (bInit)
+                    cmdlet.Uninit(false);
                 // Any exception resets the out value, so a partly set server name is never
                 // returned.
                 strServerName = null;

@@ -30,6 +30,7 @@ namespace AlmeZo.ZALVINEX.Utilities
             m_strExServerName = strExServerName;
             m_strSGName = strSGName;
             m_strDBName = strDBName;
+            m_StoreDB = null;
 
             if (CmdletWrapper.m_bConfigureLocalCall)
             {
@@ -59,8 +60,7 @@ namespace AlmeZo.ZALVINEX.Utilities
                         collectionMailbox = CmdletWrapper.Invoke(strCmdletType + " -Identity \"" + EscapeArgument(m_strExServerName) + "\\" + EscapeArgument(m_strSGName) + "\\" + EscapeArgument(m_strDBName) + "\" -status");
                     }
                     // Only the first object returned is kept. If the result set is empty,
-                    // m_StoreDB keeps whatever it held before this call, so an earlier successful
-                    // Open still counts as success.
+                    // m_StoreDB stays null and Open fails.
                     foreach (PSObject pso in collectionMailbox)
                     {
                         m_StoreDB = pso;
@@ -456,8 +456,8 @@ namespace AlmeZo.ZALVINEX.Utilities
 				String cmdlet = "Get-DistributionGroup -ResultSize unlimited" ;				
 				if(CmdletWrapper.m_bConfigureLocalCall)
 				{
-					// bRet is overwritten by each later call, so the final value reflects only the
-					// last lookup.
+					// bRet is overwritten by each later group lookup; the mailbox lookups below
+					// then keep any failure.
 					bRet = CmdletWrapper.GetAllDistributionGroupNames(cmdlet, "PrimarySmtpAddress", ref GroupDisplayNames);											
 				}
 				else
@@ -537,9 +537,8 @@ namespace AlmeZo.ZALVINEX.Utilities
 						{
 							cmdlet = "Get-Mailbox -identity \"" + EscapeArgument(item) + "\" -ResultSize unlimited";							
 							// Each remaining entry is a separate Get-Mailbox call, so n addresses
-							// cost n round trips. Any entry that is not a mailbox only affects
-							// bRet.
-							bRet = CmdletWrapper.GetAllObjectsValuesWithMailboxNames(cmdlet, ref arsObject, ref dictMailboxGuid);
+							// cost n round trips. A failed lookup makes bRet false.
+							bRet = CmdletWrapper.GetAllObjectsValuesWithMailboxNames(cmdlet, ref arsObject, ref dictMailboxGuid) && bRet;
 						}
 						else
 						{
@@ -550,7 +549,7 @@ namespace AlmeZo.ZALVINEX.Utilities
 
 							powerShellInstance.Commands = command;
 
-							bRet = CmdletWrapper.GetAllObjectsValuesWithMailboxNames(powerShellInstance, ref arsObject, ref dictMailboxGuid);
+							bRet = CmdletWrapper.GetAllObjectsValuesWithMailboxNames(powerShellInstance, ref arsObject, ref dictMailboxGuid) && bRet;
 						}
                     }
 				}
@@ -803,15 +802,14 @@ namespace AlmeZo.ZALVINEX.Utilities
                 {
                     string primarySmtpAddress;
                     string guid;
-                    // The return value is ignored. On failure both outputs are "", and an entry
-                    // with an empty address and GUID is still added once.
-                    GetMailboxInfo(smtpAddress, out primarySmtpAddress, out guid);
+                    // A mailbox that cannot be looked up adds no entry.
+                    bool bFound = GetMailboxInfo(smtpAddress, out primarySmtpAddress, out guid);
                     CMailboxInfo mailboxInfo = new CMailboxInfo
                     {
                         PrimarySmtpAddress = primarySmtpAddress,
                         MailboxGuid = guid
                     };
-                    if (!mailboxInfoList.Any(m => m.PrimarySmtpAddress == mailboxInfo.PrimarySmtpAddress && m.MailboxGuid == mailboxInfo.MailboxGuid))
+                    if (bFound && !mailboxInfoList.Any(m => m.PrimarySmtpAddress == mailboxInfo.PrimarySmtpAddress && m.MailboxGuid == mailboxInfo.MailboxGuid))
                         mailboxInfoList.Add(mailboxInfo);
                 }
             }

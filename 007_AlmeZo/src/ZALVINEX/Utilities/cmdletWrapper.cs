@@ -94,6 +94,7 @@ namespace AlmeZo.ZALVINEX.Utilities
                                 if (setupKey != null)
                                 {
                                     bExchange2010 = true;
+                                    setupKey.Close();
                                 }
                                 if (bExchange2010 == false)
                                 {
@@ -101,6 +102,7 @@ namespace AlmeZo.ZALVINEX.Utilities
                                     if (setupKey != null)
                                     {
                                         bExchange2010 = true;
+                                        setupKey.Close();
                                     }
                                 }
                                 if (bExchange2010)
@@ -247,7 +249,7 @@ namespace AlmeZo.ZALVINEX.Utilities
                     {
                         PSPropertyInfo sGroupName = result.Properties[strName];
 
-                        if (sGroupName != null && sGroupName.Value.ToString().Length > 0)
+                        if (sGroupName != null && sGroupName.Value != null && sGroupName.Value.ToString().Length > 0)
                         {
                             strValues += sGroupName.Value;
                             strValues += ";"; // for CombinePath function
@@ -283,7 +285,7 @@ namespace AlmeZo.ZALVINEX.Utilities
                 {
                     PSPropertyInfo sGroupName = result.Properties[Properties];
 
-                    if (sGroupName != null && sGroupName.Value.ToString().Length > 0)
+                    if (sGroupName != null && sGroupName.Value != null && sGroupName.Value.ToString().Length > 0)
                     {
                         if (!strNames.Contains(sGroupName.Value.ToString()))
                             strNames.Add(sGroupName.Value.ToString());
@@ -309,7 +311,7 @@ namespace AlmeZo.ZALVINEX.Utilities
                 {
                     PSPropertyInfo sGroupName = result.Properties[Properties];
 
-                    if (sGroupName != null && sGroupName.Value.ToString().Length > 0)
+                    if (sGroupName != null && sGroupName.Value != null && sGroupName.Value.ToString().Length > 0)
                     {
                         if (!strNames.Contains(sGroupName.Value.ToString()))
                             strNames.Add(sGroupName.Value.ToString());
@@ -340,7 +342,7 @@ namespace AlmeZo.ZALVINEX.Utilities
                     {
                         PSPropertyInfo sGroupName = result.Properties[strName];
 
-                        if (sGroupName != null && sGroupName.Value.ToString().Length > 0)
+                        if (sGroupName != null && sGroupName.Value != null && sGroupName.Value.ToString().Length > 0)
                         {
                             strValues += sGroupName.Value;
                             strValues += ";"; // for CombinePath function
@@ -497,6 +499,7 @@ namespace AlmeZo.ZALVINEX.Utilities
 
                         WSManConnectionInfo connectionInfo = GetConnection();
 
+                        m_RemoteRunspace.Dispose();
                         m_RemoteRunspace = RunspaceFactory.CreateRunspace(connectionInfo);
                         m_RemoteRunspace.Open();
                     }
@@ -526,7 +529,7 @@ namespace AlmeZo.ZALVINEX.Utilities
                     {
                         PSPropertyInfo sGroupName = result.Properties[strName];
 
-                        if (sGroupName != null && sGroupName.Value.ToString().Length > 0)
+                        if (sGroupName != null && sGroupName.Value != null && sGroupName.Value.ToString().Length > 0)
                         {
                             strValues += sGroupName.Value;
                             strValues += ";"; // for CombinePath function
@@ -567,7 +570,7 @@ namespace AlmeZo.ZALVINEX.Utilities
                     {
                         PSPropertyInfo sGroupName = result.Properties[strName];
 
-                        if (sGroupName != null && sGroupName.Value.ToString().Length > 0)
+                        if (sGroupName != null && sGroupName.Value != null && sGroupName.Value.ToString().Length > 0)
                         {
                             strValues += sGroupName.Value;
                             strValues += ";"; // for CombinePath function
