@@ -119,7 +119,7 @@ namespace ConsoleApplication1
 
                 xmlConfig = XElement.Parse(jsonConfig);
 
-                mails = xmlConfig.Element("MBXList").Value.Split(';');
+                mails = xmlConfig.Element("MBXList").Value.Split(';').Distinct().ToArray();
                 AC = xmlConfig.Element("AC").Value;
                 HomeDir = xmlConfig.Element("HomeDir").Value;
                 TMASElog = int.Parse(xmlConfig.Element("TMASElog").Value);
@@ -262,7 +262,9 @@ namespace ConsoleApplication1
 
                             result.error += ERROR_MESSAGE + ":" + tmp + "-";
 
+                            mimeM.WaitOne();
                             resultList.Add(mailboxName, result);
+                            mimeM.ReleaseMutex();
  
                             bExceptionError = true;
                         }
@@ -279,7 +281,9 @@ namespace ConsoleApplication1
                         result.processed = 0;
                         result.error = "No";
 
+                        mimeM.WaitOne();
                         resultList.Add(mailboxName, result);
+                        mimeM.ReleaseMutex();
                     }
 
                     continue;
@@ -291,10 +295,9 @@ namespace ConsoleApplication1
                 resultNormal.total = totalc;
                 resultNormal.processed = 0;
 
-                resultList.Add(mailboxName, resultNormal);
-
                 // thread safe
                 mimeM.WaitOne();
+                resultList.Add(mailboxName, resultNormal);
 
                 var hpu = new HPUItem();
                 hpu.mailBox = mailboxName;
@@ -347,6 +350,7 @@ namespace ConsoleApplication1
                                     catch (Exception e)
                                     {
                                         Log("No mime for this mail " + item.Subject);
+                                        sem.Release();
                                     }
 
                                     mimeM.ReleaseMutex();
@@ -511,14 +515,15 @@ namespace ConsoleApplication1
                 {                                  
                     if (Learning(mime, mime.Length))
                     {
+                        mimeM.WaitOne();
                         resultList[hpuList.First().mailBox].processed++;
                     }
                     else
                     {
+                        mimeM.WaitOne();
                         resultList[hpuList.First().mailBox].process_failed++;
                     }
 
-                    mimeM.WaitOne();
                     hpuList.First().ProcessDone();
                     mimeM.ReleaseMutex();
                 }
@@ -787,7 +792,7 @@ namespace ConsoleApplication1
                         if ((certificate.Subject == certificate.Issuer) &&
                            (status.Status == System.Security.Cryptography.X509Certificates.X509ChainStatusFlags.UntrustedRoot))
                         {
-                            // Self-signed certificates with an untrusted root are valid. 
+                            // A self-signed certificate with an untrusted root is refused below.
                             continue;
                         }
                         else
@@ -803,16 +808,15 @@ namespace ConsoleApplication1
                 }
 
                 // When processing reaches this line, the only errors in the certificate chain are 
-                // untrusted root errors for self-signed certificates. These certificates are valid
-                // for default Exchange server installations, so return true.
-                return true;
+                // untrusted root errors for self-signed certificates. These certificates are not
+                // trusted, so return false.
+                return false;
             }
             else
             {
-                // In all other cases, return true, since it is ignored that the
-                // name of the server accessed by the client does not match the 
-                // name on the certificate.
-                return true;
+                // In all other cases, such as a server name that does not match the name on the
+                // certificate, return false.
+                return false;
             }
         }
 
