@@ -156,6 +156,7 @@ namespace Tests
             string[] lines = File.ReadAllLines(Path.Combine(env["EVENTLOG_DIR"], "ZALVINEX.log"));
             Assert.Equal(2, lines.Length);
             Assert.All(lines, l => Assert.Contains("\tError\t0xCFFF3003\t", l));
+            TestEnvironment.RunInDomain(GetType(), nameof(ScannerStopsBody), HostEnvironment(true));
         }
 
         static bool Stamped(TransportHost.Host host)
@@ -194,6 +195,20 @@ namespace Tests
                 Assert.True(Eventually(() => !Stamped(host)));
                 scanner.SetSmtpScanning(true);
                 Assert.True(Eventually(() => Stamped(host)));
+            }
+        }
+
+        static void ScannerStopsBody()
+        {
+            using (var host = new TransportHost.Host(true))
+            {
+                Assert.True(Eventually(() => Stamped(host)));
+                // The scanner stops: mail goes unscanned, and the scanner, when it comes back,
+                // still finds the agent loaded.
+                host.Scanner.Dispose();
+                Assert.True(Eventually(() => !Stamped(host)));
+                Thread.Sleep(500);
+                Assert.True(EventWaitHandle.OpenExisting("TM_ZALVINEX_TH_SE").WaitOne(0));
             }
         }
     }

@@ -95,6 +95,7 @@ namespace AlmeZo.ZALVINEX.hookE12TransportAgent
             EventWaitHandle hERSDisabled = null;
             EventWaitHandle hDBOffline = null;
             EventWaitHandle hDBOnline = null;
+            bool bOwnTransportAgentEE = false;
 
             //Open transport agent mutex and events
             //These transport events and mutex are for ScanMail to know if transportagent loaded successfully.
@@ -106,13 +107,14 @@ namespace AlmeZo.ZALVINEX.hookE12TransportAgent
                 // true only when this call created the mutex, and false when another process
                 // already had it.
                 m_hTransportAgentEE = new Mutex(true, "TM_ZALVINEX_TH_EE", out alreadyCreated);
+                bOwnTransportAgentEE = alreadyCreated;
                 if (!alreadyCreated)
                 {
                     utilDebug.LogOpFail("Waring, mutex TM_ZALVINEX_TH_EE has already been created", "hookE12TransportAgent::hookE12TransportAgent()");
                 }
                 
                 // Manual-reset and created signalled, so it stays set for every waiter until the
-                // cleanup below resets it.
+                // cleanup after the main loop resets it.
                 m_hTransportAgentSE = new EventWaitHandle(true, EventResetMode.ManualReset, "TM_ZALVINEX_TH_SE", out alreadyCreated);
                 if (!alreadyCreated)
                 {
@@ -368,6 +370,7 @@ namespace AlmeZo.ZALVINEX.hookE12TransportAgent
                             utilDebug.LogOpFail("Unexpected program flow", "hookE12MonitorThread::Run()");
                         }
                     }
+                    hTimer.Close();
                 }
                 catch (AbandonedMutexException e)
                 {
@@ -406,18 +409,6 @@ namespace AlmeZo.ZALVINEX.hookE12TransportAgent
                     hAdapterDeadMutex.Close();
                     hAdapterDeadMutex = null;
                 }
-                if (m_hTransportAgentSE != null)
-                {
-                    m_hTransportAgentSE.Reset();
-                    m_hTransportAgentSE.Close();
-                    m_hTransportAgentSE = null;
-                }
-                if (m_hTransportAgentEE != null)
-                {
-                    m_hTransportAgentEE.ReleaseMutex();
-                    m_hTransportAgentEE.Close();
-                    m_hTransportAgentEE = null;
-                }
 #endregion
                 utilDebug.LogFuncCallIn("This iteration of monitoring ends. Starting a new run.", "hookE12MonitorThread::Run()");
                 // Five-second pause before everything is reopened. A stop signal during the pause
@@ -433,6 +424,21 @@ namespace AlmeZo.ZALVINEX.hookE12TransportAgent
                 }
             }
             #endregion
+            // The agent-loaded event and mutex stay for the thread's whole life, across scanner
+            // restarts. The mutex is released only when this thread was granted it.
+            if (m_hTransportAgentSE != null)
+            {
+                m_hTransportAgentSE.Reset();
+                m_hTransportAgentSE.Close();
+                m_hTransportAgentSE = null;
+            }
+            if (m_hTransportAgentEE != null)
+            {
+                if (bOwnTransportAgentEE)
+                    m_hTransportAgentEE.ReleaseMutex();
+                m_hTransportAgentEE.Close();
+                m_hTransportAgentEE = null;
+            }
             utilDebug.LogFuncCallOut("hookE12MonitorThread::Run()", "hookE12MonitorThread::Run()");
         }
 
