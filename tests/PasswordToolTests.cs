@@ -28,12 +28,16 @@ namespace Tests
             string written = File.ReadAllText(Path.Combine(folder, "dbcfg_SQLPassword.txt"));
             Assert.DoesNotContain("S3cret", written);
             Assert.Equal("S3cret pass%word", Decrypt(written));
+
+            // A repeated switch keeps its last value; a non-ASCII password is kept as it is.
+            result = TestEnvironment.RunExe("toolChangeRemoteDBPWD.exe", null, "-p", folder, "-c", "first", "-c", "Pässwörd");
+            Assert.Equal(0, result.ExitCode);
+            Assert.Equal("Pässwörd", Decrypt(File.ReadAllText(Path.Combine(folder, "dbcfg_SQLPassword.txt"))));
         }
 
         [Theory]
         [InlineData("-p", "FOLDER")]
         [InlineData("-c", "pw")]
-        [InlineData("-p", "FOLDER", "-c", "pw", "-c", "other")]
         [InlineData]
         public void MissingOrRepeatedSwitchPrintsUsageAndWritesNothing(params string[] args)
         {
@@ -64,6 +68,9 @@ namespace Tests
             parsed = Utility.CommandLine.Parse(new[] { "one", " ", "-k", "v", "two" });
             Assert.Equal(new[] { "one", "two" }, parsed.Params);
             Assert.Equal("v", parsed.ArgPairs["k"]);
+
+            // A value that ends in '=' (base64 padding) keeps it.
+            Assert.Equal("YWJjZA==", Utility.CommandLine.Parse(new[] { "-k=YWJjZA==" }).ArgPairs["k"]);
         }
     }
 }

@@ -27,17 +27,16 @@ namespace Utility
 			{
 				if (IsArg(arg))
 				{
-					string parameter = arg.TrimStart(argsTrimChars).TrimEnd(splitChars);
+					string parameter = arg.TrimStart(argsTrimChars);
 					string val = null;
 					if (parameter.Contains("="))
 					{
-						// Splitting at most in two keeps any further '=' inside the value.
+						// Splitting at most in two keeps any further '=' inside the value, trailing
+						// ones too; "-k=" leaves the value to the next token.
 						string[] splitParams = parameter.Split(splitChars, 2);
-						if (splitParams.Length == 2 && splitParams[1] != string.Empty)
-						{
-							parameter = splitParams[0];
+						parameter = splitParams[0];
+						if (splitParams[1] != string.Empty)
 							val = splitParams[1];
-						}
 					}
 
 					// Handles "-k value", "-k = value" and "-k =value"; a bare "=" token is
@@ -60,8 +59,9 @@ namespace Utility
 						}
 					}
 
-					// When the arguments run out first, the value stays null.
-					returnVal.ArgPairs.Add(parameter, val);
+					// When the arguments run out first, the value stays null. A repeated switch
+					// keeps its last value.
+					returnVal.ArgPairs[parameter] = val;
 				}
 				else
 				{

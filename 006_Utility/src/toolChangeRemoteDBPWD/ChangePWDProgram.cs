@@ -42,7 +42,8 @@ namespace toolChangeRemoteDBPWD
 		{
 			Encoding eUnicode = Encoding.UTF8;
             ASCIIEncoding eAscii = new ASCIIEncoding();
-			string strContent1 = new string(eAscii.GetChars(eUnicode.GetBytes(strContent)));
+			// The password goes to the native buffer as it is, so a non-ASCII character is kept.
+			string strContent1 = strContent;
 
 			StringBuilder sbContent = new StringBuilder(strContent1, (int) iMAX_ENCRYPT_BUFFER);
 			int iLen = strContent1.Length;
@@ -67,8 +68,7 @@ namespace toolChangeRemoteDBPWD
 			bool cFound = false;
 			try
 			{
-				// A duplicate switch makes Add throw, which the catch below turns into the usage
-				// message.
+				// A repeated switch keeps its last value.
 				Utility.CommandArgs pParm = Utility.CommandLine.Parse(args);
 				foreach (KeyValuePair<string, string> pArg in pParm.ArgPairs)
 				{			
@@ -105,9 +105,11 @@ namespace toolChangeRemoteDBPWD
 				}
 
 			}
-			catch
+			catch (Exception e)
 			{
+				Console.WriteLine(e.Message);
 				Console.WriteLine(strUsageMessage);
+				Environment.ExitCode = 1;
 			}
             
         }
