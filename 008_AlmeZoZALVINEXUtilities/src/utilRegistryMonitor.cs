@@ -199,6 +199,7 @@ namespace AlmeZo.ZALVINEX.Utilities
 			if (!m_bIsDisposed)
 			{
 				Stop();
+				m_evtExit.Close();
 				m_bIsDisposed = true;
 				GC.SuppressFinalize(this);
 			}else
@@ -228,12 +229,12 @@ namespace AlmeZo.ZALVINEX.Utilities
 		private void ThreadLoop()
 		{
 			IntPtr registryKey = IntPtr.Zero;
+			AutoResetEvent ev = new AutoResetEvent(false);
 			try
 			{
 				// Wait in milliseconds before retrying a key that could not be opened. The exit
 				// event still ends the wait early.
 				const int TIMEOUT = 5000;
-				AutoResetEvent ev = new AutoResetEvent(false);
 
 				WaitHandle[] waitHandles = new WaitHandle[]{ev,m_evtExit};
 				bool loop = true;
@@ -305,6 +306,7 @@ namespace AlmeZo.ZALVINEX.Utilities
 				{
 					RegCloseKey(registryKey);
 				}
+				ev.Close();
 			}
 		}
 	}
