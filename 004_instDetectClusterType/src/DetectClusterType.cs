@@ -21,8 +21,8 @@ internal class DetectClusterType
     private logger logw;
 
     /// <summary>
-    /// Static, so it is shared by every instance. If Init throws, this keeps whatever value it held
-    /// before, 0 in a fresh process.
+    /// Static, so it is shared by every instance. Each Init clears it first, so an Init that throws
+    /// leaves it 0.
     /// </summary>
     private static int m_iInitSuccessful;
 
@@ -34,14 +34,19 @@ internal class DetectClusterType
 
     public void Init()
     {
+        m_iInitSuccessful = 0;
         try
         {
             RunspaceConfiguration runspaceConfiguration = RunspaceConfiguration.Create();
             PSSnapInException warning = null;
             // Which snap-in gets loaded follows from the presence of this setup key. The enum
             // value is chosen from the key and nothing else.
-            if (Registry.LocalMachine.OpenSubKey("SOFTWARE\\Microsoft\\ExchangeServer\\v14\\setup") != null)
+            RegistryKey setupKey = Registry.LocalMachine.OpenSubKey("SOFTWARE\\Microsoft\\ExchangeServer\\v14\\setup");
+            if (setupKey != null)
+            {
+                setupKey.Close();
                 m_iExchVersion = eExchVersion.MSFT_EXCH_2010;
+            }
             else
                 m_iExchVersion = eExchVersion.MSFT_EXCH_2007;
 
