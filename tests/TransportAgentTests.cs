@@ -133,6 +133,9 @@ namespace Tests
 
         static void RoutingDeletesBody()
         {
+            // The agent-loaded mutex is open already: the monitor, not granted it, still ends
+            // normally at Close.
+            using (new Mutex(false, "TM_ZALVINEX_TH_EE"))
             using (var service = hookE12ScanService.Start())
             {
                 var factory = new hookE12RoutingAgentFactory();
