@@ -370,7 +370,6 @@ namespace AlmeZo.ZALVINEX.hookE12TransportAgent
                             utilDebug.LogOpFail("Unexpected program flow", "hookE12MonitorThread::Run()");
                         }
                     }
-                    hTimer.Close();
                 }
                 catch (AbandonedMutexException e)
                 {

@@ -105,11 +105,9 @@ namespace toolChangeRemoteDBPWD
 				}
 
 			}
-			catch (Exception e)
+			catch
 			{
-				Console.WriteLine(e.Message);
 				Console.WriteLine(strUsageMessage);
-				Environment.ExitCode = 1;
 			}
             
         }

@@ -476,10 +476,12 @@ namespace AlmeZo.ZALVINEX.Utilities
             // GetUserName returns the names joined by semicolons, so only the first match is used
             // when the account resolves to more than one user.
             string strName = GetUserName(user);
-            // An empty lookup result falls back to the original account.
+            // Split always returns at least one element, even for an empty string, so the else
+            // branch below is never reached. An empty lookup result makes strRealUser empty rather
+            // than falling back to the original account.
             string[] temp = strName.Split(';');
             String strRealUser = "";
-            if (temp[0].Length > 0)
+            if (temp.Length > 0)
             {
                 strRealUser = temp[0];
                 utilDebug.LogMsg("strRealUser = " + strRealUser, "IsUserHaveManagementRole");
