@@ -513,14 +513,14 @@ namespace ConsoleApplication1
                 }
                 else
                 {                                  
-                    if (Learning(mime, mime.Length))
+                    bool bLearned = Learning(mime, mime.Length);
+                    mimeM.WaitOne();
+                    if (bLearned)
                     {
-                        mimeM.WaitOne();
                         resultList[hpuList.First().mailBox].processed++;
                     }
                     else
                     {
-                        mimeM.WaitOne();
                         resultList[hpuList.First().mailBox].process_failed++;
                     }
 

@@ -43,10 +43,8 @@ namespace toolChangeRemoteDBPWD
 			Encoding eUnicode = Encoding.UTF8;
             ASCIIEncoding eAscii = new ASCIIEncoding();
 			// The password goes to the native buffer as it is, so a non-ASCII character is kept.
-			string strContent1 = strContent;
-
-			StringBuilder sbContent = new StringBuilder(strContent1, (int) iMAX_ENCRYPT_BUFFER);
-			int iLen = strContent1.Length;
+			StringBuilder sbContent = new StringBuilder(strContent, (int) iMAX_ENCRYPT_BUFFER);
+			int iLen = strContent.Length;
 			// The return code is not checked, so a native failure leaves whatever the buffer
 			// holds.
 			EncryptFips(sbContent, iMAX_ENCRYPT_BUFFER, true);
