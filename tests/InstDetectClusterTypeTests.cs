@@ -5,7 +5,7 @@ using Xunit;
 
 namespace Tests
 {
-    /// <summary>Both instDetectClusterType programs (004 and 005), run as the setup runs them.</summary>
+    /// <summary>Both instDetectClusterType programs, run as the setup runs them.</summary>
     public class InstDetectClusterTypeTests
     {
         const string V14 = @"SOFTWARE\Microsoft\ExchangeServer\v14\setup";
@@ -58,8 +58,8 @@ namespace Tests
         }
 
         [Theory]
-        [InlineData("004_instDetectClusterType")]
-        [InlineData("005_instDetectClusterType")]
+        [InlineData("src/instDetectClusterType")]
+        [InlineData("src/instDetectClusterType.SingleFile")]
         public void GetServerRoleExitCodes(string folder)
         {
             var host = new Host(folder, Org(Environment.MachineName, "NonShared"), V15);
@@ -83,8 +83,8 @@ namespace Tests
         }
 
         [Theory]
-        [InlineData("004_instDetectClusterType")]
-        [InlineData("005_instDetectClusterType")]
+        [InlineData("src/instDetectClusterType")]
+        [InlineData("src/instDetectClusterType.SingleFile")]
         public void GetServerRoleWithoutTheV15KeyIsZero(string folder)
         {
             var host = new Host(folder, Org(Environment.MachineName, "NonShared"), V14);
@@ -93,10 +93,10 @@ namespace Tests
         }
 
         [Theory]
-        [InlineData("004_instDetectClusterType", V14)]
-        [InlineData("005_instDetectClusterType", V14)]
-        [InlineData("004_instDetectClusterType", null)]
-        [InlineData("005_instDetectClusterType", null)]
+        [InlineData("src/instDetectClusterType", V14)]
+        [InlineData("src/instDetectClusterType.SingleFile", V14)]
+        [InlineData("src/instDetectClusterType", null)]
+        [InlineData("src/instDetectClusterType.SingleFile", null)]
         public void GetClusterTypeOfTheServerThisMachineRuns(string folder, string key)
         {
             string[] keys = key == null ? new string[0] : new[] { key };

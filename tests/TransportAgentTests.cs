@@ -13,7 +13,7 @@ using Xunit;
 namespace Tests
 {
     /// <summary>
-    /// The transport agent (003) as Exchange transport runs it: through the example host, as a
+    /// The transport agent as Exchange transport runs it: through the example host, as a
     /// process, and through tests that do the host's part in an application domain of their own.
     /// </summary>
     public class TransportAgentTests

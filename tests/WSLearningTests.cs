@@ -12,7 +12,7 @@ namespace Tests
         static TestEnvironment.ProcessResult Run(out string log, params string[] args)
         {
             string work = TestEnvironment.NewTempFolder("wslearning");
-            var result = TestEnvironment.RunExe(Path.Combine(TestEnvironment.ProjectBin("009_ConsoleApplication1"), "WSLearning.exe"), work, args);
+            var result = TestEnvironment.RunExe(Path.Combine(TestEnvironment.ProjectBin("src/ConsoleApplication1"), "WSLearning.exe"), work, args);
             log = File.ReadAllText(Path.Combine(work, "Debug", "WSLearning.log"));
             return result;
         }

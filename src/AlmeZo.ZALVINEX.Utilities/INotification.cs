@@ -1,31 +1,8 @@
 using System;
 using System.Runtime.InteropServices;
-using System.Security.Principal;
-using System.Security.Cryptography;
-using Microsoft.Exchange.WebServices.Data;
-
-using AlmeZo.ZALVINEX.Utilities;
 
 namespace AlmeZo.ZALVINEX.Utilities
 {
-    internal class TraceListener : ITraceListener
-    {
-        public TraceListener()
-        {
-        }
-
-        /// <summary>
-        /// Receives trace output from the mail web service when this listener is registered as its
-        /// tracer.
-        /// </summary>
-        public void Trace(string traceType, string traceMessage)
-        {
-            // The trace line goes to the product debug log tagged with this file name; there is no
-            // separator between the "traceMessage" label and its text.
-            utilDebug.LogMsg("traceType=" + traceType + "\t traceMessage" + traceMessage, "NotificationEWS.cs");
-        }
-    }
-
     /// <summary>
     /// The fixed Guid gives the interface a stable COM identity, so it must not change while COM
     /// callers depend on it.
