@@ -24,7 +24,7 @@ namespace AlmeZo.ZALVINEX.Utilities
 	public const UInt32 EVTID_UNKNOWN_SSL_CERTIFICATE_PROBLEM		= 0xCFFF300A;
     #region UnManagedCode definition
     // unmanaged code for event log
-    internal class utilUnmangedEventLog
+    internal class utilUnmanagedEventLog
     {
       // constants for event logging
       // event log write type
@@ -71,7 +71,7 @@ namespace AlmeZo.ZALVINEX.Utilities
     { // register event source
       // A null server name registers the source on the local machine. A handle of 0 means
       // registration failed, and every later write is then only traced instead of logged.
-      m_hEvtSrcHandle = utilUnmangedEventLog.RegisterEventSource(null, sEventSrcName);
+      m_hEvtSrcHandle = utilUnmanagedEventLog.RegisterEventSource(null, sEventSrcName);
 
       // error check
       if (m_hEvtSrcHandle == 0)
@@ -101,7 +101,7 @@ namespace AlmeZo.ZALVINEX.Utilities
         if ( m_hEvtSrcHandle != 0 )
         {
           // de-register event source
-          utilUnmangedEventLog.DeregisterEventSource(m_hEvtSrcHandle);
+          utilUnmanagedEventLog.DeregisterEventSource(m_hEvtSrcHandle);
         }
 
         // update flag
@@ -126,24 +126,24 @@ namespace AlmeZo.ZALVINEX.Utilities
         // Only the top four bits are tested: 0x8 gives a warning and 0xC an error; any other
         // pattern, such as 0x4, is written as information. For example 0x8FFF3006 & 0xF0000000 =
         // 0x80000000, which gives a warning.
-        switch( eventID & utilUnmangedEventLog.EV_SEVERITY_CODE_MASK)
+        switch( eventID & utilUnmanagedEventLog.EV_SEVERITY_CODE_MASK)
         {
           case 0x80000000:	// warning severity
-            wType = utilUnmangedEventLog.EVENTLOG_WARNING_TYPE;
+            wType = utilUnmanagedEventLog.EVENTLOG_WARNING_TYPE;
             break;
 
           case 0xC0000000:	// error severity
-            wType = utilUnmangedEventLog.EVENTLOG_ERROR_TYPE;
+            wType = utilUnmanagedEventLog.EVENTLOG_ERROR_TYPE;
             break;
         
           default:
-            wType = utilUnmangedEventLog.EVENTLOG_INFORMATION_TYPE;
+            wType = utilUnmanagedEventLog.EVENTLOG_INFORMATION_TYPE;
             break;
         }
 
 
         // call api to log event
-        utilUnmangedEventLog.ReportEvent(
+        utilUnmanagedEventLog.ReportEvent(
           m_hEvtSrcHandle,
           wType,
           0,
