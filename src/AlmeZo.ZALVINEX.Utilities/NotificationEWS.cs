@@ -284,13 +284,13 @@ namespace AlmeZo.ZALVINEX.Utilities
             {
                 return false;
             }
-            RegistryKey key3 = Registry.LocalMachine.OpenSubKey(REGISTRY_KEY_TLS12_PATH);
-            if (key3 == null)
+            RegistryKey tls12Key = Registry.LocalMachine.OpenSubKey(REGISTRY_KEY_TLS12_PATH);
+            if (tls12Key == null)
             {
                 return false;
             }
-            object objEnabled = key3.GetValue("Enabled");
-            key3.Close();
+            object objEnabled = tls12Key.GetValue("Enabled");
+            tls12Key.Close();
             if (objEnabled == null)
             {
                 return false;
@@ -831,10 +831,10 @@ namespace AlmeZo.ZALVINEX.Utilities
                     utilDebug.LogMsg("To:" + strTo);
                 }
 
-                string strMsg = GetLocalEWSPos();
+                string strEWSPos = GetLocalEWSPos();
                 try
                 {
-                    m_service.Url = new Uri(strMsg);
+                    m_service.Url = new Uri(strEWSPos);
                     utilDebug.LogMsg("URL:" + m_service.Url);
                     m_message.Send();
                     utilDebug.LogMsg("Send successfully");
@@ -961,7 +961,7 @@ namespace AlmeZo.ZALVINEX.Utilities
 
                 //only call EWS powershell one time per hour
                 if (m_strEWSPosition.Length == 0 ||
-                    tsDiff.TotalSeconds > ((3600)) ||   //one hour
+                    tsDiff.TotalSeconds > 3600 ||   //one hour
                         ticksDiff < 0)
                 {
                     bool bInited = InitEWS();
@@ -1160,7 +1160,7 @@ namespace AlmeZo.ZALVINEX.Utilities
                             if (X509ChainStatusFlags.NoError != status.Status)
                             {
                                 if (bDayChanged)
-                                    s_eventLog.WriteEventLog((UInt32)utilEventLog.EVTID_UNKNOWN_SSL_CERTIFICATE_PROBLEM,
+                                    s_eventLog.WriteEventLog(utilEventLog.EVTID_UNKNOWN_SSL_CERTIFICATE_PROBLEM,
                                         resE12Hook.strings.IDS_EVTID_UNKNOWN_SSL_CERTIFICATE_PROBLEM);
                                 utilDebug.LogOpFail(resE12Hook.strings.IDS_EVTID_UNKNOWN_SSL_CERTIFICATE_PROBLEM, "NotificationEWS::CertificateValidationCallBack()");
                                 return false;
@@ -1171,13 +1171,13 @@ namespace AlmeZo.ZALVINEX.Utilities
                 if (0 != (sslPolicyErrors & (SslPolicyErrors.RemoteCertificateNameMismatch | SslPolicyErrors.RemoteCertificateNotAvailable)))
                 {
                     if (bDayChanged)
-                        s_eventLog.WriteEventLog((UInt32)utilEventLog.EVTID_SSL_CERTIFICATE_MISMATCH,
+                        s_eventLog.WriteEventLog(utilEventLog.EVTID_SSL_CERTIFICATE_MISMATCH,
                             resE12Hook.strings.IDS_EVTID_SSL_CERTIFICATE_MISMATCH);
                     utilDebug.LogOpFail(resE12Hook.strings.IDS_EVTID_SSL_CERTIFICATE_MISMATCH, "NotificationEWS::CertificateValidationCallBack()");
                     return false;
                 }
                 if (bDayChanged)
-                    s_eventLog.WriteEventLog((UInt32)utilEventLog.EVTID_SELF_SIGNED_CERTIFICATE,
+                    s_eventLog.WriteEventLog(utilEventLog.EVTID_SELF_SIGNED_CERTIFICATE,
                         resE12Hook.strings.IDS_EVTID_SELF_SIGNED_CERTIFICATE);
                 utilDebug.LogOpFail(resE12Hook.strings.IDS_EVTID_SELF_SIGNED_CERTIFICATE, "NotificationEWS::CertificateValidationCallBack()");
                 return false;
@@ -1185,7 +1185,7 @@ namespace AlmeZo.ZALVINEX.Utilities
             else if (0 != (sslPolicyErrors & SslPolicyErrors.RemoteCertificateNameMismatch))
             {
                 if (bDayChanged)
-                    s_eventLog.WriteEventLog((UInt32)utilEventLog.EVTID_SSL_CERTIFICATE_MISMATCH,
+                    s_eventLog.WriteEventLog(utilEventLog.EVTID_SSL_CERTIFICATE_MISMATCH,
                         resE12Hook.strings.IDS_EVTID_SSL_CERTIFICATE_MISMATCH);
                 utilDebug.LogOpFail(resE12Hook.strings.IDS_EVTID_SSL_CERTIFICATE_MISMATCH, "NotificationEWS::CertificateValidationCallBack()");
                 return false;
@@ -1193,7 +1193,7 @@ namespace AlmeZo.ZALVINEX.Utilities
             else if (0 != (sslPolicyErrors & SslPolicyErrors.RemoteCertificateNotAvailable))
             {
                 if (bDayChanged)
-                    s_eventLog.WriteEventLog((UInt32)utilEventLog.EVTID_NO_SSL_CERTIFICATE,
+                    s_eventLog.WriteEventLog(utilEventLog.EVTID_NO_SSL_CERTIFICATE,
                         resE12Hook.strings.IDS_EVTID_NO_SSL_CERTIFICATE);
                 utilDebug.LogOpFail(resE12Hook.strings.IDS_EVTID_NO_SSL_CERTIFICATE, "NotificationEWS::CertificateValidationCallBack()");
                 return false;
@@ -1201,7 +1201,7 @@ namespace AlmeZo.ZALVINEX.Utilities
             else
             {
                 if (bDayChanged)
-                    s_eventLog.WriteEventLog((UInt32)utilEventLog.EVTID_UNKNOWN_SSL_CERTIFICATE_PROBLEM,
+                    s_eventLog.WriteEventLog(utilEventLog.EVTID_UNKNOWN_SSL_CERTIFICATE_PROBLEM,
                         resE12Hook.strings.IDS_EVTID_UNKNOWN_SSL_CERTIFICATE_PROBLEM);
                 utilDebug.LogOpFail(resE12Hook.strings.IDS_EVTID_UNKNOWN_SSL_CERTIFICATE_PROBLEM, "NotificationEWS::CertificateValidationCallBack()");
                 return false;
