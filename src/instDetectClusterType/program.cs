@@ -11,16 +11,16 @@ namespace instDetectClusterType {
                 // GetServerRole needs a server name in args[1]. Exit codes: 4 Edge, 3 Mailbox and
                 // ClientAccess, 2 ClientAccess, 1 Mailbox, 0 unknown or failure.
                 if (string.Compare(args[0], "GetServerRole", true) == 0) {
-                    logger logger = new logger("instDetectServerRoleType.log");
-                    logger.Log("==>", "[program.cs] instDetectServerRoleType::Main");
+                    logger roleLog = new logger("instDetectServerRoleType.log");
+                    roleLog.Log("==>", "[program.cs] instDetectServerRoleType::Main");
                     int returnValue = 0;
                     if (args.Length == 1) {
-                        logger.Log("error", "Invalid parameters, exit");
+                        roleLog.Log("error", "Invalid parameters, exit");
                         return -1;
                     }
                     string classicRemoteServerName = args[1];
                     try {
-                        DetectServerRoleType detectServerRoleType = new DetectServerRoleType(ref logger);
+                        DetectServerRoleType detectServerRoleType = new DetectServerRoleType(ref roleLog);
                         // An empty result, from a failed init or no rows, becomes "" and falls
                         // through to code 0.
                         string serverRoleType = detectServerRoleType.GetServerRoleType(classicRemoteServerName).ToUpper();
@@ -30,45 +30,45 @@ namespace instDetectClusterType {
                         // it holds. The combined check has to come before the single-role checks,
                         // or "MAILBOX, CLIENTACCESS" would stop at 2.
                         if (serverRoleType.Contains("EDGE")) {
-                            logger.Log("dbg", "[program.cs] Server Role type is Edge");
+                            roleLog.Log("dbg", "[program.cs] Server Role type is Edge");
                             returnValue = 4;
                         }
 
                         else if (containsCA && containsMailBox) {
-                            logger.Log("dbg", "[program.cs] Server Role type is MailBox, ClientAccess");
+                            roleLog.Log("dbg", "[program.cs] Server Role type is MailBox, ClientAccess");
                             returnValue = 3;
                         }
 
                         else if (containsCA) {
-                            logger.Log("dbg", "[program.cs] Server Role type is ClientAccess");
+                            roleLog.Log("dbg", "[program.cs] Server Role type is ClientAccess");
                             returnValue = 2;
                         }
 
                         else if (containsMailBox) {
-                            logger.Log("dbg", "[program.cs] Server Role type is MailBox");
+                            roleLog.Log("dbg", "[program.cs] Server Role type is MailBox");
                             returnValue = 1;
                         }
 
                         else {
-                            logger.Log("dbg", "[program.cs] Server Role type is unknown");
+                            roleLog.Log("dbg", "[program.cs] Server Role type is unknown");
                             returnValue = 0;
                         }
                     }
                     catch (Exception ex) {
-                        logger.Log("err", "[program.cs] " + ex.Message);
+                        roleLog.Log("err", "[program.cs] " + ex.Message);
                         returnValue = 0;
                     }
-                    logger.Log("msg", "[program.cs] return code is:" + returnValue.ToString());
-                    logger.Log("<==", "[program.cs] instDetectServerRoleType::Main");
+                    roleLog.Log("msg", "[program.cs] return code is:" + returnValue.ToString());
+                    roleLog.Log("<==", "[program.cs] instDetectServerRoleType::Main");
                     return returnValue;
                 }
 
                 // GetClusterType exit codes: 0 NonShared, 1 Shared, -1 no matching clustered
                 // server on this node, -2 exception.
                 if (string.Compare(args[0], "GetClusterType", true) == 0) {
-                    logger logger2 = new logger("instDetectClusterType.log");
-                    logger2.Log("==>", "[program.cs] instDetectClusterType::Main");
-                    int num = -1;
+                    logger clusterLog = new logger("instDetectClusterType.log");
+                    clusterLog.Log("==>", "[program.cs] instDetectClusterType::Main");
+                    int returnValue = -1;
                     try {
                         // With no name, or with more than one extra argument, the name stays empty
                         // and every mailbox server is scanned.
@@ -76,38 +76,38 @@ namespace instDetectClusterType {
                         if (args.Length == 2) {
                             clusterName = args[1];
                         }
-                        DetectClusterType detectClusterType = new DetectClusterType(ref logger2);
+                        DetectClusterType detectClusterType = new DetectClusterType(ref clusterLog);
                         string clusterType = detectClusterType.GetClusterType(clusterName);
                         // Exact, case-sensitive match against the storage type text. Any other
                         // value leaves -1.
                         if (clusterType == "NonShared") {
-                            logger2.Log("dbg", "[program.cs] cluster type is ccr");
-                            num = 0;
+                            clusterLog.Log("dbg", "[program.cs] cluster type is ccr");
+                            returnValue = 0;
                         }
 
                         else if (clusterType == "Shared") {
-                            logger2.Log("dbg", "[program.cs] cluster type is scc");
-                            num = 1;
+                            clusterLog.Log("dbg", "[program.cs] cluster type is scc");
+                            returnValue = 1;
                         }
                     }
-                    catch (Exception ex2) {
-                        logger2.Log("err", "[program.cs] " + ex2.Message);
-                        num = -2;
+                    catch (Exception ex) {
+                        clusterLog.Log("err", "[program.cs] " + ex.Message);
+                        returnValue = -2;
                     }
-                    if (num == -1) {
-                        logger2.Log("msg", "[program.cs] this is a normal server");
+                    if (returnValue == -1) {
+                        clusterLog.Log("msg", "[program.cs] this is a normal server");
                     }
-                    logger2.Log("msg", "[program.cs] return code is:" + num.ToString());
-                    logger2.Log("<==", "[program.cs] instDetectClusterType::Main");
-                    return num;
+                    clusterLog.Log("msg", "[program.cs] return code is:" + returnValue.ToString());
+                    clusterLog.Log("<==", "[program.cs] instDetectClusterType::Main");
+                    return returnValue;
                 }
 
-                logger logger3 = new logger("instDetectClusterType.log");
-                logger3.Log("error", "Invalid parameters, exit");
+                logger unknownCommandLog = new logger("instDetectClusterType.log");
+                unknownCommandLog.Log("error", "Invalid parameters, exit");
                 return -1;
             }
-            logger logger4 = new logger("instDetectClusterType.log");
-            logger4.Log("error", "Invalid parameters, exit");
+            logger noArgumentLog = new logger("instDetectClusterType.log");
+            noArgumentLog.Log("error", "Invalid parameters, exit");
             return -1;
         }
     }
