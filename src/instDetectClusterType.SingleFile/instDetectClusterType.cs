@@ -34,9 +34,9 @@ namespace instDetectClusterType
                 string vsName = args[1];
                 try
                 {
-                    DetectServerRoleType obj = new DetectServerRoleType(ref logw);
+                    DetectServerRoleType roleDetector = new DetectServerRoleType(ref logw);
 
-                    string roleType = obj.GetServerRoleType(vsName);
+                    string roleType = roleDetector.GetServerRoleType(vsName);
                     roleType = roleType.ToUpper();
                     // Matching is by substring on the upper-cased text, so a list such as
                     // "Mailbox, ClientAccess" sets both flags.
@@ -100,8 +100,8 @@ namespace instDetectClusterType
                     {
                         vsName = args[1];
                     }
-                    DetectClusterType obj = new DetectClusterType(ref logw);
-                    string strType = obj.GetClusterType(vsName);
+                    DetectClusterType clusterDetector = new DetectClusterType(ref logw);
+                    string strType = clusterDetector.GetClusterType(vsName);
                     if (strType == "NonShared")
                     {
                         logw.Log("dbg", "[program.cs] cluster type is ccr");
@@ -290,10 +290,9 @@ namespace instDetectClusterType
                 // gives exit code -2.
                 colResult = m_runspaceInvoke.Invoke(strCmd);
 
-                int count = colResult.Count;
                 foreach (PSObject result in colResult)
                 {
-                    string serverName = ((object)(result.Members["name"].Value)).ToString();
+                    string serverName = result.Members["name"].Value.ToString();
 
                     // Names are compared without regard to case.
                     if(checkHostRelation && string.Compare(serverName,strVirtualServerName,true) !=0)
@@ -307,7 +306,7 @@ namespace instDetectClusterType
                         // include this host, and the loop stops at the first such server.
                         if(IsThisNodeRelatedVS(ref serverName))
                         {
-                            clusteredstoragetype = ((object)(result.Members["clusteredstoragetype"].Value)).ToString();
+                            clusteredstoragetype = result.Members["clusteredstoragetype"].Value.ToString();
                             break;
                         }
                     }
@@ -344,7 +343,7 @@ namespace instDetectClusterType
 
                 foreach (PSObject entry in result)
                 {
-                    string[] nodeNameList = (string[])((object)(entry.Members["OperationalMachines"].Value));
+                    string[] nodeNameList = (string[])entry.Members["OperationalMachines"].Value;
                     foreach (string strNodeName in nodeNameList)
                     {
                         string clusterNodeName = strNodeName;
@@ -479,9 +478,9 @@ namespace instDetectClusterType
                     // If several objects come back, the last one's ServerRole wins.
                     foreach (PSObject result in colResult)
                     {
-                        string clusteredstoragetype = ((object)(result.Members["ServerRole"].Value)).ToString();
-                        logw.Log("msg", "[program.cs] " + clusteredstoragetype);
-                        strServerRole = clusteredstoragetype;
+                        string serverRole = result.Members["ServerRole"].Value.ToString();
+                        logw.Log("msg", "[program.cs] " + serverRole);
+                        strServerRole = serverRole;
                     }
                 }
             }
