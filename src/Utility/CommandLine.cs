@@ -43,19 +43,19 @@ namespace Utility
 					// skipped.
 					while (val == null)
 					{
-						string temp = NextToken(args, ref startIndex);
-						if (temp == null) break;
+						string nextToken = NextToken(args, ref startIndex);
+						if (nextToken == null) break;
 
-						if (IsArg(temp))
+						if (IsArg(nextToken))
 						{
 							// Steps back so the next switch is read again by the outer loop, and
 							// the current one becomes a flag.
 							--startIndex;
 							val = "true";
 						}
-						else if (temp != "=")
+						else if (nextToken != "=")
 						{
-							val = temp.TrimStart(splitChars);
+							val = nextToken.TrimStart(splitChars);
 						}
 					}
 
@@ -79,16 +79,16 @@ namespace Utility
 		/// </summary>
 		static bool IsArg(string arg) { return (arg.StartsWith("-") || arg.StartsWith(@"\")); }
 
-		static string NextToken(string[] args, ref int ii)
+		static string NextToken(string[] args, ref int index)
 		{
-			++ii;
-			while (ii < args.Length)
+			++index;
+			while (index < args.Length)
 			{
 				// Return the first non-empty token after removing whitespace (spaces, tabs, etc).
-				string token = args[ii].Trim();
+				string token = args[index].Trim();
 				if (token != string.Empty)
 					return token;
-				++ii;
+				++index;
 			}
 			return null;
 		}

@@ -24,15 +24,15 @@ namespace toolChangeRemoteDBPWD
 		private static string Decrypt(string strContent)
 		{
 			// translate string content to ascii string
-			Encoding eUnicode = Encoding.UTF8;
+			Encoding eUtf8 = Encoding.UTF8;
             ASCIIEncoding eAscii = new ASCIIEncoding();
 			// Round-trips through UTF-8 bytes read as ASCII, so any non-ASCII character does not
 			// survive into the native buffer.
-			string strContent1 = new string(eAscii.GetChars(eUnicode.GetBytes(strContent)));
+			string strAsciiContent = new string(eAscii.GetChars(eUtf8.GetBytes(strContent)));
  
 			// Capacity is fixed at 4096 so the native side can write a result longer than the
 			// input; a longer input still fits since a builder grows past its initial capacity.
-			StringBuilder sbContent = new StringBuilder(strContent1, (int) iMAX_ENCRYPT_BUFFER);
+			StringBuilder sbContent = new StringBuilder(strAsciiContent, (int) iMAX_ENCRYPT_BUFFER);
 			DecryptFips(sbContent, iMAX_ENCRYPT_BUFFER, true);
 			return (sbContent.ToString());
 		}
@@ -40,18 +40,17 @@ namespace toolChangeRemoteDBPWD
 
 		private static string Encrypt(string strContent)
 		{
-			Encoding eUnicode = Encoding.UTF8;
+			Encoding eUtf8 = Encoding.UTF8;
             ASCIIEncoding eAscii = new ASCIIEncoding();
 			// The password goes to the native buffer as it is, so a non-ASCII character is kept.
 			StringBuilder sbContent = new StringBuilder(strContent, (int) iMAX_ENCRYPT_BUFFER);
-			int iLen = strContent.Length;
 			// The return code is not checked, so a native failure leaves whatever the buffer
 			// holds.
 			EncryptFips(sbContent, iMAX_ENCRYPT_BUFFER, true);
 
 			// The result is read back through ASCII, so bytes above 127 do not come back
 			// unchanged.
-			return (eUnicode.GetString(eAscii.GetBytes(sbContent.ToString())));
+			return (eUtf8.GetString(eAscii.GetBytes(sbContent.ToString())));
 		}
 		static void Main(string[] args)
 
