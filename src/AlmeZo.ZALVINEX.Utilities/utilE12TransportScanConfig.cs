@@ -2,7 +2,6 @@ using System;
 using System.Threading;
 using Microsoft.Win32;
 using System.IO;
-using system = System;
 
 
 namespace AlmeZo.ZALVINEX.Utilities
@@ -111,7 +110,7 @@ namespace AlmeZo.ZALVINEX.Utilities
                 {
                     m_ReadWriteLock.AcquireReaderLock(-1);
 
-                    return s_iMaxResoucePoolSize;
+                    return s_iMaxSmtpMessageSize;
                 }
                 finally
                 {
@@ -311,7 +310,7 @@ namespace AlmeZo.ZALVINEX.Utilities
         /// 1024 bytes.
         /// </summary>
         private string s_sHomeDir = @"c:\program files\almezo\zalvinex\";
-        private long s_iMaxResoucePoolSize = 31457280;
+        private long s_iMaxSmtpMessageSize = 31457280;
         private int s_iOverSizeAction = OVER_SIZE_SMTP_ACTION_PASS;
 
         private int s_iVSVersion = 1;
@@ -386,8 +385,8 @@ namespace AlmeZo.ZALVINEX.Utilities
                                  "utilE12TransportScanConfig::RefreshRegistry()");
 
 
-                ReadRegistryFromRegCV(REG_KEY_PRODUCT_CV, REG_VAL_MAX_SMTP_MSG_SIZE, out s_iMaxResoucePoolSize, s_iMaxResoucePoolSize);
-                utilDebug.LogMsg(string.Format("Value {0}: {1}", REG_VAL_MAX_SMTP_MSG_SIZE, s_iMaxResoucePoolSize.ToString()),
+                ReadRegistryFromRegCV(REG_KEY_PRODUCT_CV, REG_VAL_MAX_SMTP_MSG_SIZE, out s_iMaxSmtpMessageSize, s_iMaxSmtpMessageSize);
+                utilDebug.LogMsg(string.Format("Value {0}: {1}", REG_VAL_MAX_SMTP_MSG_SIZE, s_iMaxSmtpMessageSize.ToString()),
                                  "utilE12TransportScanConfig::RefreshRegistry()");
 
                 ReadRegistryFromRegCV(REG_KEY_PRODUCT_CV, REG_VAL_OVER_SIZE_SMTP_MSG_ACTION, out s_iOverSizeAction, s_iOverSizeAction);

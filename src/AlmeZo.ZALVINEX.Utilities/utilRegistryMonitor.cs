@@ -77,7 +77,7 @@ namespace AlmeZo.ZALVINEX.Utilities
 		private bool m_bIsDisposed = false;
 		IntPtr m_registryHive;
 		string m_sSubKey;
-		RegChangeNotifyFilter m_Fileter;
+		RegChangeNotifyFilter m_Filter;
 		private ManualResetEvent m_evtExit = new ManualResetEvent(false);
 		
 		private Thread m_thread; 
@@ -163,10 +163,10 @@ namespace AlmeZo.ZALVINEX.Utilities
 		/// <summary>
 		/// Does not open the key; the watch thread opens it after Start.
 		/// </summary>
-		public utilRegistryMonitor(Microsoft.Win32.RegistryHive registryHive, string subKey, RegChangeNotifyFilter filter_)
+		public utilRegistryMonitor(Microsoft.Win32.RegistryHive registryHive, string subKey, RegChangeNotifyFilter filter)
 		{
 			InitRegistryKey(registryHive);
-			m_Fileter = filter_;
+			m_Filter = filter;
 			m_sSubKey = subKey;
 		}
 
@@ -229,14 +229,14 @@ namespace AlmeZo.ZALVINEX.Utilities
 		private void ThreadLoop()
 		{
 			IntPtr registryKey = IntPtr.Zero;
-			AutoResetEvent ev = new AutoResetEvent(false);
+			AutoResetEvent changeEvent = new AutoResetEvent(false);
 			try
 			{
 				// Wait in milliseconds before retrying a key that could not be opened. The exit
 				// event still ends the wait early.
 				const int TIMEOUT = 5000;
 
-				WaitHandle[] waitHandles = new WaitHandle[]{ev,m_evtExit};
+				WaitHandle[] waitHandles = new WaitHandle[]{changeEvent,m_evtExit};
 				bool loop = true;
 
 				while(loop)
@@ -266,7 +266,7 @@ namespace AlmeZo.ZALVINEX.Utilities
 					utilDebug.LogMsg(@"Registry key open success.", @"utilRegistryMonir::ThreadLoop");
 					// In asynchronous mode the event is signalled once per registration, so the
 					// call has to be repeated after each change. Passing true includes subkeys.
-					ret = RegNotifyChangeKeyValue(registryKey, true, m_Fileter, ev.Handle, true);
+					ret = RegNotifyChangeKeyValue(registryKey, true, m_Filter, changeEvent.Handle, true);
 					if(0 != ret)
 					{
                         utilDebug.LogOpFail(@"RegNotifyChangeKeyValue error, lasterr:" + ret, @"utilRegistryMonitor::ThreadLoop()");
@@ -284,7 +284,7 @@ namespace AlmeZo.ZALVINEX.Utilities
 							OnRegChanged();
 							// Re-arms only after the handlers return. Changes made before this
 							// call raise no further signal.
-							ret = RegNotifyChangeKeyValue(registryKey, true, m_Fileter, ev.Handle, true);
+							ret = RegNotifyChangeKeyValue(registryKey, true, m_Filter, changeEvent.Handle, true);
 							if(0 != ret)
 							{
                                 utilDebug.LogOpFail(@"RegNotifyChangeKeyValue error, lasterr:" + ret, @"utilRegistryMonitor::ThreadLoop()");
@@ -306,7 +306,7 @@ namespace AlmeZo.ZALVINEX.Utilities
 				{
 					RegCloseKey(registryKey);
 				}
-				ev.Close();
+				changeEvent.Close();
 			}
 		}
 	}
