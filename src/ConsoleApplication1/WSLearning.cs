@@ -15,7 +15,7 @@ namespace ConsoleApplication1
         private static List<HPUItem> hpuList = new List<HPUItem>();
         private static Dictionary<string, LearningResult> resultList = new Dictionary<string, LearningResult>();
 
-        private static Mutex mimeM = new Mutex();
+        private static Mutex mimeMutex = new Mutex();
         private static bool allDone = false;
         private static Semaphore sem = new Semaphore(50, 50);
 
@@ -103,10 +103,10 @@ namespace ConsoleApplication1
                 Console.WriteLine("Usage: WSLearning.exe [XML format configuration]");
                 Log("Wrong commandline ");
                 errorType = ERROR_CMD;
-                exitWithErorrs();
+                exitWithErrors();
             }
 
-            string jsonConfig = args[0] ?? "";
+            string xmlConfigText = args[0] ?? "";
 
             XElement xmlConfig = null;
 
@@ -117,7 +117,7 @@ namespace ConsoleApplication1
 
             try {
 
-                xmlConfig = XElement.Parse(jsonConfig);
+                xmlConfig = XElement.Parse(xmlConfigText);
 
                 mails = xmlConfig.Element("MBXList").Value.Split(';').Distinct().ToArray();
                 AC = xmlConfig.Element("AC").Value;
@@ -129,7 +129,7 @@ namespace ConsoleApplication1
                 Log("Exception: " + e.Message);
 
                 errorType = ERROR_CMD;
-                exitWithErorrs();
+                exitWithErrors();
             }
 
             Console.WriteLine(progressTag + ";" + PROGRESS_TYPE_INIT + ";" + mails.Length);
@@ -140,7 +140,7 @@ namespace ConsoleApplication1
             {
                 Log("Engine init failed");
                 errorType = ERROR_TMASE;
-                exitWithErorrs();
+                exitWithErrors();
             }
 
             // proxy settings
@@ -168,8 +168,8 @@ namespace ConsoleApplication1
             var learningThreadPool = new LearningThreadPool();
             learningThreadPool.Start();
 
-            Thread th = new Thread(PrintProgressTh);
-            th.Start();
+            Thread progressThread = new Thread(PrintProgressTh);
+            progressThread.Start();
 
             Log("Learning thread start.");
 
@@ -212,7 +212,7 @@ namespace ConsoleApplication1
                 var folderId = new FolderId(WellKnownFolderName.SentItems, mbx);
 
                 var view = new ItemView(800);
-                int totalc = 0;
+                int totalCount = 0;
                 bool continueTry = false;
                 bool bExceptionError = false;
 
@@ -223,7 +223,7 @@ namespace ConsoleApplication1
                         continueTry = false;
                         var findResults = service.FindItems(folderId, view);
 
-                        totalc = findResults.Count();
+                        totalCount = findResults.Count();
                     }
 
                     catch (Exception e)
@@ -252,19 +252,19 @@ namespace ConsoleApplication1
                             }
 
                             LearningResult result = new LearningResult();
-                            string tmp = e.Message;
+                            string message = e.Message;
 
-                            int indexOfDec = tmp.IndexOf('.');
-                            if (indexOfDec != -1 && indexOfDec != tmp.Length - 1)
+                            int indexOfDec = message.IndexOf('.');
+                            if (indexOfDec != -1 && indexOfDec != message.Length - 1)
                             {
-                                tmp = tmp.Substring(0, indexOfDec + 1);
+                                message = message.Substring(0, indexOfDec + 1);
                             }
 
-                            result.error += ERROR_MESSAGE + ":" + tmp + "-";
+                            result.error += ERROR_MESSAGE + ":" + message + "-";
 
-                            mimeM.WaitOne();
+                            mimeMutex.WaitOne();
                             resultList.Add(mailboxName, result);
-                            mimeM.ReleaseMutex();
+                            mimeMutex.ReleaseMutex();
  
                             bExceptionError = true;
                         }
@@ -272,7 +272,7 @@ namespace ConsoleApplication1
 
                 } while (continueTry == true);
 
-                if (totalc == 0)
+                if (totalCount == 0)
                 {
                     if (!bExceptionError)
                     {
@@ -281,28 +281,28 @@ namespace ConsoleApplication1
                         result.processed = 0;
                         result.error = "No";
 
-                        mimeM.WaitOne();
+                        mimeMutex.WaitOne();
                         resultList.Add(mailboxName, result);
-                        mimeM.ReleaseMutex();
+                        mimeMutex.ReleaseMutex();
                     }
 
                     continue;
                 }
 
-                Log("To process count: " + totalc);
+                Log("To process count: " + totalCount);
 
                 LearningResult resultNormal = new LearningResult();
-                resultNormal.total = totalc;
+                resultNormal.total = totalCount;
                 resultNormal.processed = 0;
 
                 // thread safe
-                mimeM.WaitOne();
+                mimeMutex.WaitOne();
                 resultList.Add(mailboxName, resultNormal);
 
                 var hpu = new HPUItem();
                 hpu.mailBox = mailboxName;
                 var lambda_mailn = mailn;
-                var lambda_count = totalc;
+                var lambda_count = totalCount;
 
                 hpu.PrintProgress = delegate(int processed)
                 {
@@ -311,10 +311,10 @@ namespace ConsoleApplication1
                 };
 
                 hpuList.Add(hpu);
-                mimeM.ReleaseMutex();
+                mimeMutex.ReleaseMutex();
 
                 //foreach read data in batch and feed the engine
-                for (int offset = 0; offset < (totalc + batchSize - 1) / batchSize; ++offset)
+                for (int offset = 0; offset < (totalCount + batchSize - 1) / batchSize; ++offset)
                 {
                     view.PageSize = batchSize;
                     view.Offset = offset * batchSize;
@@ -342,7 +342,7 @@ namespace ConsoleApplication1
                                 foreach (var item in findResults.Items)
                                 {
                                     sem.WaitOne();
-                                    mimeM.WaitOne(); // mutex
+                                    mimeMutex.WaitOne(); // mutex
                                     try
                                     {
                                         hpuList.Last().AddMime(item.MimeContent.Content);
@@ -353,7 +353,7 @@ namespace ConsoleApplication1
                                         sem.Release();
                                     }
 
-                                    mimeM.ReleaseMutex();
+                                    mimeMutex.ReleaseMutex();
                                 }
                             }
 
@@ -362,15 +362,15 @@ namespace ConsoleApplication1
                         {
                             if (tryTimes == 0)
                             {
-                                string tmp = e.Message;
+                                string message = e.Message;
 
-                                int indexOfDec = tmp.IndexOf('.');
-                                if (indexOfDec != -1 && indexOfDec != tmp.Length - 1)
+                                int indexOfDec = message.IndexOf('.');
+                                if (indexOfDec != -1 && indexOfDec != message.Length - 1)
                                 {
-                                    tmp = tmp.Substring(0, indexOfDec + 1);
+                                    message = message.Substring(0, indexOfDec + 1);
                                 }
 
-                                resultList[mailboxName].error += WARNING_MESSAGE + ":" + tmp + "-";
+                                resultList[mailboxName].error += WARNING_MESSAGE + ":" + message + "-";
                             }
 
                             Log("Exception: " + e.Message);
@@ -383,23 +383,23 @@ namespace ConsoleApplication1
                 }
 
                 // mark as all read ...
-                mimeM.WaitOne();
+                mimeMutex.WaitOne();
                 hpuList.Last().MarkAllRead();
-                mimeM.ReleaseMutex();
+                mimeMutex.ReleaseMutex();
             }
 
             // All done...
             allDone = true;
 
             learningThreadPool.Join();
-            th.Join();
+            progressThread.Join();
             Log("Learning thread quit.");
 
             // uninit engine
             UninitEngine();
 
             if (errors)
-                exitWithErorrs();
+                exitWithErrors();
             else
                 exit();
         }
@@ -409,7 +409,7 @@ namespace ConsoleApplication1
         {
             while (true)
             {
-                mimeM.WaitOne();
+                mimeMutex.WaitOne();
                 if (hpuList.Count != 0)
                 {
 
@@ -423,12 +423,12 @@ namespace ConsoleApplication1
                 } else {
                     if (allDone)
                     {
-                        mimeM.ReleaseMutex();
+                        mimeMutex.ReleaseMutex();
                         return;
                     }
                 }
 
-                mimeM.ReleaseMutex();
+                mimeMutex.ReleaseMutex();
 
                 Thread.Sleep(1000);
             }
@@ -441,7 +441,7 @@ namespace ConsoleApplication1
             while (true)
             {
                 var should_sleep = false;
-                mimeM.WaitOne();
+                mimeMutex.WaitOne();
 
 
                 if (hpuList.Count != 0)
@@ -453,7 +453,7 @@ namespace ConsoleApplication1
                         var target = "1" + ";" + hpu.mailBox;
                         if (!SetTarget(target, target.Length))
                         {
-                            mimeM.ReleaseMutex();
+                            mimeMutex.ReleaseMutex();
                             continue;
                         }
                     }
@@ -487,7 +487,7 @@ namespace ConsoleApplication1
 
                         if (allDone && hpuList.Count == 0)
                         {
-                            mimeM.ReleaseMutex();
+                            mimeMutex.ReleaseMutex();
 
                             return;
                         }
@@ -499,13 +499,13 @@ namespace ConsoleApplication1
                 else {
                     if (allDone)
                     {
-                        mimeM.ReleaseMutex();
+                        mimeMutex.ReleaseMutex();
                         return;
                     }
                     should_sleep = true;
                 }
 
-                mimeM.ReleaseMutex();
+                mimeMutex.ReleaseMutex();
 
                 if (should_sleep)
                 {
@@ -514,7 +514,7 @@ namespace ConsoleApplication1
                 else
                 {                                  
                     bool bLearned = Learning(mime, mime.Length);
-                    mimeM.WaitOne();
+                    mimeMutex.WaitOne();
                     if (bLearned)
                     {
                         resultList[hpuList.First().mailBox].processed++;
@@ -525,7 +525,7 @@ namespace ConsoleApplication1
                     }
 
                     hpuList.First().ProcessDone();
-                    mimeM.ReleaseMutex();
+                    mimeMutex.ReleaseMutex();
                 }
             }
         }
@@ -554,7 +554,7 @@ namespace ConsoleApplication1
             }
         }
 
-        private static void exitWithErorrs()
+        private static void exitWithErrors()
         {
             Console.WriteLine(progressTag + ";" + PROGRESS_TYPE_END_ERROR + ";" + errorType);
             printResult();
@@ -762,8 +762,8 @@ namespace ConsoleApplication1
                 if (enabled == null)
                     return false;
 
-                int DisabledByDefault = (int)enabled;
-                if (DisabledByDefault == 0)
+                int tls12Enabled = (int)enabled;
+                if (tls12Enabled == 0)
                     return false;
             }
 
