@@ -479,11 +479,11 @@ namespace AlmeZo.ZALVINEX.Utilities
             // Split always returns at least one element, even for an empty string, so the else
             // branch below is never reached. An empty lookup result makes strRealUser empty rather
             // than falling back to the original account.
-            string[] temp = strName.Split(';');
+            string[] userNames = strName.Split(';');
             String strRealUser = "";
-            if (temp.Length > 0)
+            if (userNames.Length > 0)
             {
-                strRealUser = temp[0];
+                strRealUser = userNames[0];
                 utilDebug.LogMsg("strRealUser = " + strRealUser, "IsUserHaveManagementRole");
             }
             else
