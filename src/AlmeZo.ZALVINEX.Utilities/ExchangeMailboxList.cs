@@ -159,9 +159,8 @@ namespace AlmeZo.ZALVINEX.Utilities
                     // First pass: only counts the mailboxes of each named database, so the array
                     // can be given its exact size before it is filled.
                     int totalMbx = 0;
-                    foreach (PSObject pso in psobjDBList)
+                    foreach (PSObject dbPSO in psobjDBList)
                     {
-                        PSObject dbPSO = pso;
                         PSPropertyInfo dbPSProp = dbPSO.Properties["Name"];
                         if (dbPSProp != null)
                         {
@@ -184,9 +183,8 @@ namespace AlmeZo.ZALVINEX.Utilities
                     // iMbx is the running slot across all databases. For example, with databases
                     // of 3 and 2 mailboxes, the second database fills slots 3 and 4.
                     int iMbx = 0;
-                    foreach (PSObject pso in psobjDBList)
+                    foreach (PSObject dbPSO in psobjDBList)
                     {
-                        PSObject dbPSO = pso;
                         PSPropertyInfo dbPSProp = dbPSO.Properties["Name"];
                         if (dbPSProp != null)
                         {
@@ -389,9 +387,8 @@ namespace AlmeZo.ZALVINEX.Utilities
 
                     // Get-Mailbox can return more than one match, and each match's database is
                     // looked up in turn.
-                    foreach (PSObject pso in psobjMBox)
+                    foreach (PSObject mboxPSO in psobjMBox)
                     {
-                        PSObject mboxPSO = pso;
                         // If a result has no database property, only the log line is written and
                         // m_MbxList keeps its earlier content.
                         PSPropertyInfo dbPSNameProp = mboxPSO.Properties["database"];
@@ -616,9 +613,8 @@ namespace AlmeZo.ZALVINEX.Utilities
                     // If no mailbox matches, strServerName keeps its initial null.
                     if (psobjMBox.Count > 0)
                     {
-                        foreach (PSObject pso in psobjMBox)
+                        foreach (PSObject mboxPSO in psobjMBox)
                         {
-                            PSObject mboxPSO = pso;
                             PSPropertyInfo dbPSNameProp = mboxPSO.Properties["database"];
                             if (dbPSNameProp != null)
                             {
@@ -720,9 +716,8 @@ namespace AlmeZo.ZALVINEX.Utilities
                     {
                         // Matches with a missing or null PrimarySmtpAddress are skipped, and the
                         // first usable one ends the search.
-                        foreach (PSObject pso in psobj)
+                        foreach (PSObject mboxPSO in psobj)
                         {
-                            PSObject mboxPSO = pso;
                             PSPropertyInfo mboxSmtpAddrProp = mboxPSO.Properties["PrimarySmtpAddress"];
                             if (mboxSmtpAddrProp != null)
                             {
@@ -752,9 +747,8 @@ namespace AlmeZo.ZALVINEX.Utilities
                     System.Collections.Generic.ICollection<PSObject> psobjMBox = CmdletWrapper.Invoke(powershell);
                     if (psobjMBox.Count > 0)
                     {
-                        foreach (PSObject pso in psobjMBox)
+                        foreach (PSObject mboxPSO in psobjMBox)
                         {
-                            PSObject mboxPSO = pso;
                             PSPropertyInfo mboxSmtpAddrProp = mboxPSO.Properties["PrimarySmtpAddress"];
                             if (mboxSmtpAddrProp != null)
                             {

@@ -1537,11 +1537,10 @@ namespace AlmeZo.ZALVINEX.Utilities
                     ICollection<PSObject> results = CmdletWrapper.Invoke(sCommand);
                     foreach (PSObject result in results)
                     {
-                        PSObject result_ = result;
                         // In the local session AccessRights is cast to the local enum array, whose
                         // flag values are listed above; any other runtime type makes the cast
                         // throw, which is caught and leaves the result false.
-                        MyMailboxRights[] arrRights = (MyMailboxRights[])result_.Properties["AccessRights"].Value;
+                        MyMailboxRights[] arrRights = (MyMailboxRights[])result.Properties["AccessRights"].Value;
                         foreach (MyMailboxRights right in arrRights)
                         {
                             object oRight = right;
@@ -1578,10 +1577,9 @@ namespace AlmeZo.ZALVINEX.Utilities
                         ICollection<PSObject> results = CmdletWrapper.Invoke(thePowerShell);
                         foreach (PSObject result in results)
                         {
-                            PSObject result_ = result;
                             // In the remote session the rights arrive in serialized form, so their
                             // text is searched for FullAccess instead of being cast.
-                            sRta = result_.Properties["AccessRights"].Value.ToString();
+                            sRta = result.Properties["AccessRights"].Value.ToString();
                             utilDebug.LogMsg("AccessRights :" + sRta,
                                              "SearchDestroy.cs");
                             if (sRta.Contains("FullAccess"))
@@ -1871,9 +1869,8 @@ namespace AlmeZo.ZALVINEX.Utilities
 
                         ICollection<PSObject> specificMbx = CmdletWrapper.Invoke(sCommand);
 
-                        foreach (PSObject psobj in specificMbx)
+                        foreach (PSObject mbx in specificMbx)
                         {
-                            PSObject mbx = psobj;
                             PSPropertyInfo psPsmtp = mbx.Properties["PrimarySMTPaddress"];
                             if (psPsmtp != null)
                             {
@@ -1908,9 +1905,8 @@ namespace AlmeZo.ZALVINEX.Utilities
                                                "SearchDestroy.cs");
 
                                             ICollection<PSObject> dcCollec = CmdletWrapper.Invoke(sCommand);
-                                            foreach (PSObject dcObj in dcCollec)
+                                            foreach (PSObject dc in dcCollec)
                                             {
-                                                PSObject dc = dcObj;
                                                 PSPropertyInfo psDnsName = dc.Properties["DnsHostName"];
                                                 if (psDnsName != null)
                                                 {
@@ -1950,9 +1946,8 @@ namespace AlmeZo.ZALVINEX.Utilities
                         thePowerShell.Commands = thePSCmdlet;
                         ICollection<PSObject> specificMbx = CmdletWrapper.Invoke(thePowerShell);
 
-                        foreach (PSObject psobj in specificMbx)
+                        foreach (PSObject mbx in specificMbx)
                         {
-                            PSObject mbx = psobj;
                             PSPropertyInfo psPsmtp = mbx.Properties["PrimarySMTPaddress"];
                             if (psPsmtp != null)
                             {
@@ -1992,9 +1987,8 @@ namespace AlmeZo.ZALVINEX.Utilities
                                             thePSCmdlet.AddParameter("DomainName", sOrgDomain);
                                             thePowerShell.Commands = thePSCmdlet;
                                             ICollection<PSObject> dcCollec = CmdletWrapper.Invoke(thePowerShell);
-                                            foreach (PSObject dcObj in dcCollec)
+                                            foreach (PSObject dc in dcCollec)
                                             {
-                                                PSObject dc = dcObj;
                                                 PSPropertyInfo psDnsName = dc.Properties["DnsHostName"];
                                                 if (psDnsName != null)
                                                 {
@@ -2293,14 +2287,13 @@ namespace AlmeZo.ZALVINEX.Utilities
                     try
                     {
                         ICollection<PSObject> sResults = CmdletWrapper.Invoke(sCommand);
-                        foreach (PSObject sPsObj in sResults)
+                        foreach (PSObject psobj in sResults)
                         {
-                            PSObject psobj = sPsObj;
                             PSPropertyInfo psInfo = psobj.Properties["RoleAssignmentDelegationType"];
                             if (psInfo != null)
                             {
-                                string s = psInfo.Value.ToString();
-                                if (s == "Regular")
+                                string delegationType = psInfo.Value.ToString();
+                                if (delegationType == "Regular")
                                 {
                                     utilDebug.LogMsg("Has Mailbox Import Export role.",
                                         "SearchDestroy.cs");
@@ -2328,10 +2321,10 @@ namespace AlmeZo.ZALVINEX.Utilities
                         ICollection<PSObject> sResults = CmdletWrapper.Invoke(thePowerShell);
 
                         PSObject sPsObj = null;
-                        foreach (PSObject psobj_ in sResults)
+                        foreach (PSObject userObj in sResults)
                         {
                             
-                            sPsObj = psobj_;
+                            sPsObj = userObj;
                             break;
                         }
                         
@@ -2364,8 +2357,8 @@ namespace AlmeZo.ZALVINEX.Utilities
                                 PSPropertyInfo psInfo = psobj.Properties["RoleAssignmentDelegationType"];
                                 if (psInfo != null)
                                 {
-                                    string s = psInfo.Value.ToString();
-                                    if (s == "Regular")
+                                    string delegationType = psInfo.Value.ToString();
+                                    if (delegationType == "Regular")
                                     {
                                         utilDebug.LogMsg("Has Mailbox Import Export role.",
                                             "SearchDestroy.cs");
