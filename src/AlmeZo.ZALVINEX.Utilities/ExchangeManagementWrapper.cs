@@ -546,12 +546,12 @@ namespace AlmeZo.ZALVINEX.Utilities
                             // Members["EffectiveUserName"] is dereferenced without a null check. A
                             // missing member throws, and that is logged by the catch, so the
                             // result becomes "does not have the role".
-                            string EUN = PSObj.Members["EffectiveUserName"].Value.ToString();
+                            string effectiveUserName = PSObj.Members["EffectiveUserName"].Value.ToString();
                             // The case-insensitive match mirrors PowerShell's -eq in the local
                             // branch, so both paths accept the same names.
-                            if (EUN.Equals(strRealUser, StringComparison.InvariantCultureIgnoreCase))
+                            if (effectiveUserName.Equals(strRealUser, StringComparison.InvariantCultureIgnoreCase))
                             {
-                                retvalue = EUN;
+                                retvalue = effectiveUserName;
                                 break;
                             }
                         }
@@ -655,8 +655,8 @@ namespace AlmeZo.ZALVINEX.Utilities
                         // Properties["DomainType"] is not null-checked, unlike DomainName. One
                         // object without it throws and drops the whole list built so far, because
                         // the catch leaves domains as whatever was appended before.
-                        string DT = PSObj.Properties["DomainType"].Value.ToString();
-                        if (DT == "Authoritative")
+                        string domainType = PSObj.Properties["DomainType"].Value.ToString();
+                        if (domainType == "Authoritative")
                         {
                             PSPropertyInfo domain = PSObj.Properties["DomainName"];
                             if (domain != null)
