@@ -502,11 +502,11 @@ namespace AlmeZo.ZALVINEX.Utilities
                 }
                 else
                 {
-                    Char[] chaIngore ={ System.Convert.ToChar(0xfffe), System.Convert.ToChar(0xffff) };
-                    foreach (char ch in chaIngore)
+                    Char[] chaIgnore ={ System.Convert.ToChar(0xfffe), System.Convert.ToChar(0xffff) };
+                    foreach (char ch in chaIgnore)
                     {
-                        String strIngore = ch.ToString();
-                        strBody = strBody.Replace(strIngore, "");
+                        String strIgnore = ch.ToString();
+                        strBody = strBody.Replace(strIgnore, "");
                     }
                     m_message.Body = new MessageBody(BodyType.Text, strBody);
                     m_bAlreadySetBody = true;
